@@ -26,7 +26,7 @@ public sealed class VideoProducerScript : IAsyncDisposable, IDisposable
 	/// False when the script is unavailable, so the caller falls back to what it would
 	/// have done without it. The module is imported once and reused.
 	/// </summary>
-	public async Task<bool> Invoke(string identifier, params object[] arguments)
+	public async Task<bool> Invoke(string identifier, params object[] args)
 	{
 		try
 		{
@@ -39,7 +39,7 @@ public sealed class VideoProducerScript : IAsyncDisposable, IDisposable
 				return false;
 			}
 
-			await module.InvokeVoidAsync(identifier, arguments);
+			await module.InvokeVoidAsync(identifier, args);
 
 			return true;
 		}

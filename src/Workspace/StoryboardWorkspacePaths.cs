@@ -1,9 +1,10 @@
 using TELTATRO.VideoProducerContext.Core.Domain.MediaItems.Model;
 using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Logic;
 using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Model;
-using Components = TELTATRO.VideoProducerContext.Blick.Components.Storyboards;
 
 namespace TELTATRO.VideoProducerContext.Blick.Workspace;
+
+using Components = TELTATRO.VideoProducerContext.Blick.Components.Storyboards;
 
 /// <summary>
 /// What a storyboard workspace can read and where it can go: the storyboard,

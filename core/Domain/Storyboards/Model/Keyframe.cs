@@ -1,0 +1,67 @@
+using System.Globalization;
+using TELTATRO.Data.Core;
+
+namespace TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Model;
+
+/// <summary>One shot of a storyboard: its place in the order, its length, its pictures and its clip.</summary>
+public sealed class Keyframe : PersistableEntityMinimal
+{
+    /// <summary>Its place on the board, counted from 1.</summary>
+    public int Sequence { get; set; }
+
+    /// <summary>How long the shot runs in the cut.</summary>
+    public double DurationSeconds { get; set; }
+
+    /// <summary>The start image, the picture the shot's clip is made from.</summary>
+    public Guid? ImageMediaItemID { get; set; }
+
+    /// <summary>The shot's own end image; without one the next shot's start image is used.</summary>
+    public Guid? EndImageMediaItemID { get; set; }
+
+    /// <summary>The shot's file: its clip, or a file supplied for it.</summary>
+    public Guid? AssetMediaItemID { get; set; }
+
+    /// <summary>The first frame of the clip, shown on the shot's card.</summary>
+    public Guid? CardImageMediaItemID { get; set; }
+
+    /// <summary>How the shot is made, where it is set; otherwise it is generated.</summary>
+    public KeyframeMaking? Making { get; set; }
+
+    /// <summary>Whether the clip is made as a cheap draft or at full quality.</summary>
+    public ClipQuality ClipQuality { get; set; }
+
+    /// <summary>The video tool this shot is made with; blank uses the base prompt's.</summary>
+    public string VideoMadeWith { get; set; } = "";
+
+    /// <summary>Whether the clip is made with sound.</summary>
+    public bool WithAudio { get; set; }
+
+    /// <summary>The captions shown over the shot, one to a line.</summary>
+    public string? Captions { get; set; }
+
+    /// <summary>The store's count of saves of this keyframe.</summary>
+    public int Version { get; set; }
+
+    /// <summary>A copy to edit, so the storyboard's own keyframe changes only when the copy is saved.</summary>
+    public Keyframe Copy() => (Keyframe)MemberwiseClone();
+
+    /// <summary>What the shot is called in messages: its number on the board.</summary>
+    public string ShotName() => Sequence.ToString(CultureInfo.InvariantCulture);
+}
+
+/// <summary>Whether a clip is a draft or full quality.</summary>
+public enum ClipQuality
+{
+    Draft,
+    Full,
+}
+
+/// <summary>How a shot's picture and clip come about.</summary>
+public enum KeyframeMaking
+{
+    /// <summary>Generated from a prompt.</summary>
+    Generated,
+
+    /// <summary>The video is made from the shot's image, so an image may stand in its video slot.</summary>
+    GeminiVideo,
+}

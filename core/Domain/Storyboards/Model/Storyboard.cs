@@ -1,0 +1,65 @@
+using TELTATRO.Data.Core;
+
+namespace TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Model;
+
+/// <summary>
+/// The plan of one video: its keyframes in order, the base prompt every generation starts from,
+/// and the file names its prompts have handed out.
+/// </summary>
+public sealed class Storyboard : PersistableEntityMinimal
+{
+    /// <summary>What the storyboard is called.</summary>
+    public string Title { get; set; } = "";
+
+    /// <summary>The folder, relative to the files root, that holds the storyboard's media.</summary>
+    public string BinFolder { get; set; } = "";
+
+    /// <summary>The shots, each a keyframe.</summary>
+    public List<Keyframe> Keyframes { get; set; } = [];
+
+    /// <summary>What every prompt of the storyboard starts from.</summary>
+    public BasePrompt BasePrompt { get; set; } = new();
+
+    /// <summary>The names handed out for results not made yet, one mark for each thing waiting.</summary>
+    public List<NextStepMark> NextStepMarks { get; set; } = [];
+
+    /// <summary>When the store last saved it; the store sets it.</summary>
+    public DateTimeOffset DateUpdated { get; set; }
+
+    /// <summary>Who last saved it; the store sets it.</summary>
+    public string UpdatedBy { get; set; } = "";
+
+    /// <summary>
+    /// The store's count of saves. A save sent with an older number than the stored one is
+    /// refused with <see cref="Commands.StoryboardChangedException"/>.
+    /// </summary>
+    public int Version { get; set; }
+}
+
+/// <summary>The look and the generation settings every prompt of a storyboard shares.</summary>
+public sealed class BasePrompt
+{
+    /// <summary>The visual style, written out.</summary>
+    public string Style { get; set; } = "";
+
+    /// <summary>The image every generation is shown as the style to follow, where one is chosen.</summary>
+    public Guid? StyleReferenceMediaItemID { get; set; }
+
+    /// <summary>The video tool the shots are made with, unless a shot names its own.</summary>
+    public string VideoMadeWith { get; set; } = "";
+
+    /// <summary>
+    /// How much longer than a shot's seconds each generation is asked for, in percent, so the shot
+    /// can be trimmed to the voice. 0 turns it off.
+    /// </summary>
+    public int HeadroomPercent { get; set; }
+
+    /// <summary>Whether the agent makes drafts on its own, within <see cref="MaxDrafts"/>.</summary>
+    public bool AutomaticMode { get; set; }
+
+    /// <summary>How many draft rounds automatic mode makes of a shot at most.</summary>
+    public int MaxDrafts { get; set; } = 1;
+
+    /// <summary>How many takes of each draft are made at once.</summary>
+    public int TakesPerDraft { get; set; } = 1;
+}

@@ -1,0 +1,83 @@
+// Stand-in for TELTATRO.FilesContext.Blick: the files context's service registration, and a file
+// store over one folder on this computer (the files root), in place of the product's own store.
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.DependencyInjection.Extensions;
+using Microsoft.Extensions.Options;
+using TELTATRO.FilesContext.Core.Files;
+using TELTATRO.FilesContext.Core.Stores;
+
+namespace TELTATRO.FilesContext.Blick;
+
+/// <summary>Where the files root is on this computer.</summary>
+public sealed class FileStoreOptions
+{
+    public string Root { get; set; } = "files";
+}
+
+/// <summary>Registers the files context's store.</summary>
+public static class FilesComponentsRegistration
+{
+    /// <summary>Adds the disk store as the file queries and commands, unless the host gave its own.</summary>
+    public static IServiceCollection AddFilesComponents(this IServiceCollection services)
+    {
+        services.AddOptions<FileStoreOptions>();
+        services.TryAddSingleton<DiskFileStore>();
+        services.TryAddSingleton<IFileQueries>(p => p.GetRequiredService<DiskFileStore>());
+        services.TryAddSingleton<IFileCommands>(p => p.GetRequiredService<DiskFileStore>());
+        return services;
+    }
+}
+
+/// <summary>Files kept in a folder on disk, named by paths relative to that folder.</summary>
+public sealed class DiskFileStore : IFileQueries, IFileCommands
+{
+    private readonly string _root;
+
+    public DiskFileStore(IOptions<FileStoreOptions> options)
+    {
+        _root = Path.GetFullPath(options.Value.Root);
+    }
+
+    public Task<IReadOnlyList<FileEntry>> ListRecursive(string relativeFolder, CancellationToken token = default)
+    {
+        var folder = FullPath(relativeFolder);
+        IReadOnlyList<FileEntry> entries = Directory.Exists(folder)
+            ? Directory.EnumerateFiles(folder, "*", SearchOption.AllDirectories).Select(Entry).ToList()
+            : [];
+        return Task.FromResult(entries);
+    }
+
+    public Task EnsureFolder(string relativeFolder, CancellationToken token = default)
+    {
+        Directory.CreateDirectory(FullPath(relativeFolder));
+        return Task.CompletedTask;
+    }
+
+    public async Task<FileEntry> Upload(FileUpload upload, CancellationToken token = default)
+    {
+        var folder = FullPath(upload.Folder);
+        Directory.CreateDirectory(folder);
+        var path = Path.Combine(folder, Path.GetFileName(upload.FileName));
+        await using (var file = File.Create(path))
+        {
+            await upload.Content.CopyToAsync(file, token);
+        }
+        return Entry(path);
+    }
+
+    private FileEntry Entry(string fullPath)
+    {
+        var relative = Path.GetRelativePath(_root, fullPath).Replace('\\', '/');
+        var name = Path.GetFileName(fullPath);
+        return new FileEntry(relative, name, FileKindByExtension.Of(name));
+    }
+
+    /// <summary>The path on disk for a relative path, which has to stay inside the root.</summary>
+    private string FullPath(string relativePath)
+    {
+        var full = Path.GetFullPath(Path.Combine(_root, relativePath.TrimStart('/', '\\')));
+        return full == _root || full.StartsWith(_root + Path.DirectorySeparatorChar, StringComparison.Ordinal)
+            ? full
+            : throw new InvalidOperationException($"{relativePath} is outside the files root.");
+    }
+}

@@ -1,0 +1,37 @@
+// Stand-in for TELTATRO.FilesContext.Core.Stores: reading and writing files under the files root,
+// by '/'-separated paths relative to it.
+using TELTATRO.FilesContext.Core.Files;
+
+namespace TELTATRO.FilesContext.Core.Stores;
+
+/// <summary>Reads what the files root holds.</summary>
+public interface IFileQueries
+{
+    /// <summary>Every file under a folder and its subfolders; none when the folder is not there.</summary>
+    Task<IReadOnlyList<FileEntry>> ListRecursive(string relativeFolder, CancellationToken token = default);
+}
+
+/// <summary>Changes what the files root holds.</summary>
+public interface IFileCommands
+{
+    /// <summary>Makes the folder and its parents, where they are not there yet.</summary>
+    Task EnsureFolder(string relativeFolder, CancellationToken token = default);
+
+    /// <summary>Stores a file in a folder and lists it.</summary>
+    Task<FileEntry> Upload(FileUpload upload, CancellationToken token = default);
+}
+
+/// <summary>A file to store: the folder it goes in, its name, and its content.</summary>
+public sealed record FileUpload(string Folder, string FileName, Stream Content, long? Size);
+
+/// <summary>Turns a relative path into the path it has on this computer, where the host knows one.</summary>
+public interface IFileLocalPaths
+{
+    bool TryFullPath(string relativePath, out string fullPath);
+}
+
+/// <summary>Shows a file in the computer's file browser, where the host can.</summary>
+public interface IFileRevealer
+{
+    Task Reveal(string relativePath);
+}

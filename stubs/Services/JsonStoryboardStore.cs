@@ -1,0 +1,92 @@
+// Stand-in for the host's storyboard store: storyboards, their keyframes inside them, kept as JSON
+// files in the data folder and handed out as fresh copies.
+using Microsoft.Extensions.Options;
+using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Commands;
+using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Model;
+using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Queries;
+
+namespace TELTATRO.Stubs.Services;
+
+/// <summary>The storyboards, one JSON file each.</summary>
+public sealed class JsonStoryboardStore : IStoryboardQueries, IStoryboardCommands
+{
+    private readonly JsonRecords<Storyboard> _records;
+    private readonly TimeProvider _time;
+    private readonly Lock _lock = new();
+
+    public JsonStoryboardStore(IOptions<HostDataOptions> options, TimeProvider time)
+    {
+        _records = new JsonRecords<Storyboard>(options.Value.DataFolder, "storyboards");
+        _time = time;
+    }
+
+    public Task<Storyboard?> ByID(Guid id, CancellationToken token = default) =>
+        Task.FromResult(_records.ByID(id));
+
+    public Task<IReadOnlyList<Storyboard>> All(CancellationToken token = default) =>
+        Task.FromResult<IReadOnlyList<Storyboard>>(_records.All());
+
+    public Task<Storyboard?> ByBinFolder(string binFolder, CancellationToken token = default) =>
+        Task.FromResult(_records.All().FirstOrDefault(storyboard =>
+            string.Equals(storyboard.BinFolder, binFolder, StringComparison.OrdinalIgnoreCase)));
+
+    /// <summary>Writes the storyboard, unless it was saved elsewhere since this copy was read.</summary>
+    public Task<Storyboard> Save(Storyboard storyboard, CancellationToken token = default)
+    {
+        lock (_lock)
+        {
+            if (_records.ByID(storyboard._id) is { } stored && stored.Version != storyboard.Version)
+            {
+                throw new StoryboardChangedException();
+            }
+            storyboard.Version++;
+            storyboard.DateUpdated = _time.GetUtcNow();
+            storyboard.UpdatedBy = Environment.UserName;
+            return Task.FromResult(_records.Write(storyboard._id, storyboard));
+        }
+    }
+
+    /// <summary>Replaces one keyframe in the storyboard that holds it.</summary>
+    public Task<Keyframe> SaveKeyframe(Keyframe keyframe, CancellationToken token = default)
+    {
+        lock (_lock)
+        {
+            var storyboard = Holding(keyframe._id);
+            var index = storyboard.Keyframes.FindIndex(card => card._id == keyframe._id);
+            storyboard.Keyframes[index] = keyframe;
+            Write(storyboard);
+            return Task.FromResult(keyframe.Copy());
+        }
+    }
+
+    /// <summary>Moves a keyframe to another place in its storyboard.</summary>
+    public Task MoveKeyframe(Guid keyframeID, int newIndex, CancellationToken token = default)
+    {
+        lock (_lock)
+        {
+            var storyboard = Holding(keyframeID);
+            var keyframe = storyboard.Keyframes.Single(card => card._id == keyframeID);
+            storyboard.Keyframes.Remove(keyframe);
+            storyboard.Keyframes.Insert(Math.Clamp(newIndex, 0, storyboard.Keyframes.Count), keyframe);
+            Write(storyboard);
+            return Task.CompletedTask;
+        }
+    }
+
+    public Task Delete(Guid id, CancellationToken token = default)
+    {
+        _records.Delete(id);
+        return Task.CompletedTask;
+    }
+
+    private Storyboard Holding(Guid keyframeID) =>
+        _records.All().FirstOrDefault(storyboard => storyboard.Keyframes.Any(card => card._id == keyframeID))
+        ?? throw new InvalidOperationException("That keyframe is on no storyboard.");
+
+    private void Write(Storyboard storyboard)
+    {
+        storyboard.Version++;
+        storyboard.DateUpdated = _time.GetUtcNow();
+        _records.Write(storyboard._id, storyboard);
+    }
+}
