@@ -1,3 +1,4 @@
+using Microsoft.Extensions.FileProviders;
 using TELTATRO.Blicks.Contracts;
 using TELTATRO.Host.Components;
 using TELTATRO.Stubs.Services;
@@ -9,18 +10,28 @@ var builder = WebApplication.CreateBuilder(args);
 string InContentRoot(string key) =>
     Path.Combine(builder.Environment.ContentRootPath, builder.Configuration[$"Host:{key}"] ?? "");
 
+var filesRoot = InContentRoot("FilesRoot");
+Directory.CreateDirectory(filesRoot);
+
 var blick = new VideoProducerBlick();
 builder.Services.AddSingleton<IBlick>(blick);
 builder.Services.AddRazorComponents().AddInteractiveServerComponents();
 builder.Services.AddHostStandIns(
     InContentRoot("DataFolder"),
-    InContentRoot("FilesRoot"),
+    filesRoot,
     string.IsNullOrWhiteSpace(builder.Configuration["Host:ChooserFolder"]) ? null : InContentRoot("ChooserFolder"));
 blick.ConfigureServices(builder.Services);
 
 var app = builder.Build();
 app.UseAntiforgery();
 app.MapStaticAssets();
+// The files root, at the address the file store gives its files.
+app.UseStaticFiles(new StaticFileOptions
+{
+    FileProvider = new PhysicalFileProvider(filesRoot),
+    RequestPath = "/" + HostStandIns.FilesURLPrefix,
+    ServeUnknownFileTypes = true,
+});
 app.MapRazorComponents<App>()
     .AddInteractiveServerRenderMode()
     .AddAdditionalAssemblies(typeof(VideoProducerBlick).Assembly);

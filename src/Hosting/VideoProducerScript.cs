@@ -70,6 +70,13 @@ public sealed class VideoProducerScript : IAsyncDisposable, IDisposable
 	}
 
 	/// <summary>
+	/// Moves focus to the element with this id where it is on the page, and says whether it was:
+	/// false while the element is not rendered yet, so the caller can try again after a later
+	/// render, and false where the script is unavailable.
+	/// </summary>
+	public Task<bool> MoveFocusToOptionalElement(string id) => InvokeBool("focusElementIfPresent", id);
+
+	/// <summary>
 	/// Blazor interop throws InvalidOperationException when script calls cannot be made yet, as
 	/// during prerendering.
 	/// </summary>

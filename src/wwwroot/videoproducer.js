@@ -39,6 +39,78 @@ export function focusElement(id) {
     document.getElementById(id)?.focus();
 }
 
+/** Focuses the element with this id and says whether there was one to focus. */
+export function focusElementIfPresent(id) {
+    const element = document.getElementById(id);
+    if (!element) {
+        return false;
+    }
+    element.focus();
+    return document.activeElement === element;
+}
+
+/**
+ * Stops the browser's own handling of these keys on the element, such as an arrow key moving the
+ * caret or scrolling the page, while the page still hears them. Registering again replaces the keys.
+ */
+export function preventDefaultKeys(element, keys) {
+    if (!element) {
+        return;
+    }
+    if (!element.vpPreventedKeys) {
+        element.addEventListener('keydown', event => {
+            if (element.vpPreventedKeys.includes(event.key)) {
+                event.preventDefault();
+            }
+        });
+    }
+    element.vpPreventedKeys = keys;
+}
+
+/**
+ * Places a suggestion list against its box: below it, or above it where there is more room there
+ * than the list needs below, and no taller than the room it has.
+ */
+export function placeSuggestionList(boxID, listID) {
+    const box = document.getElementById(boxID);
+    const list = document.getElementById(listID);
+    if (!box || !list) {
+        return;
+    }
+    if (getComputedStyle(box).position === 'static') {
+        box.style.position = 'relative';
+    }
+    const rect = box.getBoundingClientRect();
+    const below = window.innerHeight - rect.bottom;
+    const above = rect.top;
+    const opensAbove = below < list.scrollHeight && above > below;
+    list.style.position = 'absolute';
+    list.style.left = '0';
+    list.style.right = '0';
+    list.style.top = opensAbove ? 'auto' : '100%';
+    list.style.bottom = opensAbove ? '100%' : 'auto';
+    list.style.maxHeight = `${Math.max(0, (opensAbove ? above : below) - 8)}px`;
+    list.style.overflowY = 'auto';
+}
+
+/**
+ * Focuses the first element inside the element with this id that matches a selector, trying the
+ * selectors in order, so the first one that finds something decides.
+ */
+export function focusFirstIn(id, selectors) {
+    const container = document.getElementById(id);
+    if (!container) {
+        return;
+    }
+    for (const selector of selectors) {
+        const element = container.querySelector(selector);
+        if (element) {
+            element.focus();
+            return;
+        }
+    }
+}
+
 /** Scrolls the element with this id into view. */
 export function scrollIntoViewByID(id) {
     document.getElementById(id)?.scrollIntoView({ block: 'nearest', behavior: 'smooth' });

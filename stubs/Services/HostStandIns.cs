@@ -3,6 +3,9 @@
 using Microsoft.Extensions.DependencyInjection;
 using TELTATRO.FilesContext.Blick;
 using TELTATRO.VideoProducerContext.Blick.Hosting;
+using TELTATRO.VideoProducerContext.Core.Domain.MediaItems.Commands;
+using TELTATRO.VideoProducerContext.Core.Domain.MediaItems.Queries;
+using TELTATRO.VideoProducerContext.Core.Media;
 using TELTATRO.VideoProducerContext.Core.Domain.Presentations.Commands;
 using TELTATRO.VideoProducerContext.Core.Domain.Presentations.Queries;
 using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Commands;
@@ -13,6 +16,9 @@ namespace TELTATRO.Stubs.Services;
 /// <summary>The host's registration of its stores and folder services.</summary>
 public static class HostStandIns
 {
+    /// <summary>Where the host serves the files root, relative to the page.</summary>
+    public const string FilesURLPrefix = "files";
+
     /// <summary>
     /// Stores under <paramref name="dataFolder"/>, files under <paramref name="filesRoot"/>, and a
     /// folder chooser that answers with <paramref name="chooserFolder"/> where one is given.
@@ -21,7 +27,11 @@ public static class HostStandIns
         string dataFolder, string filesRoot, string? chooserFolder)
     {
         services.Configure<HostDataOptions>(options => options.DataFolder = dataFolder);
-        services.Configure<FileStoreOptions>(options => options.Root = filesRoot);
+        services.Configure<FileStoreOptions>(options =>
+        {
+            options.Root = filesRoot;
+            options.URLPrefix = FilesURLPrefix;
+        });
         services.Configure<FolderChooserOptions>(options => options.Folder = chooserFolder);
 
         services.AddSingleton<JsonPresentationStore>();
@@ -31,6 +41,14 @@ public static class HostStandIns
         services.AddSingleton<JsonStoryboardStore>();
         services.AddSingleton<IStoryboardQueries>(p => p.GetRequiredService<JsonStoryboardStore>());
         services.AddSingleton<IStoryboardCommands>(p => p.GetRequiredService<JsonStoryboardStore>());
+        services.AddSingleton<JsonMediaItemStore>();
+        services.AddSingleton<IMediaItemQueries>(p => p.GetRequiredService<JsonMediaItemStore>());
+        services.AddSingleton<IMediaItemCommands>(p => p.GetRequiredService<JsonMediaItemStore>());
+        services.AddSingleton<IMediaTakeCommands>(p => p.GetRequiredService<JsonMediaItemStore>());
+        services.AddSingleton<IMediaStyleStampCommands>(p => p.GetRequiredService<JsonMediaItemStore>());
+        services.AddSingleton<IMediaOverlayReconciler, FolderMediaReconciler>();
+        services.AddSingleton<OutboxSender>();
+        services.AddSingleton<IImagePromptSender>(p => p.GetRequiredService<OutboxSender>());
         services.AddSingleton<ProjectFolderService>();
         services.AddSingleton<IProjectFolderCommands>(p => p.GetRequiredService<ProjectFolderService>());
         services.AddSingleton<IProjectFolderQueries>(p => p.GetRequiredService<ProjectFolderService>());

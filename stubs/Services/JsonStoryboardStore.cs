@@ -1,5 +1,6 @@
 // Stand-in for the host's storyboard store: storyboards, their keyframes inside them, kept as JSON
 // files in the data folder and handed out as fresh copies.
+using System.Text.Json;
 using Microsoft.Extensions.Options;
 using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Commands;
 using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Model;
@@ -77,6 +78,27 @@ public sealed class JsonStoryboardStore : IStoryboardQueries, IStoryboardCommand
     {
         _records.Delete(id);
         return Task.CompletedTask;
+    }
+
+    /// <summary>Puts one ID in place of another wherever a storyboard names it; answers how many places.</summary>
+    public int ReplaceID(Guid oldID, Guid newID)
+    {
+        lock (_lock)
+        {
+            var replaced = 0;
+            foreach (var storyboard in _records.All())
+            {
+                var text = JsonSerializer.Serialize(storyboard, JsonRecords<Storyboard>.Options);
+                var count = text.Split(oldID.ToString()).Length - 1;
+                if (count > 0)
+                {
+                    Write(JsonSerializer.Deserialize<Storyboard>(text.Replace(oldID.ToString(), newID.ToString()),
+                        JsonRecords<Storyboard>.Options)!);
+                    replaced += count;
+                }
+            }
+            return replaced;
+        }
     }
 
     private Storyboard Holding(Guid keyframeID) =>

@@ -58,12 +58,12 @@ public class RecordSheet : BlurCommitEditor
     /// <summary>The fix-up prompt needs a shown image, a take target and a storyboard to work in.</summary>
     private bool CanFixUp => HasImage && TakeTarget is not null && Handle?.Storyboard is not null;
 
-    /// <summary>The person the fix-up names: the take's subject for a keyframe take, or the character
-    /// sheet holding the subject variant for a transition take. Null where no such person exists.</summary>
+    /// <summary>The person the fix-up names: the take's subject for a character take, or the character
+    /// sheet holding the subject variant for an outfit's picture take. Null where no such person exists.</summary>
     private KeyframeCharacter? FixedPerson => TakeTarget switch
     {
-        { Kind: TakeTargetKind.Keyframe } target => new KeyframeCharacter(target.SubjectID, null),
-        { Kind: TakeTargetKind.Transition } target =>
+        { Kind: TakeTargetKind.Character } target => new KeyframeCharacter(target.SubjectID, null),
+        { Kind: TakeTargetKind.Picture } target =>
             Handle?.Storyboard?.CharacterSheets.FirstOrDefault(sheet => sheet.Variants.Any(variant => variant._id == target.SubjectID)) is { } sheet
                 ? new KeyframeCharacter(sheet._id, target.SubjectID)
                 : null,

@@ -176,9 +176,9 @@ public class RecordTabs : ComponentBase
         {
             __builder.OpenElement(28, "div");
             __builder.AddAttribute(29, "class", "vp-record-tabs-strip");
-            __builder.OpenComponent<global::TELTATRO.VideoProducerContext.Blick.Components.Records.TabStrip>(30);
+            __builder.OpenComponent<global::TELTATRO.VideoProducerContext.Blick.Components.TabStrip>(30);
             __builder.AddComponentParameter(31, "Label", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(Label));
-            __builder.AddComponentParameter(32, "Tabs", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Collections.Generic.IReadOnlyList<TELTATRO.VideoProducerContext.Blick.Components.Records.TabItem>>(Tabs));
+            __builder.AddComponentParameter(32, "Tabs", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Collections.Generic.IReadOnlyList<TELTATRO.VideoProducerContext.Blick.Components.TabItem>>(Tabs));
             __builder.AddComponentParameter(33, "SelectedKey", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(SelectedKey));
             __builder.AddComponentParameter(34, "SelectedKeyChanged", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.EventCallback<string>>(global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<string>(this, SelectedKeyChanged)));
             __builder.AddComponentParameter(35, "PanelIDPrefix", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(PanelIDPrefix));

@@ -2,7 +2,6 @@ using TELTATRO.FilesContext.Core.Files;
 using TELTATRO.VideoProducerContext.Core.Domain.MediaItems.Model;
 using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Logic;
 using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Model;
-using TELTATRO.VideoProducerContext.Core.Domain.Styles.Logic;
 
 namespace TELTATRO.VideoProducerContext.Blick.Components.Storyboards
 {

@@ -12,6 +12,9 @@ namespace TELTATRO.FilesContext.Blick;
 public sealed class FileStoreOptions
 {
     public string Root { get; set; } = "files";
+
+    /// <summary>The path the host serves the files root at, relative to the page; none where it serves none.</summary>
+    public string? URLPrefix { get; set; }
 }
 
 /// <summary>Registers the files context's store.</summary>
@@ -32,11 +35,18 @@ public static class FilesComponentsRegistration
 public sealed class DiskFileStore : IFileQueries, IFileCommands
 {
     private readonly string _root;
+    private readonly string? _urlPrefix;
 
     public DiskFileStore(IOptions<FileStoreOptions> options)
     {
         _root = Path.GetFullPath(options.Value.Root);
+        _urlPrefix = options.Value.URLPrefix?.TrimEnd('/');
     }
+
+    public string? URLFor(string relativePath) =>
+        _urlPrefix is null
+            ? null
+            : _urlPrefix + "/" + string.Join('/', relativePath.Split('/').Select(Uri.EscapeDataString));
 
     public Task<IReadOnlyList<FileEntry>> ListRecursive(string relativeFolder, CancellationToken token = default)
     {

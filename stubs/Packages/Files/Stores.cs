@@ -9,6 +9,9 @@ public interface IFileQueries
 {
     /// <summary>Every file under a folder and its subfolders; none when the folder is not there.</summary>
     Task<IReadOnlyList<FileEntry>> ListRecursive(string relativeFolder, CancellationToken token = default);
+
+    /// <summary>The address the host serves the file at, or null where it serves none.</summary>
+    string? URLFor(string relativePath);
 }
 
 /// <summary>Changes what the files root holds.</summary>

@@ -5,23 +5,8 @@ namespace TELTATRO.VideoProducerContext.Core.Domain.MediaItems.Commands;
 /// <summary>Changes rows of the media list.</summary>
 public interface IMediaItemCommands
 {
-    /// <summary>Saves a row and answers it as stored.</summary>
-    Task<MediaItem> Save(MediaItem item, CancellationToken token = default);
-
-    /// <summary>Takes a row off the media list.</summary>
-    Task Delete(Guid id, CancellationToken token = default);
-
     /// <summary>Marks whether the file is used in the video.</summary>
     Task SetUsed(Guid mediaID, bool isUsed, CancellationToken token = default);
-
-    /// <summary>Sets the words shown under the file.</summary>
-    Task SetCaption(Guid mediaID, string caption, CancellationToken token = default);
-
-    /// <summary>Moves every row under one folder to another, answering how many moved.</summary>
-    Task<int> Rebase(string oldFolder, string newFolder, CancellationToken token = default);
-
-    /// <summary>Renames or moves the row's file, answering the row with its new path.</summary>
-    Task<MediaItem> RenameFile(Guid mediaID, string newRelativePath, CancellationToken token = default);
 
     /// <summary>Points everything that names one row at another instead, answering how many references moved.</summary>
     Task<int> MoveReferences(Guid oldMediaID, Guid newMediaID, CancellationToken token = default);

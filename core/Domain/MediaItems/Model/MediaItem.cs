@@ -19,6 +19,9 @@ public sealed class MediaItem : PersistableEntityMinimal
     /// <summary>Whether the file has gone from disk since it was listed.</summary>
     public bool IsMissing { get; set; }
 
+    /// <summary>Whether the producer marked the file as used in the video.</summary>
+    public bool IsUsed { get; set; }
+
     /// <summary>The take this file is of, where it was made for a step.</summary>
     public MediaTake? Take { get; set; }
 
@@ -37,6 +40,9 @@ public sealed record MediaTake(TakeTarget Target, int Number, string? Note, Date
 
     /// <summary>The generation service's task the take came from, which a full-quality render builds on.</summary>
     public string? GenerationTaskID { get; init; }
+
+    /// <summary>What a review of the take found, where it has been reviewed.</summary>
+    public TakeReview? Review { get; init; }
 }
 
 /// <summary>

@@ -11,9 +11,6 @@ public interface IMediaItemQueries
     /// <summary>The row for a file, by its path relative to the files root.</summary>
     Task<MediaItem?> ByRelativePath(string relativePath, CancellationToken token = default);
 
-    /// <summary>The rows a record owns, such as a storyboard.</summary>
-    Task<IReadOnlyList<MediaItem>> ForOwner(string ownerKind, Guid ownerID, CancellationToken token = default);
-
     /// <summary>Every row filed under a folder and its subfolders.</summary>
     Task<IReadOnlyList<MediaItem>> UnderFolder(string relativeFolder, CancellationToken token = default);
 }

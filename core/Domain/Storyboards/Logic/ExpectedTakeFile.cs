@@ -42,14 +42,14 @@ public static class ExpectedTakeFile
     public static ReservedTake? Reserve(Storyboard storyboard, TakeTarget target, IEnumerable<MediaItem> rows,
         Func<string, bool> isTaken)
     {
-        if (TakeTargets.KeyframeOf(storyboard, target) is not { } keyframe)
+        if (!TakeTargets.Exists(storyboard, target))
         {
             return null;
         }
 
         for (var number = NextNumber(target, rows); ; number++)
         {
-            var name = TakeFileNames.NameOf(keyframe, target.Kind, number);
+            var name = TakeFileNames.NameOf(storyboard, target, number)!;
 
             if (!isTaken(TakeFileNames.StorePath(storyboard, name)))
             {

@@ -5,8 +5,37 @@ namespace TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Logic;
 /// <summary>An image sent with a prompt: the row, its file, and what the prompt calls it.</summary>
 public sealed record ImagePromptReference(Guid MediaItemID, string RelativePath, string Label);
 
-/// <summary>An image a prompt asks to be attached, by its media row, with what the prompt calls it.</summary>
-public sealed record PromptAttachment(Guid MediaItemID, string Label);
+/// <summary>
+/// An image a prompt asks to be attached, by its media row (none while the image is not made yet),
+/// with what the prompt calls it.
+/// </summary>
+public sealed record PromptAttachment(Guid? MediaItemID, string Label)
+{
+    /// <summary>What the image is of, which decides where a missing one is made.</summary>
+    public PromptAttachmentKind Kind { get; init; }
+
+    /// <summary>The record the image belongs to, such as the character sheet, so a missing one can be gone to.</summary>
+    public Guid SubjectID { get; init; }
+
+    /// <summary>The image's file name, as the prompt names it; empty while there is no file.</summary>
+    public string FileName { get; init; } = "";
+
+    /// <summary>Whether the image's file is on disk, ready to attach.</summary>
+    public bool IsOnDisk { get; init; }
+}
+
+/// <summary>What an attached image is of.</summary>
+public enum PromptAttachmentKind
+{
+    /// <summary>The picture the prompt works on itself, such as the image being fixed.</summary>
+    Image,
+
+    /// <summary>A character's sheet, which pins down how the person looks.</summary>
+    Character,
+
+    /// <summary>The style reference set on the Base prompt.</summary>
+    BaseReferenceImage,
+}
 
 /// <summary>Turns the images a prompt names into the files to send with it.</summary>
 public static class ImagePromptReferences

@@ -29,8 +29,11 @@ public static class PieceFileNames
         }
     }
 
-    /// <summary>The title in lower-case letters and digits joined by dashes; "piece" when nothing is left.</summary>
-    private static string Slug(string title)
+    /// <summary>
+    /// The title in lower-case letters and digits joined by dashes; <paramref name="fallback"/>,
+    /// "piece" unless given, when nothing is left.
+    /// </summary>
+    internal static string Slug(string title, string fallback = "piece")
     {
         var slug = new StringBuilder();
 
@@ -47,6 +50,6 @@ public static class PieceFileNames
         }
 
         var text = slug.ToString().TrimEnd('-');
-        return text.Length == 0 ? "piece" : text;
+        return text.Length == 0 ? fallback : text;
     }
 }

@@ -1,3 +1,4 @@
+using TELTATRO.FilesContext.Core.Files;
 using TELTATRO.VideoProducerContext.Core.Domain.MediaItems.Model;
 using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Model;
 
@@ -12,4 +13,17 @@ public static class StyleStamps
     /// </summary>
     public static StyleStamp For(MediaItem row, Storyboard storyboard) =>
         new(storyboard.BasePrompt.Style, storyboard.BasePrompt.StyleReferenceMediaItemID, row.StyleStamp?.MadeWith);
+
+    /// <summary>
+    /// The image tools the images were recorded as made with, so the same tool is spelled the same
+    /// way each time: trimmed, non-blank, each once whatever its letter case (the first spelling
+    /// met wins), and alphabetical. Clips are left out, since their stamps name video tools.
+    /// </summary>
+    public static IReadOnlyList<string> ToolNames(IEnumerable<MediaItem> rows) =>
+        rows.Where(row => row.Kind == FileKind.Image)
+            .Select(row => (row.StyleStamp?.MadeWith ?? "").Trim())
+            .Where(name => name.Length > 0)
+            .Distinct(StringComparer.OrdinalIgnoreCase)
+            .Order(StringComparer.OrdinalIgnoreCase)
+            .ToList();
 }

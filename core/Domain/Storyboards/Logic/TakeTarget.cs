@@ -14,4 +14,25 @@ public enum TakeTargetKind
 
     /// <summary>A shot's file, put in its video slot.</summary>
     KeyframeVideo,
+
+    /// <summary>
+    /// The picture of one part of a record: a character's outfit, a view of a location or a state
+    /// of a prop, named by that part's own ID.
+    /// </summary>
+    Picture,
+
+    /// <summary>A character's three-panel sheet.</summary>
+    Character,
+
+    /// <summary>A location's reference image.</summary>
+    Place,
+
+    /// <summary>A prop's reference image.</summary>
+    Thing,
+
+    /// <summary>
+    /// A clip of the storyboard as a whole rather than of one shot, such as one carried over into
+    /// it, recorded against the storyboard itself. It fills no slot.
+    /// </summary>
+    BaseClip,
 }

@@ -12,8 +12,14 @@ public sealed class Keyframe : PersistableEntityMinimal
     /// <summary>How long the shot runs in the cut.</summary>
     public double DurationSeconds { get; set; }
 
+    /// <summary>What the shot shows, in the writer's words: the heart of its prompts.</summary>
+    public string Prompt { get; set; } = "";
+
     /// <summary>The start image, the picture the shot's clip is made from.</summary>
     public Guid? ImageMediaItemID { get; set; }
+
+    /// <summary>What the texts read when the start image was made or last checked; null until stamped.</summary>
+    public PictureStamp? PictureStamp { get; set; }
 
     /// <summary>The shot's own end image; without one the next shot's start image is used.</summary>
     public Guid? EndImageMediaItemID { get; set; }

@@ -20,6 +20,15 @@ public sealed class Storyboard : PersistableEntityMinimal
     /// <summary>What every prompt of the storyboard starts from.</summary>
     public BasePrompt BasePrompt { get; set; } = new();
 
+    /// <summary>The cast, each with the sheet that pins down how they look.</summary>
+    public List<CharacterSheet> CharacterSheets { get; set; } = [];
+
+    /// <summary>The places the shots are set in.</summary>
+    public List<Location> Locations { get; set; } = [];
+
+    /// <summary>The things that appear in the shots.</summary>
+    public List<Prop> Props { get; set; } = [];
+
     /// <summary>The names handed out for results not made yet, one mark for each thing waiting.</summary>
     public List<NextStepMark> NextStepMarks { get; set; } = [];
 

@@ -1,0 +1,123 @@
+using TELTATRO.VideoProducerContext.Core.Domain.MediaItems.Model;
+using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Model;
+
+namespace TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Logic;
+
+/// <summary>
+/// A prompt for a take, ready to copy or send: its heading, its text, and the images to send with
+/// it.
+/// </summary>
+public sealed record TakePrompt(string Title, string Text, IReadOnlyList<ImagePromptReference> References);
+
+/// <summary>The prompts steps are made from, as they are to be given for the step's next take.</summary>
+public static class TakePrompts
+{
+    /// <summary>
+    /// The step's prompt as its record stores it, with the project's extra lines and what was wrong
+    /// with the step's earlier takes added, and the storyboard's style reference to send with it
+    /// where its file is on disk. A shot's clip instead takes its video prompt as the shot
+    /// composes it, with its frames named and its sound wording taken out. Null where the record
+    /// is gone, stores no prompt, or the step is not made from one, such as a shot's supplied file.
+    /// </summary>
+    public static TakePrompt? For(Storyboard storyboard, TakeTarget target, IEnumerable<MediaItem> rows,
+        IReadOnlyList<string>? extraPromptLines)
+    {
+        if (!TakeTargets.Exists(storyboard, target) || Stored(storyboard, target) is not { } stored
+            || string.IsNullOrWhiteSpace(stored.Prompt))
+        {
+            return null;
+        }
+
+        var (title, prompt) = stored;
+
+        var rowList = rows.ToList();
+        var takes = rowList.Where(row => row.Take?.Target == target);
+
+        if (target.Kind is TakeTargetKind.Keyframe)
+        {
+            var shot = TakeTargets.KeyframeOf(storyboard, target)!;
+            var composed = KeyframePromptComposer.ComposeVideo(storyboard, shot,
+                new KeyframeImageNames(FileNameOnDisk(rowList, shot.ImageMediaItemID),
+                    FileNameOnDisk(rowList, KeyframeEndImage.Of(storyboard, shot))),
+                extraPromptLines);
+
+            return new TakePrompt(title, VideoPromptSound.Finish(TakeLessons.Append(composed.Text, takes)).Text, []);
+        }
+
+        var extra = (extraPromptLines ?? []).Select(line => line.Trim()).Where(line => line.Length > 0);
+        var text = string.Join("\n\n", new[] { prompt.Trim(), string.Join("\n", extra) }.Where(block => block.Length > 0));
+
+        text = TakeLessons.Append(text, takes);
+
+        var references = ImagePromptReferences.OnDisk(rowList, storyboard.BasePrompt.StyleReferenceMediaItemID,
+            "style reference") is { } style
+            ? new[] { style }
+            : [];
+
+        return new TakePrompt(title, text, references);
+    }
+
+    /// <summary>The step's heading and the prompt its record stores; null for a step with no prompt of its own.</summary>
+    private static (string Title, string Prompt)? Stored(Storyboard storyboard, TakeTarget target)
+    {
+        var id = target.SubjectID;
+
+        switch (target.Kind)
+        {
+            case TakeTargetKind.Keyframe:
+                var clipShot = TakeTargets.KeyframeOf(storyboard, target)!;
+                return ("Video prompt for " + PromptRecords.Shot(clipShot).Name, clipShot.Prompt);
+
+            case TakeTargetKind.KeyframeImage:
+                var shot = TakeTargets.KeyframeOf(storyboard, target)!;
+                return ("Image prompt for " + PromptRecords.Shot(shot).Name, shot.Prompt);
+
+            case TakeTargetKind.Character:
+                var sheet = storyboard.CharacterSheets.First(candidate => candidate._id == id);
+                return ("Three-panel prompt for " + NameOr(sheet.Name, "the unnamed character"), sheet.PanelPrompt);
+
+            case TakeTargetKind.Place:
+                var location = storyboard.Locations.First(candidate => candidate._id == id);
+                return ("Backdrop prompt for " + NameOr(location.Name, "the unnamed location"), location.BackdropPrompt);
+
+            case TakeTargetKind.Thing:
+                var prop = storyboard.Props.First(candidate => candidate._id == id);
+                return ("Prop prompt for " + NameOr(prop.Name, "the unnamed prop"), prop.PropPrompt);
+
+            case TakeTargetKind.Picture:
+                foreach (var owner in storyboard.CharacterSheets)
+                {
+                    if (owner.Variants.FirstOrDefault(variant => variant._id == id) is { } variant)
+                    {
+                        return ($"Prompt for the {NameOr(variant.Outfit, "unnamed")} outfit of {NameOr(owner.Name, "the unnamed character")}",
+                            variant.Prompt);
+                    }
+                }
+
+                foreach (var place in storyboard.Locations)
+                {
+                    if (place.Views.FirstOrDefault(view => view._id == id) is { } view)
+                    {
+                        return ($"Prompt for the {NameOr(view.Name, "unnamed")} view of {NameOr(place.Name, "the unnamed location")}",
+                            view.Prompt);
+                    }
+                }
+
+                var thing = TakeTargets.OwnerOfState(storyboard, id)!;
+                var state = TakeTargets.FindState(storyboard, id)!;
+                return ($"Prompt for the {NameOr(state.Name, "unnamed")} state of {NameOr(thing.Name, "the unnamed prop")}",
+                    state.Prompt);
+
+            default:
+                return null;
+        }
+    }
+
+    /// <summary>The file name of the row with the ID, while its file is on disk.</summary>
+    private static string? FileNameOnDisk(IEnumerable<MediaItem> rows, Guid? mediaItemID) =>
+        mediaItemID is { } id && ReferenceImageFiles.OnDisk(rows, id) is { } row ? ReferenceImageFiles.NameOf(row) : null;
+
+    /// <summary>The trimmed name, or the fallback where it is blank.</summary>
+    private static string NameOr(string name, string fallback) =>
+        string.IsNullOrWhiteSpace(name) ? fallback : name.Trim();
+}
