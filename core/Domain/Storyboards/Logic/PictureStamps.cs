@@ -96,12 +96,33 @@ public static class PictureStamps
         record.Stamp = new PictureStamp
         {
             MediaItemID = pictureID,
-            Texts = [.. record.Texts.Select(text => new PictureStampText { Field = text.Field, Text = text.Now() })],
+            Texts = TextsNow(record),
             StampedBy = source.Name,
             StampedAt = time,
         };
         return true;
     }
+
+    /// <summary>
+    /// Stamps each record whose picture is now <paramref name="mediaItemID"/>, and that has no
+    /// stamp for it yet, with its texts as they are now: the texts the picture was made from. Run
+    /// as a picture is linked to a record's slot, so a text edited afterwards flags the picture. A
+    /// record already stamped for this picture keeps its stamp, so linking the same picture again
+    /// does not clear a flag. Who linked it and when are not known here, so those stay empty.
+    /// </summary>
+    public static void StampLinked(Storyboard storyboard, Guid mediaItemID)
+    {
+        foreach (var record in Of(storyboard))
+        {
+            if (record.PictureID == mediaItemID && record.Stamp?.MediaItemID != mediaItemID)
+            {
+                record.Stamp = new PictureStamp { MediaItemID = mediaItemID, Texts = TextsNow(record) };
+            }
+        }
+    }
+
+    private static List<PictureStampText> TextsNow(PictureRecord record) =>
+        [.. record.Texts.Select(text => new PictureStampText { Field = text.Field, Text = text.Now() })];
 
     private static PictureRecord Of(CharacterSheet sheet) => new(
         sheet._id,
