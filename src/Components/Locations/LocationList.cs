@@ -112,7 +112,7 @@ public partial class LocationList
       // only one.
       var neighbour = index > 0 ? locations[index - 1] : locations.Count > 1 ? locations[1] : null;
 
-      await OnListChange.InvokeAsync(storyboard => Locations.Remove(storyboard, locationID));
+      await OnListChange.InvokeAsync(storyboard => VideoProducerContext.Core.Domain.Storyboards.Logic.Locations.Remove(storyboard, locationID));
       await CurrentIDChanged.InvokeAsync(neighbour?._id);
       // With no location left, focus goes to the add field so the user can name a new one.
       _focusAfterRender = neighbour is null

@@ -35,4 +35,30 @@ public enum TakeTargetKind
     /// it, recorded against the storyboard itself. It fills no slot.
     /// </summary>
     BaseClip,
+
+    // Other names the panels use for the kinds above. Each is set to its kind, so a value added
+    // after them must be given its own number.
+    /// <summary>The character panels' name for <see cref="Character"/>: a character's three-panel sheet.</summary>
+    CharacterSheet = Character,
+
+    /// <summary>The character panels' name for <see cref="Picture"/> where the part is an outfit.</summary>
+    CharacterVariant = Picture,
+
+    /// <summary>The outfit chips' name for <see cref="Picture"/> where the part is an outfit.</summary>
+    Variant = Picture,
+
+    /// <summary>The location panels' name for <see cref="Place"/>: a location's reference image.</summary>
+    Location = Place,
+
+    /// <summary>The backdrop prompt's name for <see cref="Place"/>: a location's reference image.</summary>
+    LocationBackdrop = Place,
+
+    /// <summary>The location panels' name for <see cref="Picture"/> where the part is a view.</summary>
+    LocationView = Picture,
+
+    /// <summary>The prop panels' name for <see cref="Thing"/>: a prop's reference image.</summary>
+    Prop = Thing,
+
+    /// <summary>The prop panels' name for <see cref="Picture"/> where the part is a state.</summary>
+    PropState = Picture,
 }

@@ -17,8 +17,14 @@ public sealed class CharacterSheet : PersistableEntityMinimal
     /// </summary>
     public string FriendlyID { get; set; } = "";
 
+    /// <summary>The character's story notes: who they are in the story. Never sent to the image tool.</summary>
+    public string Description { get; set; } = "";
+
     /// <summary>How the character looks, in the writer's words: what the sheet is drawn from.</summary>
     public string Look { get; set; } = "";
+
+    /// <summary>The character's accent colour and where it goes; null until one is set.</summary>
+    public CharacterAccent? Accent { get; set; }
 
     /// <summary>The prompt the three-panel sheet is made from.</summary>
     public string PanelPrompt { get; set; } = "";
@@ -31,6 +37,12 @@ public sealed class CharacterSheet : PersistableEntityMinimal
 
     /// <summary>The picture the sheet is drawn from, where one is chosen.</summary>
     public Guid? StarterMediaItemID { get; set; }
+
+    /// <summary>
+    /// The other character whose sheet image guides this sheet's drawing style and layout, where
+    /// one is chosen instead of drawing from the Look text alone; that sheet is not changed.
+    /// </summary>
+    public Guid? SheetSourceCharacterSheetID { get; set; }
 
     /// <summary>The character's outfits, each with its own picture.</summary>
     public List<CharacterVariant> Variants { get; set; } = [];

@@ -21,6 +21,15 @@ public sealed class Keyframe : PersistableEntityMinimal
     /// <summary>What the texts read when the start image was made or last checked; null until stamped.</summary>
     public PictureStamp? PictureStamp { get; set; }
 
+    /// <summary>The things the shot holds, each in its main look or in one of its states.</summary>
+    public List<KeyframeProp> Props { get; set; } = [];
+
+    /// <summary>The place the shot is set in, where one is chosen.</summary>
+    public Guid? LocationID { get; set; }
+
+    /// <summary>The view of the shot's place it uses; null uses the place's main image.</summary>
+    public Guid? LocationViewID { get; set; }
+
     /// <summary>The shot's own end image; without one the next shot's start image is used.</summary>
     public Guid? EndImageMediaItemID { get; set; }
 

@@ -14,6 +14,15 @@ public sealed class Prop : PersistableEntityMinimal
     /// <summary>How big the thing is, in the writer's words.</summary>
     public string Size { get; set; } = "";
 
+    /// <summary>What the thing is, for the people planning the video; it is never sent to the image tool.</summary>
+    public string Description { get; set; } = "";
+
+    /// <summary>What must never be shown of the thing, such as text on it, added to every shot that holds it.</summary>
+    public string Never { get; set; } = "";
+
+    /// <summary>Whether the thing follows the storyboard's colour rule, or is always in colour or in black and white.</summary>
+    public PropColourRule ColourRule { get; set; }
+
     /// <summary>The prompt the thing's reference image is made from.</summary>
     public string PropPrompt { get; set; } = "";
 
@@ -41,4 +50,20 @@ public sealed class PropState : PersistableEntityMinimal
 
     /// <summary>What the texts read when the state's picture was made or last checked; null until stamped.</summary>
     public PictureStamp? PictureStamp { get; set; }
+}
+
+/// <summary>
+/// How a thing is coloured, in its own pictures and in every shot that holds it: as the storyboard's
+/// colour rule says, or always in colour, or in black and white whatever the rule says.
+/// </summary>
+public enum PropColourRule
+{
+    /// <summary>As the storyboard's colour rule says; the default.</summary>
+    FollowStoryboard,
+
+    /// <summary>In colour, even while the storyboard's colour rule is on.</summary>
+    AlwaysColour,
+
+    /// <summary>In black and white.</summary>
+    BlackAndWhite,
 }

@@ -54,6 +54,33 @@ public sealed class BasePrompt
     /// <summary>The image every generation is shown as the style to follow, where one is chosen.</summary>
     public Guid? StyleReferenceMediaItemID { get; set; }
 
+    /// <summary>Who or what the video is about, written out.</summary>
+    public string Subject { get; set; } = "";
+
+    /// <summary>What goes on throughout the video, written out.</summary>
+    public string Action { get; set; } = "";
+
+    /// <summary>Where and when the video takes place, written out.</summary>
+    public string Setting { get; set; } = "";
+
+    /// <summary>The lighting every place and shot has unless it names its own.</summary>
+    public string Lighting { get; set; } = "";
+
+    /// <summary>The mood every place and shot has unless it names its own.</summary>
+    public string Mood { get; set; } = "";
+
+    /// <summary>The camera the shots are framed and moved with by default.</summary>
+    public CameraControl CameraControl { get; set; } = new();
+
+    /// <summary>What the image must not contain.</summary>
+    public string Negative { get; set; } = "";
+
+    /// <summary>
+    /// Whether the prompts ask for nothing else in the frame to be strongly coloured, so the
+    /// characters' accent colours stand out.
+    /// </summary>
+    public ColourRuleMode ColourRule { get; set; }
+
     /// <summary>The video tool the shots are made with, unless a shot names its own.</summary>
     public string VideoMadeWith { get; set; } = "";
 
@@ -71,4 +98,33 @@ public sealed class BasePrompt
 
     /// <summary>How many takes of each draft are made at once.</summary>
     public int TakesPerDraft { get; set; } = 1;
+}
+
+/// <summary>The camera settings of a base prompt: each one written out, blank for none.</summary>
+public sealed class CameraControl
+{
+    /// <summary>How large the subject sits in frame, such as "Medium shot".</summary>
+    public string ShotType { get; set; } = "";
+
+    /// <summary>Where the camera looks from, such as "Eye level".</summary>
+    public string Angle { get; set; } = "";
+
+    /// <summary>How the camera moves, such as "Slow push in".</summary>
+    public string Movement { get; set; } = "";
+
+    /// <summary>The lens, such as "35mm".</summary>
+    public string Lens { get; set; } = "";
+}
+
+/// <summary>When the prompts carry the colour rule's line.</summary>
+public enum ColourRuleMode
+{
+    /// <summary>On while any character has an accent colour, off otherwise.</summary>
+    Automatic,
+
+    /// <summary>Always on.</summary>
+    On,
+
+    /// <summary>Always off.</summary>
+    Off,
 }
