@@ -47,6 +47,7 @@ public static class HostStandIns
         services.AddSingleton<IMediaTakeCommands>(p => p.GetRequiredService<JsonMediaItemStore>());
         services.AddSingleton<IMediaStyleStampCommands>(p => p.GetRequiredService<JsonMediaItemStore>());
         services.AddSingleton<IMediaOverlayReconciler, FolderMediaReconciler>();
+        services.AddSingleton<IFirstFrameImageWriter, FfmpegFirstFrameImageWriter>();
         services.AddSingleton<OutboxSender>();
         services.AddSingleton<IImagePromptSender>(p => p.GetRequiredService<OutboxSender>());
         services.AddSingleton<ProjectFolderService>();

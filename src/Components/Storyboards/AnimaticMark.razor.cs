@@ -17,7 +17,7 @@ namespace TELTATRO.VideoProducerContext.Blick.Components.Storyboards
     /// animatic belongs there. The decision is taken here by the user and
     /// persisted through the workspace handle, not by the agent.
     /// </remarks>
-    public class AnimaticMark : ComponentBase, IDisposable
+    public partial class AnimaticMark : ComponentBase, IDisposable
     {
         /// <summary>
         /// The pill's words for a stale animatic.

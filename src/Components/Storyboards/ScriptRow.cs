@@ -132,14 +132,14 @@ public class ScriptRow : ComponentBase, IDisposable
             Typing.Discard();
         }
 
-        // caughtUp holds when the card carries the typed narration and any settled title. restore
-        // puts the card's narration back in the text area and drops the settled title. TypedDraft
-        // decides when to call it.
+        // matchesSaved holds when the card carries the typed narration and any settled title.
+        // copyFromSaved puts the card's narration back in the text area and drops the settled
+        // title. TypedDraft decides when to call it.
         Typing.Reconcile(
-            caughtUp:
+            matchesSaved:
                 _narration == Keyframe.Narration &&
                 (_settledTitle is null || _settledTitle == Keyframe.Title),
-            restore: () =>
+            copyFromSaved: () =>
             {
                 _narration   = Keyframe.Narration;
                 _settledTitle = null;
@@ -176,8 +176,8 @@ public class ScriptRow : ComponentBase, IDisposable
      *  </summary>
      */
     private Task Blurred() => Typing.FlushSettled(
-        canSettleTitle: SettleTitle,
-        flushSettledIdle: () => InvokeAsync(SendDraft));
+        settle: SettleTitle,
+        save: () => InvokeAsync(SendDraft));
 
     /**
      * <summary>

@@ -1,6 +1,4 @@
-using TELTATRO.Blicks.Contracts.Components;
 using TELTATRO.VideoProducerContext.Blick.Hosting;
-using TELTATRO.VideoProducerContext.Blick.Pages.Storyboards;
 using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Logic;
 using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Model;
 

@@ -32,4 +32,29 @@ public static class KeyframeCardPicture
                  && string.Equals(card.RelativePath, FirstFrameFile.PathFor(clip.RelativePath),
                      StringComparison.OrdinalIgnoreCase));
     }
+
+    /// <summary>
+    /// The shot's file, while it is an image on disk: a still supplied in place of the video,
+    /// which the card shows as the shot's picture.
+    /// </summary>
+    public static MediaItem? SuppliedStillOnDisk(Keyframe keyframe, IReadOnlyDictionary<Guid, MediaItem> mediaByID) =>
+        keyframe.AssetMediaItemID is { } fileID
+        && mediaByID.TryGetValue(fileID, out var file)
+        && file is { IsMissing: false, Kind: FileKind.Image }
+            ? file
+            : null;
+
+    /// <summary>
+    /// The picture the shot's card shows: its clip's first frame once taken, else a still supplied
+    /// as its file, else its start image (null when it has none).
+    /// </summary>
+    public static Guid? ShownOn(Keyframe keyframe, IReadOnlyDictionary<Guid, MediaItem> mediaByID)
+    {
+        if (ClipOnDisk(keyframe, mediaByID) is not null && !NeedsFrame(keyframe, mediaByID))
+        {
+            return keyframe.CardImageMediaItemID;
+        }
+
+        return SuppliedStillOnDisk(keyframe, mediaByID)?._id ?? keyframe.ImageMediaItemID;
+    }
 }

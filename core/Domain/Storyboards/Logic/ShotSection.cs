@@ -6,6 +6,10 @@ public enum ShotSection
     Story,
     WhoAndWhere,
     StartImage,
+
+    /// <summary>The start image section, as the shot cards name it.</summary>
+    Images = StartImage,
+
     Clip,
     File,
 }

@@ -9,6 +9,9 @@ public sealed class Keyframe : PersistableEntityMinimal
     /// <summary>Its place on the board, counted from 1.</summary>
     public int Sequence { get; set; }
 
+    /// <summary>The number of the scene the shot belongs to, the <see cref="Scene.Number"/> of its record.</summary>
+    public int SceneNumber { get; set; }
+
     /// <summary>How long the shot runs in the cut.</summary>
     public double DurationSeconds { get; set; }
 
@@ -51,8 +54,47 @@ public sealed class Keyframe : PersistableEntityMinimal
     /// <summary>Whether the clip is made with sound.</summary>
     public bool WithAudio { get; set; }
 
+    /// <summary>What the shot is called, beside its number; blank for none.</summary>
+    public string Title { get; set; } = "";
+
+    /// <summary>What the voice says over the shot: the shot's part of the script.</summary>
+    public string? Narration { get; set; } = "";
+
+    /// <summary>The cue the shot starts on, such as a word of the narration or a beat of the music.</summary>
+    public string? CueIn { get; set; } = "";
+
+    /// <summary>The cue the shot ends on.</summary>
+    public string? CueOut { get; set; } = "";
+
+    /// <summary>Why the shot is in the story, in the writer's words.</summary>
+    public string? Why { get; set; } = "";
+
+    /// <summary>The story line the shot serves on its own; null keeps its scene's line.</summary>
+    public StoryLine? StoryLine { get; set; }
+
+    /// <summary>The text laid over the shot's picture.</summary>
+    public string? Overlay { get; set; } = "";
+
     /// <summary>The captions shown over the shot, one to a line.</summary>
     public string? Captions { get; set; }
+
+    /// <summary>The shot's own short mark shown beside its number, such as "3a"; blank for none.</summary>
+    public string Label { get; set; } = "";
+
+    /// <summary>How far the shot's work has come, as the writer marks it.</summary>
+    public KeyframeStatus Status { get; set; }
+
+    /// <summary>The shot whose start image this shot's start image is made from, where one is.</summary>
+    public Guid? MadeFromKeyframeID { get; set; }
+
+    /// <summary>
+    /// The image this shot's start image is made from: an image file, or for a shot source the
+    /// source shot's image as it was when the source was chosen.
+    /// </summary>
+    public Guid? MadeFromMediaItemID { get; set; }
+
+    /// <summary>The one-line change that turns the source image into this shot's start image.</summary>
+    public string ChangeFromSource { get; set; } = "";
 
     /// <summary>The store's count of saves of this keyframe.</summary>
     public int Version { get; set; }

@@ -17,6 +17,9 @@ public sealed class Storyboard : PersistableEntityMinimal
     /// <summary>The shots, each a keyframe.</summary>
     public List<Keyframe> Keyframes { get; set; } = [];
 
+    /// <summary>The scenes' records, in number order; a scene its keyframes name may have none yet.</summary>
+    public List<Scene> Scenes { get; set; } = [];
+
     /// <summary>What every prompt of the storyboard starts from.</summary>
     public BasePrompt BasePrompt { get; set; } = new();
 
@@ -31,6 +34,21 @@ public sealed class Storyboard : PersistableEntityMinimal
 
     /// <summary>The names handed out for results not made yet, one mark for each thing waiting.</summary>
     public List<NextStepMark> NextStepMarks { get; set; } = [];
+
+    /// <summary>
+    /// The version of the animatic last built from the board, as the agent that builds it numbers
+    /// it; null while none has been built.
+    /// </summary>
+    public int? AnimaticBuiltVersion { get; set; }
+
+    /// <summary>The built animatic version the writer approved; null while none is approved.</summary>
+    public int? AnimaticApprovedVersion { get; set; }
+
+    /// <summary>
+    /// The shots as they stood when the animatic was approved, in board order, so later edits of
+    /// the cut show the approval is out of date; empty while none is approved.
+    /// </summary>
+    public List<AnimaticShot> AnimaticApprovedCut { get; set; } = [];
 
     /// <summary>When the store last saved it; the store sets it.</summary>
     public DateTimeOffset DateUpdated { get; set; }
