@@ -47,28 +47,51 @@ public sealed class JsonStoryboardStore : IStoryboardQueries, IStoryboardCommand
         }
     }
 
-    /// <summary>Replaces one keyframe in the storyboard that holds it.</summary>
+    /// <summary>
+    /// Replaces one keyframe in the storyboard that holds it; a new one is added to the storyboard
+    /// it names, after the last place on its board.
+    /// </summary>
     public Task<Keyframe> SaveKeyframe(Keyframe keyframe, CancellationToken token = default)
     {
         lock (_lock)
         {
-            var storyboard = Holding(keyframe._id);
-            var index = storyboard.Keyframes.FindIndex(card => card._id == keyframe._id);
-            storyboard.Keyframes[index] = keyframe;
+            var storyboard = _records.All().FirstOrDefault(candidate => candidate.Keyframes.Any(card => card._id == keyframe._id));
+            if (storyboard is null)
+            {
+                storyboard = _records.ByID(keyframe.StoryboardID)
+                    ?? throw new InvalidOperationException("That keyframe is on no storyboard.");
+                keyframe = keyframe.Copy();
+                keyframe.Sequence = storyboard.Keyframes.Select(card => card.Sequence).DefaultIfEmpty(0).Max() + 1;
+                storyboard.Keyframes.Add(keyframe);
+            }
+            else
+            {
+                var index = storyboard.Keyframes.FindIndex(card => card._id == keyframe._id);
+                storyboard.Keyframes[index] = keyframe;
+            }
             Write(storyboard);
             return Task.FromResult(keyframe.Copy());
         }
     }
 
-    /// <summary>Moves a keyframe to another place in its storyboard.</summary>
+    /// <summary>
+    /// Moves a keyframe to another place in its storyboard's order, counted from 0, and numbers
+    /// the places from 1 again.
+    /// </summary>
     public Task MoveKeyframe(Guid keyframeID, int newIndex, CancellationToken token = default)
     {
         lock (_lock)
         {
             var storyboard = Holding(keyframeID);
-            var keyframe = storyboard.Keyframes.Single(card => card._id == keyframeID);
-            storyboard.Keyframes.Remove(keyframe);
-            storyboard.Keyframes.Insert(Math.Clamp(newIndex, 0, storyboard.Keyframes.Count), keyframe);
+            var ordered = storyboard.Keyframes.OrderBy(card => card.Sequence).ToList();
+            var keyframe = ordered.Single(card => card._id == keyframeID);
+            ordered.Remove(keyframe);
+            ordered.Insert(Math.Clamp(newIndex, 0, ordered.Count), keyframe);
+            for (var place = 0; place < ordered.Count; place++)
+            {
+                ordered[place].Sequence = place + 1;
+            }
+            storyboard.Keyframes = ordered;
             Write(storyboard);
             return Task.CompletedTask;
         }

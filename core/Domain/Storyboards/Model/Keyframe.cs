@@ -6,6 +6,9 @@ namespace TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Model;
 /// <summary>One shot of a storyboard: its place in the order, its length, its pictures and its clip.</summary>
 public sealed class Keyframe : PersistableEntityMinimal
 {
+    /// <summary>The storyboard the shot belongs to, so a new one is saved into it.</summary>
+    public Guid StoryboardID { get; set; }
+
     /// <summary>Its place on the board, counted from 1.</summary>
     public int Sequence { get; set; }
 
