@@ -2,6 +2,7 @@
 // ConfigureServices, so that they win over its unconfigured defaults.
 using Microsoft.Extensions.DependencyInjection;
 using TELTATRO.FilesContext.Blick;
+using TELTATRO.FilesContext.Core.Stores;
 using TELTATRO.VideoProducerContext.Blick.Hosting;
 using TELTATRO.VideoProducerContext.Core.Domain.MediaItems.Commands;
 using TELTATRO.VideoProducerContext.Core.Domain.MediaItems.Queries;
@@ -13,7 +14,7 @@ using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Queries;
 
 namespace TELTATRO.Stubs.Services;
 
-/// <summary>The host's registration of its stores and folder services.</summary>
+/// <summary>The host's registration of its stores, folder services and file browser.</summary>
 public static class HostStandIns
 {
     /// <summary>Where the host serves the files root, relative to the page.</summary>
@@ -53,6 +54,8 @@ public static class HostStandIns
         services.AddSingleton<IProjectFolderCommands>(p => p.GetRequiredService<ProjectFolderService>());
         services.AddSingleton<IProjectFolderQueries>(p => p.GetRequiredService<ProjectFolderService>());
         services.AddSingleton<IFolderChooser, SettingFolderChooser>();
+        services.AddLogging();
+        services.AddSingleton<IFileRevealer, LoggingFileRevealer>();
         return services;
     }
 }

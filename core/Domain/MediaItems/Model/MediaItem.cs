@@ -22,6 +22,9 @@ public sealed class MediaItem : PersistableEntityMinimal
     /// <summary>Whether the producer marked the file as used in the video.</summary>
     public bool IsUsed { get; set; }
 
+    /// <summary>A short text about the file, shown on its tile.</summary>
+    public string? Caption { get; set; }
+
     /// <summary>The take this file is of, where it was made for a step.</summary>
     public MediaTake? Take { get; set; }
 

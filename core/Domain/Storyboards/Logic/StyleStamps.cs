@@ -20,6 +20,16 @@ public static class StyleStamps
     }
 
     /// <summary>
+    /// Whether the file was made in a style the storyboard has since left: its stamp names another
+    /// base prompt style or another style reference than the storyboard has now. A file with no
+    /// stamp says nothing about its style, so it is not flagged.
+    /// </summary>
+    public static bool IsMadeWithEarlierStyle(MediaItem row, Storyboard storyboard) =>
+        row.StyleStamp is { } stamp
+        && (stamp.Style != storyboard.BasePrompt.Style
+            || stamp.StyleReferenceMediaItemID != storyboard.BasePrompt.StyleReferenceMediaItemID);
+
+    /// <summary>
     /// The image tools the images were recorded as made with, so the same tool is spelled the same
     /// way each time: trimmed, non-blank, each once whatever its letter case (the first spelling
     /// met wins), and alphabetical. Clips are left out, since their stamps name video tools.

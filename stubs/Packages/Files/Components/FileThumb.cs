@@ -14,6 +14,9 @@ public sealed class FileThumb : ComponentBase
 
     [Inject] private IFileQueries Files { get; set; } = null!;
 
+    /// <summary>Keeps a picture or still within the space its tile gives it.</summary>
+    private const string PreviewSize = "max-width:100%;max-height:100%";
+
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
         var url = Files.URLFor(Entry.RelativePath);
@@ -24,19 +27,21 @@ public sealed class FileThumb : ComponentBase
             builder.OpenElement(2, "img");
             builder.AddAttribute(3, "src", url);
             builder.AddAttribute(4, "alt", "");
+            builder.AddAttribute(5, "style", PreviewSize);
             builder.CloseElement();
         }
         else if (url is not null && Entry.Kind == FileKind.Video)
         {
-            builder.OpenElement(5, "video");
-            builder.AddAttribute(6, "src", url);
-            builder.AddAttribute(7, "preload", "metadata");
-            builder.AddAttribute(8, "muted");
+            builder.OpenElement(6, "video");
+            builder.AddAttribute(7, "src", url);
+            builder.AddAttribute(8, "preload", "metadata");
+            builder.AddAttribute(9, "muted");
+            builder.AddAttribute(10, "style", PreviewSize);
             builder.CloseElement();
         }
         else
         {
-            builder.AddContent(9, Entry.Name);
+            builder.AddContent(11, Entry.Name);
         }
         builder.CloseElement();
     }
