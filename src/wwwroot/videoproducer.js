@@ -49,6 +49,16 @@ export function focusElementIfPresent(id) {
     return document.activeElement === element;
 }
 
+/** Moves the caret of the text box with this id after its last character, so typing carries on from there. */
+export function placeCaretAtEnd(id) {
+    const element = document.getElementById(id);
+    if (!element) {
+        return;
+    }
+    const end = element.value.length;
+    element.setSelectionRange(end, end);
+}
+
 /**
  * Stops the browser's own handling of these keys on the element, such as an arrow key moving the
  * caret or scrolling the page, while the page still hears them. Registering again replaces the keys.
@@ -147,5 +157,50 @@ export function modalUnregister(id) {
     }
     if (modals.length === 0) {
         document.removeEventListener('keydown', onModalKey);
+    }
+}
+
+const shotKeyListeners = new Map();
+
+/** Whether keys typed into this element are its own text: a text box, a list or an editable area. */
+function isTyping(element) {
+    return element instanceof HTMLTextAreaElement
+        || element instanceof HTMLSelectElement
+        || (element instanceof HTMLInputElement && !['button', 'checkbox', 'radio', 'submit', 'reset'].includes(element.type))
+        || element?.isContentEditable === true;
+}
+
+/**
+ * Hears a shot screen's keys while focus is inside it and not in a field or an open modal window:
+ * Alt+ArrowLeft and Alt+ArrowRight go to the previous and the next shot, Escape goes back.
+ * Registering the same screen again replaces its keys.
+ */
+export function shotKeysRegister(id, dotNet) {
+    shotKeysUnregister(id);
+    const listener = event => {
+        const screen = document.getElementById(id);
+        if (!screen || !screen.contains(event.target) || modals.length > 0 || isTyping(event.target)) {
+            return;
+        }
+        const action = event.altKey && event.key === 'ArrowLeft' ? 'previous'
+            : event.altKey && event.key === 'ArrowRight' ? 'next'
+            : !event.altKey && event.key === 'Escape' ? 'back'
+            : null;
+        if (!action) {
+            return;
+        }
+        event.preventDefault();
+        dotNet.invokeMethodAsync('OnShotKey', action);
+    };
+    document.addEventListener('keydown', listener);
+    shotKeyListeners.set(id, listener);
+}
+
+/** Stops hearing a shot screen's keys. */
+export function shotKeysUnregister(id) {
+    const listener = shotKeyListeners.get(id);
+    if (listener) {
+        document.removeEventListener('keydown', listener);
+        shotKeyListeners.delete(id);
     }
 }

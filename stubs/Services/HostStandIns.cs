@@ -48,6 +48,7 @@ public static class HostStandIns
         services.AddSingleton<IMediaStyleStampCommands>(p => p.GetRequiredService<JsonMediaItemStore>());
         services.AddSingleton<IMediaOverlayReconciler, FolderMediaReconciler>();
         services.AddSingleton<IFirstFrameImageWriter, FfmpegFirstFrameImageWriter>();
+        services.AddSingleton<IPromptFileWriter, FileStorePromptFileWriter>();
         services.AddSingleton<OutboxSender>();
         services.AddSingleton<IImagePromptSender>(p => p.GetRequiredService<OutboxSender>());
         services.AddSingleton<ProjectFolderService>();

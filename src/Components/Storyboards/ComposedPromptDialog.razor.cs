@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using TELTATRO.Blicks.Contracts.Common;
 using TELTATRO.Common.Logging;
 using TELTATRO.FilesContext.Core.Files;
 using TELTATRO.VideoProducerContext.Blick.Components.Media;

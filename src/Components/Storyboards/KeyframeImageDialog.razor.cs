@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using TELTATRO.Blicks.Contracts.Common;
 using TELTATRO.FilesContext.Core.Files;
 using TELTATRO.VideoProducerContext.Blick.Components.Media;
 using TELTATRO.VideoProducerContext.Core.Domain.MediaItems.Model;

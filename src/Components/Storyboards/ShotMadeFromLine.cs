@@ -109,8 +109,8 @@ public class ShotMadeFromLine : ComponentBase
         __builder.CloseElement();
 
         // A mark row shows only when Line.HasMark. Otherwise the "not made from" hint shows only
-        // for a valid relation where the shot already has an image. With neither, the body holds
-        // just the text.
+        // for a source not made from yet where the shot already has an image. With neither, the
+        // body holds just the text.
         if (Line.HasMark)
         {
             __builder.OpenElement(19, "div");
@@ -176,7 +176,7 @@ public class ShotMadeFromLine : ComponentBase
 
             __builder.CloseElement();
         }
-        else if (Line.State == MadeFromLineState.Valid && Line.HasImageNow)
+        else if (Line.State == MadeFromLineState.NotMade && Line.HasImageNow)
         {
             __builder.OpenElement(55, "p");
             __builder.AddAttribute(56, "id", NotFromID);

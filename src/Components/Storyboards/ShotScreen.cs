@@ -18,7 +18,7 @@ namespace TELTATRO.VideoProducerContext.Blick.Components.Storyboards;
 /// <remarks>
 /// Everything you change saves itself, a moment after you stop typing rather than a control you must press.
 /// </remarks>
-public class ShotScreen : ComponentBase, IAsyncDisposable
+public partial class ShotScreen : ComponentBase, IAsyncDisposable
 {
     public const string ScreenID = "vp-shot-screen";
 
@@ -406,7 +406,7 @@ public class ShotScreen : ComponentBase, IAsyncDisposable
                     ? ShotWhoAndWhere.RemoveCharacterID(characterIndex)
                     : "vp-shot-location";
             case KeyframeRequirementKind.CharacterLink or KeyframeRequirementKind.PropLink:
-            case KeyframeRequirementKind.CharacterSelected:
+            case KeyframeRequirementKind.CharacterSelected or KeyframeRequirementKind.Location or KeyframeRequirementKind.LocationView:
                 return "vp-shot-who-go";
             case KeyframeRequirementKind.WhoIsOnScreen:
                 // Adding a character is offered only while someone can be on screen and the

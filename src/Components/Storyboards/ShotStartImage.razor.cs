@@ -585,7 +585,7 @@ public class ShotStartImage : ComponentBase
             // The shot's view of the location when it has one, else the location's main picture.
             var view = KeyframeLocation.ViewOf(Storyboard, Draft);
             // A location named yard shown through its view gate gets "yard · gate".
-            var caption = view is null ? location.FriendlyID : location.FriendlyID + " · " + view.FriendlyID;
+            var caption = view is null ? location.Name : location.Name + " · " + view.Name;
             // Location columns use the caption as the name too. ViewID is set only when a view is
             // shown, so Go to opens the view rather than the whole location.
             _columns.Add(new ReferenceColumn(location._id, true, caption, caption, OnDisk(view is null ? location.ReferenceMediaItemID : view.MediaItemID), view is null

@@ -1,5 +1,4 @@
 using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Logic;
-using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Logic.Shots;
 using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Model;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;

@@ -150,7 +150,7 @@ public partial class ShotWhoAndWhere : ComponentBase
       if (requirement.Kind != KeyframeRequirementKind.LocationView) return null;
       return LinkableLocations
          .FirstOrDefault(location =>  location._id == Fields.LocationID)
-         ?.FriendlyID;
+         ?.Name;
    }
 
    /// <summary>The requirement's subject name; a view's is worded with its place's name.</summary>

@@ -112,7 +112,7 @@ public static class FixUpPromptComposer
     /// An image to attach, by its media row: its file name where the row is known, and whether the
     /// file is on disk to attach.
     /// </summary>
-    private static PromptAttachment Attachment(IReadOnlyCollection<MediaItem> rows, Guid? mediaItemID, string label,
+    internal static PromptAttachment Attachment(IReadOnlyCollection<MediaItem> rows, Guid? mediaItemID, string label,
         PromptAttachmentKind kind, Guid subjectID)
     {
         var row = mediaItemID is { } id ? rows.FirstOrDefault(candidate => candidate._id == id) : null;

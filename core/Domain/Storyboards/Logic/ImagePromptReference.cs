@@ -35,6 +35,18 @@ public enum PromptAttachmentKind
 
     /// <summary>The style reference set on the Base prompt.</summary>
     BaseReferenceImage,
+
+    /// <summary>A location's reference image, the place the shot is set in.</summary>
+    Location,
+
+    /// <summary>The picture of one view of a location.</summary>
+    LocationView,
+
+    /// <summary>A thing's reference image, or the picture of one of its states.</summary>
+    Prop,
+
+    /// <summary>The Base prompt itself, where what is missing is written.</summary>
+    BasePrompt,
 }
 
 /// <summary>Turns the images a prompt names into the files to send with it.</summary>

@@ -23,6 +23,21 @@ public sealed record KeyframeLook(LookValue Lighting, LookValue Mood)
         FirstSet(LookValue.From(location.Lighting, LookSource.Location), LookValue.From(basePrompt.Lighting, LookSource.Default)),
         FirstSet(LookValue.From(location.Mood, LookSource.Location), LookValue.From(basePrompt.Mood, LookSource.Default)));
 
+    /// <summary>
+    /// What a shot's blank lighting and mood follow: the view's it is drawn in where that has its
+    /// own, then its location's, then the base prompt's.
+    /// </summary>
+    public static KeyframeLook Of(Storyboard storyboard, Keyframe keyframe)
+    {
+        var location = storyboard.Locations.FirstOrDefault(candidate => candidate._id == keyframe.LocationID);
+        var view = KeyframeLocation.ViewOf(storyboard, keyframe);
+        var above = location is null ? InheritedByLocation(storyboard.BasePrompt) : InheritedByView(storyboard.BasePrompt, location);
+
+        return new KeyframeLook(
+            FirstSet(LookValue.From(view?.Lighting, LookSource.Shot), above.Lighting),
+            FirstSet(LookValue.From(view?.Mood, LookSource.Shot), above.Mood));
+    }
+
     /// <summary>The nearer value where it is set, otherwise the one above it.</summary>
     private static LookValue FirstSet(LookValue nearer, LookValue above) =>
         nearer.Source == LookSource.Empty ? above : nearer;

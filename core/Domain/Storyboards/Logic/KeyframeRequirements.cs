@@ -7,7 +7,10 @@ namespace TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Logic;
 /// <summary>What a shot can need before it is ready, one kind for each need.</summary>
 public enum KeyframeRequirementKind
 {
-    /// <summary>Someone on screen.</summary>
+    /// <summary>
+    /// A character on screen, with the picture they are drawn from on disk: their outfit's where
+    /// one is picked and has a picture, otherwise their sheet's.
+    /// </summary>
     Character,
 
     /// <summary>The three-panel sheet of a character in the shot.</summary>
@@ -19,7 +22,7 @@ public enum KeyframeRequirementKind
     /// <summary>The picture of the location view the shot uses.</summary>
     Scene,
 
-    /// <summary>A location the shot is set in.</summary>
+    /// <summary>The location the shot is set in, with its reference image on disk.</summary>
     Location,
 
     /// <summary>What the shot shows, written out: what its start image prompt is made from.</summary>
@@ -39,6 +42,36 @@ public enum KeyframeRequirementKind
 
     /// <summary>The narration spoken over the shot.</summary>
     Voice,
+
+    /// <summary>The picture of the location view the shot is set in, on disk.</summary>
+    LocationView,
+
+    /// <summary>Who is on screen: at least one character, or the writer's word that no one is.</summary>
+    WhoIsOnScreen,
+
+    /// <summary>A character linked to the shot whose sheet was deleted, so the link has to go.</summary>
+    CharacterLink,
+
+    /// <summary>A thing linked to the shot that was deleted, so the link has to go.</summary>
+    PropLink,
+
+    /// <summary>A place chosen for the shot, where none is chosen yet or the chosen one was deleted.</summary>
+    NoLocation,
+
+    /// <summary>The shot screen's name for <see cref="Character"/>: a character chosen for the shot, and their picture.</summary>
+    CharacterSelected = Character,
+
+    /// <summary>The shot screen's name for <see cref="StartPrompt"/>: the prompt the start image is made from.</summary>
+    BasePrompt = StartPrompt,
+
+    /// <summary>The shot screen's name for <see cref="VideoPrompt"/>: how the shot moves, settled in words.</summary>
+    Settled = VideoPrompt,
+
+    /// <summary>The shot screen's name for <see cref="Video"/>: the generated shot's clip, on disk.</summary>
+    ClipExists = Video,
+
+    /// <summary>The shot screen's name for <see cref="Video2"/>: the file linked as the shot's own, on disk.</summary>
+    FileExists = Video2,
 }
 
 /// <summary>One need of a shot: what it is, about which subject, and whether it is met.</summary>
@@ -46,6 +79,12 @@ public sealed class KeyframeRequirement
 {
     /// <summary>Which need this is.</summary>
     public KeyframeRequirementKind Kind { get; set; }
+
+    /// <summary>
+    /// The record the need is about, such as the character sheet, the location or the view, so it
+    /// can be gone to; empty when it is about none.
+    /// </summary>
+    public Guid SubjectID { get; set; }
 
     /// <summary>The name of the record the need is about, such as a location's; blank when it is about none.</summary>
     public string SubjectName { get; set; } = "";
@@ -69,6 +108,9 @@ public sealed class KeyframeReadiness
     /// <summary>Every need of the shot, in working order.</summary>
     public IReadOnlyList<KeyframeRequirement> Requirements { get; set; } = [];
 
+    /// <summary>How the shot is made, which decides what it needs and the sections of its screen.</summary>
+    public KeyframeMaking Making { get; set; }
+
     /// <summary>How many of the needs are met.</summary>
     public int MetCount => Requirements.Count(requirement => requirement.IsMet);
 
@@ -80,15 +122,13 @@ public sealed class KeyframeReadiness
 }
 
 /// <summary>
-/// Works out what a shot still needs. A generated shot needs its place and that place's picture,
-/// what it shows written out, a start image, a clip and its narration; any other shot needs a
-/// start image, its linked file and its narration.
+/// Works out what a shot still needs. A generated shot needs who is on screen and their pictures,
+/// its place and that place's picture, what it shows written out, a start image, how it moves, a clip
+/// and its narration; a supplied shot needs its linked file and its narration, and any other shot a
+/// start image as well.
 /// </summary>
 public static class KeyframeRequirements
 {
-    /// <summary>The name a view that was deleted goes by in its need.</summary>
-    public const string DeletedViewName = "deleted view";
-
     /// <summary>
     /// The shot's needs and how far they are met. A file counts while it is listed and not
     /// missing; without a media list (null), a linked file counts as there.
@@ -97,17 +137,28 @@ public static class KeyframeRequirements
     {
         var mediaByID = media?.ToDictionary(item => item._id);
         var requirements = new List<KeyframeRequirement>();
-        var isGenerated = KeyframeMakings.Of(keyframe) == KeyframeMaking.Generated;
+        var making = KeyframeMakings.Of(keyframe);
+        var isGenerated = making == KeyframeMaking.Generated;
 
         if (isGenerated)
         {
-            AddPlace(requirements, storyboard, keyframe, mediaByID);
+            AddWhoAndWhere(requirements, storyboard, keyframe, mediaByID);
             requirements.Add(Need(KeyframeRequirementKind.StartPrompt, !string.IsNullOrWhiteSpace(keyframe.Prompt),
                 "Write what the shot shows"));
         }
 
-        requirements.Add(Need(KeyframeRequirementKind.StartImage, IsOnDisk(keyframe.ImageMediaItemID, mediaByID),
-            "Pick or make the start image"));
+        // A supplied shot's picture is its file, so it asks for no start image.
+        if (making != KeyframeMaking.Supplied)
+        {
+            requirements.Add(Need(KeyframeRequirementKind.StartImage, IsOnDisk(keyframe.ImageMediaItemID, mediaByID),
+                "Pick or make the start image"));
+        }
+
+        if (isGenerated)
+        {
+            requirements.Add(Need(KeyframeRequirementKind.VideoPrompt, !string.IsNullOrWhiteSpace(keyframe.Motion),
+                "Write how the shot moves"));
+        }
 
         // A generated shot's file is its clip, so it must be a video; any other shot's linked file
         // may be an image standing in for the video.
@@ -120,16 +171,65 @@ public static class KeyframeRequirements
         requirements.Add(Need(KeyframeRequirementKind.Voice, !string.IsNullOrWhiteSpace(keyframe.Narration),
             "Write the narration"));
 
-        return new KeyframeReadiness { Requirements = requirements };
+        return new KeyframeReadiness { Requirements = requirements, Making = making };
     }
 
     /// <summary>
-    /// The place's needs: a live location, then the picture the shot is drawn in, its view's when
-    /// it uses one, otherwise the location's reference image.
+    /// The who-and-where needs, in the order the section asks them: who is on screen, the picture
+    /// of each person, the links to records that were deleted, then the place and the picture the
+    /// shot is drawn in, its view's when it uses one that still exists, otherwise the location's.
     /// </summary>
-    private static void AddPlace(List<KeyframeRequirement> requirements, Storyboard storyboard, Keyframe keyframe,
+    private static void AddWhoAndWhere(List<KeyframeRequirement> requirements, Storyboard storyboard, Keyframe keyframe,
         IReadOnlyDictionary<Guid, MediaItem>? mediaByID)
     {
+        requirements.Add(Need(KeyframeRequirementKind.WhoIsOnScreen, keyframe.NoOneOnScreen || keyframe.Characters.Count > 0,
+            "Say who is on screen"));
+
+        // With no one on screen the links stay on the shot but ask for nothing.
+        if (!keyframe.NoOneOnScreen)
+        {
+            foreach (var link in keyframe.Characters)
+            {
+                var sheet = storyboard.CharacterSheets.FirstOrDefault(candidate => candidate._id == link.CharacterSheetID);
+                if (sheet is null)
+                {
+                    requirements.Add(new KeyframeRequirement
+                    {
+                        Kind = KeyframeRequirementKind.CharacterLink,
+                        SubjectID = link.CharacterSheetID,
+                        IsBrokenLink = true,
+                        ToMeet = "Take out the character that was deleted",
+                    });
+                    continue;
+                }
+
+                var outfit = link.CharacterVariantID is { } variantID
+                    ? sheet.Variants.FirstOrDefault(variant => variant._id == variantID)
+                    : null;
+                requirements.Add(new KeyframeRequirement
+                {
+                    Kind = KeyframeRequirementKind.Character,
+                    SubjectID = sheet._id,
+                    SubjectName = sheet.Name.Trim(),
+                    IsMet = IsOnDisk(outfit?.MediaItemID ?? sheet.ReferenceMediaItemID, mediaByID),
+                    ToMeet = outfit is null
+                        ? $"Make or link the sheet for {sheet.Name.Trim()}"
+                        : $"Make or link the picture of {sheet.Name.Trim()} in {outfit.Outfit.Trim()}",
+                });
+            }
+        }
+
+        foreach (var link in keyframe.Props.Where(link => storyboard.Props.All(prop => prop._id != link.PropID)))
+        {
+            requirements.Add(new KeyframeRequirement
+            {
+                Kind = KeyframeRequirementKind.PropLink,
+                SubjectID = link.PropID,
+                IsBrokenLink = true,
+                ToMeet = "Take out the prop that was deleted",
+            });
+        }
+
         var location = keyframe.LocationID is { } locationID
             ? storyboard.Locations.FirstOrDefault(candidate => candidate._id == locationID)
             : null;
@@ -139,9 +239,24 @@ public static class KeyframeRequirements
             var isBroken = keyframe.LocationID is not null;
             requirements.Add(new KeyframeRequirement
             {
-                Kind = KeyframeRequirementKind.Location,
+                Kind = KeyframeRequirementKind.NoLocation,
                 IsBrokenLink = isBroken,
                 ToMeet = isBroken ? "Choose the location again: the one chosen was deleted" : "Choose where the shot is set",
+            });
+            return;
+        }
+
+        // A view that is gone leaves the shot drawn in the location's own image, so that is what it
+        // needs.
+        if (KeyframeLocation.ViewOf(storyboard, keyframe) is { } view)
+        {
+            requirements.Add(new KeyframeRequirement
+            {
+                Kind = KeyframeRequirementKind.LocationView,
+                SubjectID = view._id,
+                SubjectName = view.Name.Trim(),
+                IsMet = IsOnDisk(view.MediaItemID, mediaByID),
+                ToMeet = $"Make or link the image of {location.Name.Trim()} · {view.Name.Trim()}",
             });
             return;
         }
@@ -149,35 +264,7 @@ public static class KeyframeRequirements
         requirements.Add(new KeyframeRequirement
         {
             Kind = KeyframeRequirementKind.Location,
-            SubjectName = location.Name.Trim(),
-            IsMet = true,
-            ToMeet = "Choose where the shot is set",
-        });
-
-        if (keyframe.LocationViewID is { } viewID)
-        {
-            var view = location.Views.FirstOrDefault(candidate => candidate._id == viewID);
-            requirements.Add(view is null
-                ? new KeyframeRequirement
-                {
-                    Kind = KeyframeRequirementKind.Scene,
-                    SubjectName = DeletedViewName,
-                    IsBrokenLink = true,
-                    ToMeet = "Choose the view again: the one chosen was deleted",
-                }
-                : new KeyframeRequirement
-                {
-                    Kind = KeyframeRequirementKind.Scene,
-                    SubjectName = view.Name.Trim(),
-                    IsMet = IsOnDisk(view.MediaItemID, mediaByID),
-                    ToMeet = $"Make or link the image of {location.Name.Trim()} · {view.Name.Trim()}",
-                });
-            return;
-        }
-
-        requirements.Add(new KeyframeRequirement
-        {
-            Kind = KeyframeRequirementKind.Reference,
+            SubjectID = location._id,
             SubjectName = location.Name.Trim(),
             IsMet = IsOnDisk(location.ReferenceMediaItemID, mediaByID),
             ToMeet = $"Make or link the reference image for {location.Name.Trim()}",

@@ -4,8 +4,8 @@ using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Model;
 namespace TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Logic;
 
 /// <summary>
-/// A redraw prompt: the words to paste, and the images to attach with them, the sheet to redraw
-/// first.
+/// A redraw prompt: the words to paste, and the images to attach with them, the image to redraw
+/// from first, such as another character's sheet.
 /// </summary>
 public sealed record SheetRedrawPrompt(string Text, IReadOnlyList<PromptAttachment> Attachments);
 

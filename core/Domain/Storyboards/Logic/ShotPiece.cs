@@ -10,4 +10,16 @@ public sealed class SeparatePrompt
 {
     /// <summary>What the piece shows, such as a person's name.</summary>
     public string Title { get; set; } = "";
+
+    /// <summary>The prompt to copy or send: the base prompt, the piece on its own, and the writer's words.</summary>
+    public string Text { get; set; } = "";
+
+    /// <summary>The images to attach with the prompt.</summary>
+    public IReadOnlyList<PromptAttachment> Attachments { get; set; } = [];
+
+    /// <summary>The person's character sheet, for a person's piece; null for the room and the props.</summary>
+    public Guid? CharacterSheetID { get; set; }
+
+    /// <summary>Whether the piece is the shot's props on their own.</summary>
+    public bool IsPropsAlone { get; set; }
 }

@@ -12,4 +12,13 @@ public enum ShotSection
 
     Clip,
     File,
+
+    /// <summary>The start image section, as a shot made from another names the place its prompt is written.</summary>
+    Prompt = StartImage,
+
+    /// <summary>The clip section, as the shot's picture names the place its clip is made and played.</summary>
+    AnimationAndEditing = Clip,
+
+    /// <summary>The story section, as the shot's picture names the place its narration and captions are written.</summary>
+    AudioAndTranscription = Story,
 }

@@ -61,4 +61,7 @@ public enum TakeTargetKind
 
     /// <summary>The prop panels' name for <see cref="Picture"/> where the part is a state.</summary>
     PropState = Picture,
+
+    /// <summary>The shot screen's name for <see cref="KeyframeImage"/>: a shot's start image.</summary>
+    StartImage = KeyframeImage,
 }

@@ -29,13 +29,37 @@ public static partial class VideoPromptSound
         return new SoundSafePrompt(string.Join("\n", lines).Trim(), removed);
     }
 
+    /// <summary>
+    /// The sentences of a prompt that still speak of music, such as a song or a melody, in the order
+    /// met, so the writer can check they do not ask for any.
+    /// </summary>
+    public static IReadOnlyList<string> MusicMentions(string prompt) =>
+        SentenceBreak().Split(prompt)
+            .Select(sentence => sentence.Trim())
+            .Where(sentence => sentence.Length > 0 && MusicWord().IsMatch(sentence))
+            .Distinct(StringComparer.OrdinalIgnoreCase)
+            .ToList();
+
     /// <summary>A sound label, its sounds up to the end of the sentence or line, and the full stop after them.</summary>
     [GeneratedRegex(@"\b(?:sound effects?|sfx|sounds?|audio)\s*:\s*(?<sounds>[^.\n]*)\.?", RegexOptions.IgnoreCase)]
     private static partial Regex SoundPart();
 
     [GeneratedRegex(@"(?<=\S) {2,}")]
     private static partial Regex MoreSpaces();
+
+    /// <summary>A line break, or the space after a sentence's closing mark.</summary>
+    [GeneratedRegex(@"\n|(?<=[.!?])\s+")]
+    private static partial Regex SentenceBreak();
+
+    /// <summary>A word that speaks of music.</summary>
+    [GeneratedRegex(@"\b(?:music(?:al)?|songs?|soundtracks?|melod(?:y|ies)|tunes?|sing(?:s|ing)?|choir|orchestra(?:l)?|jingles?)\b",
+        RegexOptions.IgnoreCase)]
+    private static partial Regex MusicWord();
 }
 
 /// <summary>A video prompt with its sound wording taken out, and the sounds that were taken out.</summary>
-public sealed record SoundSafePrompt(string Text, IReadOnlyList<string> Removed);
+public sealed record SoundSafePrompt(string Text, IReadOnlyList<string> Removed)
+{
+    /// <summary>The sentences left in the prompt that speak of music, for the writer to check; none unless composed for a shot.</summary>
+    public IReadOnlyList<string> Flagged { get; init; } = [];
+}

@@ -84,6 +84,42 @@ public sealed class Keyframe : PersistableEntityMinimal
     /// <summary>How far the shot's work has come, as the writer marks it.</summary>
     public KeyframeStatus Status { get; set; }
 
+    /// <summary>The writer's own notes on the shot, kept out of every prompt.</summary>
+    public string Notes { get; set; } = "";
+
+    /// <summary>How large the subject sits in frame, such as "Close-up"; blank uses the base prompt's.</summary>
+    public string ShotType { get; set; } = "";
+
+    /// <summary>Where the camera looks from, such as "Low angle"; blank uses the base prompt's.</summary>
+    public string Angle { get; set; } = "";
+
+    /// <summary>What moves in the shot's clip, in the writer's words: the heart of its clip prompt.</summary>
+    public string Motion { get; set; } = "";
+
+    /// <summary>How the camera moves during the clip; blank uses the base prompt's.</summary>
+    public string CameraMovement { get; set; } = "";
+
+    /// <summary>How the shot passes into the next one, such as "Cut" or "Dissolve".</summary>
+    public string Transition { get; set; } = "";
+
+    /// <summary>Where the shot's footage comes from when it is filmed rather than generated; null when it is not.</summary>
+    public KeyframeSource? Source { get; set; }
+
+    /// <summary>What to film for the source: a route to record, or a file name.</summary>
+    public string SourceReference { get; set; } = "";
+
+    /// <summary>Who is on screen, each drawn from a character sheet and perhaps one of its outfits.</summary>
+    public List<KeyframeCharacter> Characters { get; set; } = [];
+
+    /// <summary>Whether the writer has said the shot shows no one, so an empty cast is meant.</summary>
+    public bool NoOneOnScreen { get; set; }
+
+    /// <summary>The shot's own lighting; blank follows its view, its location or the base prompt.</summary>
+    public string Lighting { get; set; } = "";
+
+    /// <summary>The shot's own mood; blank follows its view, its location or the base prompt.</summary>
+    public string Mood { get; set; } = "";
+
     /// <summary>The shot whose start image this shot's start image is made from, where one is.</summary>
     public Guid? MadeFromKeyframeID { get; set; }
 
@@ -121,4 +157,13 @@ public enum KeyframeMaking
 
     /// <summary>The video is made from the shot's image, so an image may stand in its video slot.</summary>
     GeminiVideo,
+
+    /// <summary>Filmed or recorded, as the shot's source says, and its file supplied rather than made.</summary>
+    Supplied,
+
+    /// <summary>
+    /// Its start image is a photograph rather than a generated picture, so other shots can start
+    /// from a frame of it.
+    /// </summary>
+    FromPhotograph,
 }

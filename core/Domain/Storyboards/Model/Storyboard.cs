@@ -35,6 +35,12 @@ public sealed class Storyboard : PersistableEntityMinimal
     /// <summary>The names handed out for results not made yet, one mark for each thing waiting.</summary>
     public List<NextStepMark> NextStepMarks { get; set; } = [];
 
+    /// <summary>Each scene's clip prompt, written in the clip prompt dialog; a scene may have none.</summary>
+    public List<ClipPrompt> ClipPrompts { get; set; } = [];
+
+    /// <summary>The credits the agent recorded spending on the film, counted against the base prompt's budget.</summary>
+    public CreditLedger CreditLedger { get; set; } = new();
+
     /// <summary>
     /// The version of the animatic last built from the board, as the agent that builds it numbers
     /// it; null while none has been built.
@@ -108,8 +114,26 @@ public sealed class BasePrompt
     /// </summary>
     public int HeadroomPercent { get; set; }
 
-    /// <summary>Whether the agent makes drafts on its own, within <see cref="MaxDrafts"/>.</summary>
-    public bool AutomaticMode { get; set; }
+    /// <summary>
+    /// How much the agent does on its own: one thing per request, or drafts within
+    /// <see cref="MaxDrafts"/> and more.
+    /// </summary>
+    public AutomationLevel Level { get; set; }
+
+    /// <summary>
+    /// Whether the agent makes drafts on its own, within <see cref="MaxDrafts"/>: any level above
+    /// Manual. Turning it on from Manual sets Assisted; turning it off sets Manual.
+    /// </summary>
+    public bool AutomaticMode
+    {
+        get => Level != AutomationLevel.Manual;
+        set => Level = !value ? AutomationLevel.Manual
+            : Level == AutomationLevel.Manual ? AutomationLevel.Assisted
+            : Level;
+    }
+
+    /// <summary>The most credits the agent may spend on the film; null for no budget.</summary>
+    public int? CreditBudget { get; set; }
 
     /// <summary>How many draft rounds automatic mode makes of a shot at most.</summary>
     public int MaxDrafts { get; set; } = 1;
