@@ -55,6 +55,7 @@ public class StoryboardPage : ComponentBase, IDisposable
             Provider,
             work => InvokeAsync(work),
             FollowOutsideChange,
+            onDeleted: null,
             logger: Logger);
     }
 

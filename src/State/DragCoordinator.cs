@@ -40,8 +40,8 @@ public static class DragCoordinator
 
         // Arm order matters. The fixed zones "storyboard" and "style-reference" are tested first,
         // then take zones, then card zones, so a zone that parses as a take never reaches card
-        // parsing. Keyframe takes link any file kind. Other take targets need an image, and an
-        // end-image target is refused with the keyframe text. Only storyboard moves and inserts
+        // parsing. Keyframe takes link any file kind. Other take targets need an image, and a
+        // start-image target is refused with the keyframe text. Only storyboard moves and inserts
         // use the insert index, clamped so a negative one becomes 0. Accepts passes 0, which
         // changes only the index, never the kind.
         return targetZone switch
@@ -97,7 +97,7 @@ public static class DragCoordinator
                   || isImage
             ? new DragDecision(DragDropKind.LinkTake, itemID, take.SubjectID, 0)
             : Refused(itemID,
-                take.Kind is TakeTargetKind.KeyframeEndImage ? KeyframesTakeImages : ReferencesMustBeImages);
+                take.Kind is TakeTargetKind.KeyframeImage ? KeyframesTakeImages : ReferencesMustBeImages);
 
     /// <summary>
     /// Whether that dragged item could be dropped there, decided the way the drop itself is —

@@ -1,14 +1,12 @@
 using TELTATRO.Blicks.Contracts;
 using TELTATRO.Common.Logging;
 using TELTATRO.Data.Core;
-using TELTATRO.FilesContext.Blick.ImageUpload;
 using TELTATRO.FilesContext.Core.Files;
 using TELTATRO.VideoProducerContext.Blick.Components;
 using TELTATRO.VideoProducerContext.Blick.Components.Media;
 using TELTATRO.VideoProducerContext.Blick.Forms;
 using TELTATRO.VideoProducerContext.Blick.Hosting;
 using TELTATRO.VideoProducerContext.Blick.State;
-using TELTATRO.VideoProducerContext.Blick.Workspace.Keyframes;
 using TELTATRO.VideoProducerContext.Core.Domain.MediaItems.Commands;
 using TELTATRO.VideoProducerContext.Core.Domain.MediaItems.Model;
 using TELTATRO.VideoProducerContext.Core.Domain.MediaItems.Queries;

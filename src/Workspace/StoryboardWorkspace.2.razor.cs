@@ -1,12 +1,7 @@
 using TELTATRO.Blicks.Contracts;
-using TELTATRO.Blicks.Contracts.Drag;
-using TELTATRO.Blicks.Contracts.FileSystem;
-using TELTATRO.Blicks.Contracts.JavaScript;
 using TELTATRO.Common.Logging;
 using TELTATRO.VideoProducerContext.Blick.Components.Media;
 using TELTATRO.VideoProducerContext.Blick.Components.Storyboards;
-using TELTATRO.VideoProducerContext.Blick.Icons;
-using TELTATRO.VideoProducerContext.Blick.Navigation;
 using TELTATRO.VideoProducerContext.Blick.State;
 using TELTATRO.VideoProducerContext.Core.Domain.MediaItems.Logic;
 using TELTATRO.VideoProducerContext.Core.Domain.MediaItems.Model;
@@ -458,8 +453,8 @@ public partial class StoryboardWorkspace : ComponentBase, IAsyncDisposable
     }
 
     /// <summary>
-    /// Goes to what a recorded picture belongs to: a shot's outcome, a character (also for one of its
-    /// variants), a location, a location view, or a prop and, for a prop state, that state.
+    /// Goes to what a recorded picture belongs to: a shot's start image, a character (also for one of its
+    /// outfits), a location, a location view, or a prop and, for a prop state, that state.
     /// </summary>
     private async Task OpenPictureCheck(PictureRecord record)
     {
@@ -467,17 +462,17 @@ public partial class StoryboardWorkspace : ComponentBase, IAsyncDisposable
 
         switch (record.Kind)
         {
-            case PictureRecordKind.Shot:
+            case PictureRecordKind.Start:
             {
-                await ShowShot(record.ID, ShotSection.Outcome);
+                await ShowShot(record.ID, ShotSection.StartImage);
                 break;
             }
-            case PictureRecordKind.Character:
+            case PictureRecordKind.CharacterSheet:
             {
                 await GoToCharacter(record.ID);
                 break;
             }
-            case PictureRecordKind.Variant:
+            case PictureRecordKind.Outfit:
             {
                 // Finds the sheet that owns a variant with this id; when none does, nothing
                 // happens.
@@ -487,12 +482,12 @@ public partial class StoryboardWorkspace : ComponentBase, IAsyncDisposable
                 if (sheet is not null) await GoToCharacter(sheet._id);
                 break;
             }
-            case PictureRecordKind.Location:
+            case PictureRecordKind.Place:
             {
                 await GoToLocation(record.ID);
                 break;
             }
-            case PictureRecordKind.LocationView:
+            case PictureRecordKind.PlaceView:
             {
                 await GoToLocationView(record.ID);
                 break;

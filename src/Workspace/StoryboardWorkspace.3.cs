@@ -20,7 +20,7 @@ namespace TELTATRO.VideoProducerContext.Blick.Workspace
     public partial class StoryboardWorkspace : ComponentBase, IAsyncDisposable
     {
         // A storyboard's media by identity, here where the workspace names and keeps it.
-        private async Task LoadMediaAsync()
+        private async Task LoadMedia()
         {
             // Taken once so every await below works against one storyboard; the check further down
             // compares against this copy.

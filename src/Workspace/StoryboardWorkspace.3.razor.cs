@@ -303,7 +303,7 @@ public partial class StoryboardWorkspace : ComponentBase, IAsyncDisposable
     /// </summary>
     private string? AssetPickerTitle => _assetPickID is { } id &&
                                         _storyboard?.Keyframes.FirstOrDefault(keyframe => keyframe._id == id) is { } keyframe &&
-                                        KeyframeMakings.Of(keyframe) == ProductionMakings.KeyframeMakings.Animated
+                                        KeyframeMakings.Of(keyframe) == KeyframeMaking.Generated
         ? "Pick the clip"
         : "Pick the file";
 

@@ -31,20 +31,20 @@ public partial class StoryboardWorkspace : ComponentBase, IAsyncDisposable
 	/// Link a media item to a shot, autosaving the change. A shot that is no longer on the board is
 	/// left alone.
 	/// </summary>
-	private async Task SaveShotImage(Guid keyframeID, MediaItem item)
+	private async Task AssignAsset(Guid keyframeID, MediaItem item)
 	{
-		var keyframe = _storyboard?.Keyframes.FirstOrDefault(candidate => candidate.ID == keyframeID);
+		var keyframe = _storyboard?.Keyframes.FirstOrDefault(candidate => candidate._id == keyframeID);
 
 		if (keyframe is null)
 			return;
 
 		Remember(item);
 
-		var position = KeyframeNeighbours.PositionOf(_storyboard!, keyframe).Position;
+		var position = KeyframeNeighbours.PositionOf(_storyboard!, keyframe).Number;
 		// Only the copy gets the new media ID. The keyframe held in _storyboard is not changed
 		// here.
 		var copy = keyframe.Copy();
-		copy.AssetMediaItemID = item.ID;
+		copy.AssetMediaItemID = item._id;
 
 		await StoryboardWrite(board => board.WriteKeyframe(copy), "Could not save the shot");
 
@@ -61,16 +61,16 @@ public partial class StoryboardWorkspace : ComponentBase, IAsyncDisposable
 	/// Go to a location view: its location, on the Locations tab, with that view's card open for
 	/// choosing. A view that cannot be found is left alone.
 	/// </summary>
-	private async Task OpenView(Guid viewID)
+	private async Task GoToLocationView(Guid viewID)
 	{
 		// If several locations hold this view ID, the first one wins. A null storyboard also
 		// leaves things alone.
-		var location = _storyboard?.Locations.FirstOrDefault(candidate => candidate.Views.Any(view => view.ID == viewID));
+		var location = _storyboard?.Locations.FirstOrDefault(candidate => candidate.Views.Any(view => view._id == viewID));
 
 		if (location is null)
 			return;
 
-		_currentCards.CurrentLocationID = location.ID;
+		_currentCards.CurrentLocationID = location._id;
 		_currentCards.CurrentLocationViewID = viewID;
 		// Set before switching tabs so it is waiting when the Locations tab renders. "N" writes
 		// the Guid as 32 hex digits without hyphens.

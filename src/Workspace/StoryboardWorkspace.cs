@@ -1,43 +1,22 @@
 using TELTATRO.Blicks.Contracts;
 using TELTATRO.Common.Logging;
-using TELTATRO.Common.Logging.ViewModel;
 using TELTATRO.Data.Core;
-using TELTATRO.FilesContext.Blick.Workspace;
 using TELTATRO.FilesContext.Core.Files;
-using TELTATRO.VideoProducerContext.Blick.Appendices.Prompt;
 using TELTATRO.VideoProducerContext.Blick.Components;
 using TELTATRO.VideoProducerContext.Blick.Components.Characters;
-using TELTATRO.VideoProducerContext.Blick.Components.ConnectedServices;
 using TELTATRO.VideoProducerContext.Blick.Components.Locations;
 using TELTATRO.VideoProducerContext.Blick.Components.Media;
-using TELTATRO.VideoProducerContext.Blick.Components.Prompts;
-using TELTATRO.VideoProducerContext.Blick.Components.Settings;
 using TELTATRO.VideoProducerContext.Blick.Components.Storyboards;
-using TELTATRO.VideoProducerContext.Blick.Components.Style;
 using TELTATRO.VideoProducerContext.Blick.Display;
-using TELTATRO.VideoProducerContext.Blick.Display.Teleprompter;
 using TELTATRO.VideoProducerContext.Blick.State;
-using TELTATRO.VideoProducerContext.Core.Domain.Characters.Logic;
-using TELTATRO.VideoProducerContext.Core.Domain.Characters.Model;
-using TELTATRO.VideoProducerContext.Core.Domain.ConnectedServices.Catalog;
-using TELTATRO.VideoProducerContext.Core.Domain.ConnectedServices.Model;
-using TELTATRO.VideoProducerContext.Core.Domain.ConnectedServices.Queries;
-using TELTATRO.VideoProducerContext.Core.Domain.ConnectedServices.Runs;
-using TELTATRO.VideoProducerContext.Core.Domain.Contracts;
-using TELTATRO.VideoProducerContext.Core.Domain.Locations.Model;
 using TELTATRO.VideoProducerContext.Core.Domain.MediaItems.Commands;
 using TELTATRO.VideoProducerContext.Core.Domain.MediaItems.Logic;
 using TELTATRO.VideoProducerContext.Core.Domain.MediaItems.Model;
 using TELTATRO.VideoProducerContext.Core.Domain.MediaItems.Queries;
-using TELTATRO.VideoProducerContext.Core.Domain.Presentations.Chat;
 using TELTATRO.VideoProducerContext.Core.Domain.Presentations.Logic;
-using TELTATRO.VideoProducerContext.Core.Domain.Projects.Queries;
-using TELTATRO.VideoProducerContext.Core.Domain.Settings.Logic;
-using TELTATRO.VideoProducerContext.Core.Domain.Settings.Queries;
 using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Commands;
 using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Logic;
 using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Model;
-using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Model.Timing;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
@@ -213,7 +192,7 @@ namespace TELTATRO.VideoProducerContext.Blick.Workspace
 
         /// <summary>The open keyframe's row, read from the page's board, or nothing when no shot is open.</summary>
         private Keyframe? OpenShot => _openShotID is { } id
-            ? _storyboard?.Keyframes.FirstOrDefault(keyframe => keyframe.ID == id)
+            ? _storyboard?.Keyframes.FirstOrDefault(keyframe => keyframe._id == id)
             : null;
 
         /// <summary>The open shot's quick prompts on the Storyboard tab, or empty with no shot open.</summary>
@@ -229,17 +208,17 @@ namespace TELTATRO.VideoProducerContext.Blick.Workspace
 
         /// <summary>The shot card's callbacks into the workspace, so the card stays transplantable.</summary>
         private ShotNavigation ShotNavigationCallbacks() => new(
-            Back: EventCallback.Factory.Create(this, Back),
-            WalkToShot: EventCallback.Factory.Create<Guid>(this, WalkToShot),
-            WalkBackToShot: EventCallback.Factory.Create<Guid>(this, WalkToShot),
-            OpenCharacter: EventCallback.Factory.Create<Guid>(this, GoToCharacter),
-            OpenLocation: EventCallback.Factory.Create<Guid>(this, GoToLocation),
-            OpenCharactersTab: EventCallback.Factory.Create(this, () => ShowTab(CharactersTabKey)),
-            OpenLocationsTab: EventCallback.Factory.Create(this, () => ShowTab(LocationsTabKey)),
-            RevealInLibrary: RevealCallback,
-            RevealLocationView: EventCallback.Factory.Create<Guid>(this, GoToLocationView),
-            OpenBasePrompt: EventCallback.Factory.Create(this, GoToBasePrompt),
-            OpenPropsTab: EventCallback.Factory.Create(this, () => ShowTab(PropsTabKey)));
+            OnBack: EventCallback.Factory.Create(this, Back),
+            OnNext: EventCallback.Factory.Create<Guid>(this, WalkToShot),
+            OnPrevious: EventCallback.Factory.Create<Guid>(this, WalkToShot),
+            OnGoToCharacter: EventCallback.Factory.Create<Guid>(this, GoToCharacter),
+            OnGoToLocation: EventCallback.Factory.Create<Guid>(this, GoToLocation),
+            OnGoToCharacters: EventCallback.Factory.Create(this, () => ShowTab(CharactersTabKey)),
+            OnGoToLocations: EventCallback.Factory.Create(this, () => ShowTab(LocationsTabKey)),
+            OnReveal: RevealCallback,
+            OnGoToLocationView: EventCallback.Factory.Create<Guid>(this, GoToLocationView),
+            OnGoToBasePrompt: EventCallback.Factory.Create(this, GoToBasePrompt),
+            OnGoToProps: EventCallback.Factory.Create(this, () => ShowTab(PropsTabKey)));
 
         /// <summary>The story line of the scene a shot falls in, or the main line when the shot's scene isn't among the storyboard's scenes.</summary>
         private StoryLine SceneLineOf(Keyframe keyframe) =>
@@ -257,7 +236,7 @@ namespace TELTATRO.VideoProducerContext.Blick.Workspace
                 return;
             }
 
-            Keyframe? keyframe = _storyboard.Keyframes.FirstOrDefault(candidate => candidate.ID == keyframeID);
+            Keyframe? keyframe = _storyboard.Keyframes.FirstOrDefault(candidate => candidate._id == keyframeID);
 
             // A shot deleted since the link was made gets a message instead of an empty card.
             if (keyframe == null)
@@ -274,7 +253,7 @@ namespace TELTATRO.VideoProducerContext.Blick.Workspace
             // The rail is not shown while a card is open, so its reference is dropped.
             _rail = null;
             _openShotID = keyframeID;
-            _openShotNumber = KeyframeNeighbours.PositionOf(_storyboard, keyframe).AsShown;
+            _openShotNumber = KeyframeNeighbours.PositionOf(_storyboard, keyframe).Number;
             _openShotSection = section;
             // The version bump lets the card reset from the keyframe even when the same shot is
             // opened again, where the ID alone would not change.
@@ -306,7 +285,7 @@ namespace TELTATRO.VideoProducerContext.Blick.Workspace
         private void WalkToShot(Guid keyframeID)
         {
             // Unlike ShowShot, an unknown keyframe here is ignored without a message.
-            Keyframe? keyframe = _storyboard?.Keyframes.FirstOrDefault(keyframe => keyframe.ID == keyframeID);
+            Keyframe? keyframe = _storyboard?.Keyframes.FirstOrDefault(keyframe => keyframe._id == keyframeID);
 
             if (keyframe == null)
             {
@@ -317,7 +296,7 @@ namespace TELTATRO.VideoProducerContext.Blick.Workspace
             // opened from. No StateHasChanged call is needed here: this runs through an
             // EventCallback, which re-renders this component after the handler.
             _openShotID = keyframeID;
-            _openShotNumber = KeyframeNeighbours.PositionOf(_storyboard, keyframe).AsShown;
+            _openShotNumber = KeyframeNeighbours.PositionOf(_storyboard, keyframe).Number;
             _openShotVersion++;
             // A walked-to shot doesn't start on what it is missing.
             _isShotFocusOnMissing = false;
@@ -386,7 +365,7 @@ namespace TELTATRO.VideoProducerContext.Blick.Workspace
         private void PickShotEndImage(Guid keyframeID, string openerID) => _pick.Open(new ImageTarget(DragDropKind.SetKeyframeEndImage, keyframeID), openerID);
 
         /// <summary>A keyframe's start image as the storyboard holds it, or null when there is none.</summary>
-        private Guid? StartImageOf(Guid keyframeID) => _storyboard?.Keyframes.FirstOrDefault(keyframe => keyframe.ID == keyframeID)?.ImageMediaItemID;
+        private Guid? StartImageOf(Guid keyframeID) => _storyboard?.Keyframes.FirstOrDefault(keyframe => keyframe._id == keyframeID)?.ImageMediaItemID;
 
         /// <summary>Announces a shot's new start image when the card shows another picture over it.</summary>
         /// <remarks>
@@ -394,7 +373,7 @@ namespace TELTATRO.VideoProducerContext.Blick.Workspace
         /// </remarks>
         private void AnnounceStartImageUnderClip(Guid keyframeID, Guid? imageBefore)
         {
-            Keyframe? keyframe = _storyboard?.Keyframes.FirstOrDefault(keyframe => keyframe.ID == keyframeID);
+            Keyframe? keyframe = _storyboard?.Keyframes.FirstOrDefault(keyframe => keyframe._id == keyframeID);
 
             // An unchanged start image needs no announcement.
             if (keyframe == null || keyframe.ImageMediaItemID == imageBefore)
@@ -411,7 +390,7 @@ namespace TELTATRO.VideoProducerContext.Blick.Workspace
 
             // The message reads, for example, "dusk.png is now the start image of shot 4.", using
             // the number the board shows.
-            _announcement = $"{MediaPaths.FileNameOf(picture.RelativePath)} is now the start image of shot {KeyframeNeighbours.PositionOf(_storyboard, keyframe).AsShown}.";
+            _announcement = $"{MediaPaths.FileNameOf(picture.RelativePath)} is now the start image of shot {KeyframeNeighbours.PositionOf(_storyboard, keyframe).Number}.";
         }
 
         /// <summary>The media take commands, injected.</summary>
@@ -439,7 +418,7 @@ namespace TELTATRO.VideoProducerContext.Blick.Workspace
             // A shot can appear more than once, for instance with both its start and end picture
             // missing, so shots are counted by ID. Three problems on two shots read "2 shots in
             // this storyboard can't show their picture."
-            var cards = problems.Select(problem => problem.Card).DistinctBy(card => card.ID).ToList();
+            var cards = problems.Select(problem => problem.Card).DistinctBy(card => card._id).ToList();
 
             return cards.Count == 1 ? "Shot \"" + cards[0].ShotName() + "\" can't show its picture." : $"{cards.Count} shots in this storyboard can't show their picture.";
         }
@@ -468,7 +447,7 @@ namespace TELTATRO.VideoProducerContext.Blick.Workspace
 
             try
             {
-                var moved = await SuppliedStillMove.Run(_handle, Takes, stills.Select(card => card.ID));
+                var moved = await SuppliedStillMove.Run(_handle, Takes, stills.Select(card => card._id));
 
                 // Fewer moves than shots is a partial failure. With one shot nothing changed;
                 // otherwise the callout reads, for example, "Moved 2 of 3 start images".
@@ -508,7 +487,7 @@ namespace TELTATRO.VideoProducerContext.Blick.Workspace
             // An earlier callout is cleared so it doesn't stand next to this result.
             _callout = null;
 
-            if (replacement.Kind != problem.Picture.Kind || replacement.ID == problem.Picture.ID)
+            if (replacement.Kind != problem.Picture.Kind || replacement._id == problem.Picture._id)
             {
                 // The panel takes any file; only a file of the picture's own kind can be the
                 // one this shot shows, and the picture itself is not a replacement for itself.
@@ -524,7 +503,7 @@ namespace TELTATRO.VideoProducerContext.Blick.Workspace
                 // the page.
                 await FlushTypedEdits();
 
-                await MediaCommands.MoveReferences(problem.Picture.ID, replacement.ID);
+                await MediaCommands.MoveReferences(problem.Picture._id, replacement._id);
 
                 // MoveReferences changes the store rather than the page's storyboard, so the page
                 // follows that change from outside.
@@ -536,7 +515,7 @@ namespace TELTATRO.VideoProducerContext.Blick.Workspace
             }
             catch (Exception ex)
             {
-                Logger.AddToErrorLog(ex, $"Could not relink media item {problem.Picture.ID} to {replacement.ID}.");
+                Logger.AddToErrorLog(ex, $"Could not relink media item {problem.Picture._id} to {replacement._id}.");
 
                 _callout = $"Could not use {MediaPaths.FileNameOf(replacement.RelativePath)} for shot {problem.Card.ShotName()}: {ex.Message}";
             }

@@ -1,19 +1,14 @@
-using TELTATRO.Blicks.Components.Menus;
 using TELTATRO.Blicks.Contracts;
 using TELTATRO.Common.Logging;
 using TELTATRO.FilesContext.Blick;
 using TELTATRO.VideoProducerContext.Blick.Components;
-using TELTATRO.VideoProducerContext.Blick.Components.Adapt;
 using TELTATRO.VideoProducerContext.Blick.Components.Media;
-using TELTATRO.VideoProducerContext.Blick.Components.Shots;
 using TELTATRO.VideoProducerContext.Blick.Components.Storyboards;
-using TELTATRO.VideoProducerContext.Blick.Components.Work;
 using TELTATRO.VideoProducerContext.Blick.Display;
 using TELTATRO.VideoProducerContext.Blick.State;
 using TELTATRO.VideoProducerContext.Core.Domain.MediaItems.Model;
 using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Logic;
 using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Model;
-using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Workflow;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Routing;
 

@@ -204,3 +204,411 @@ export function shotKeysUnregister(id) {
         shotKeyListeners.delete(id);
     }
 }
+
+/**
+ * Watches focus leaving an element: once focus has gone somewhere outside it, the method of that
+ * name is called on the component. Focus that only left the window, and stays inside the element
+ * for when the window comes back, is not a leave. Registering the same element again replaces the
+ * watch.
+ */
+export function watchFocusLeave(element, dotNet, method) {
+    if (!element) {
+        return;
+    }
+    element.vpFocusLeaveStop?.();
+    const listener = event => {
+        if (event.relatedTarget && element.contains(event.relatedTarget)) {
+            return;
+        }
+        // Where focus went is only certain once the focus change is over.
+        setTimeout(() => {
+            if (element.contains(document.activeElement)) {
+                return;
+            }
+            dotNet.invokeMethodAsync(method).catch(() => { });
+        }, 0);
+    };
+    element.addEventListener('focusout', listener);
+    element.vpFocusLeaveStop = () => element.removeEventListener('focusout', listener);
+}
+
+/**
+ * Lets a pane's splitter be dragged: the pane it controls (its aria-controls) takes the width from
+ * its own edge to the pointer, the media pane on the left of its splitter, any other on the right.
+ * Each width goes to the component's OnDragged with the widest a pane may be; OnWindowMeasured gets
+ * that widest width at once and whenever the window is resized. A pane may be as wide as its
+ * workspace save the room the work pane and the other side pane need at their narrowest
+ * (aria-valuemin). Registering the same splitter again replaces the first registration.
+ */
+export function panelSplitter(handle, dotNet, side) {
+    if (!handle) {
+        return;
+    }
+    handle.vpSplitterStop?.();
+    const minimum = Number(handle.getAttribute('aria-valuemin')) || 240;
+    const maximum = () => {
+        const workspace = handle.parentElement;
+        return workspace ? Math.max(minimum, Math.floor(workspace.clientWidth - 2 * minimum)) : 0;
+    };
+    const call = (method, ...args) => dotNet.invokeMethodAsync(method, ...args).catch(() => stop());
+
+    let dragging = null;
+    let pendingWidth = null;
+    let frame = 0;
+
+    const widthAt = x => {
+        const pane = document.getElementById(handle.getAttribute('aria-controls'));
+        if (!pane) {
+            return null;
+        }
+        const rect = pane.getBoundingClientRect();
+        return Math.round(side === 'media' ? x - rect.left : rect.right - x);
+    };
+    const send = () => {
+        frame = 0;
+        if (pendingWidth !== null) {
+            const width = pendingWidth;
+            pendingWidth = null;
+            call('OnDragged', width, maximum());
+        }
+    };
+    const onPointerDown = event => {
+        if (event.button !== 0) {
+            return;
+        }
+        // No text is selected while dragging; the splitter takes focus as a click would give it.
+        event.preventDefault();
+        handle.focus();
+        handle.setPointerCapture(event.pointerId);
+        dragging = event.pointerId;
+    };
+    const onPointerMove = event => {
+        if (dragging !== event.pointerId) {
+            return;
+        }
+        const width = widthAt(event.clientX);
+        if (width === null) {
+            return;
+        }
+        // One width a frame reaches the page, the latest.
+        pendingWidth = width;
+        if (!frame) {
+            frame = requestAnimationFrame(send);
+        }
+    };
+    const onPointerEnd = event => {
+        if (dragging !== event.pointerId) {
+            return;
+        }
+        dragging = null;
+        if (handle.hasPointerCapture(event.pointerId)) {
+            handle.releasePointerCapture(event.pointerId);
+        }
+        if (frame) {
+            cancelAnimationFrame(frame);
+            send();
+        }
+    };
+    const onResize = () => {
+        // A splitter taken off the page (its pane put away) stops listening.
+        if (!handle.isConnected) {
+            stop();
+            return;
+        }
+        call('OnWindowMeasured', maximum());
+    };
+    function stop() {
+        handle.removeEventListener('pointerdown', onPointerDown);
+        handle.removeEventListener('pointermove', onPointerMove);
+        handle.removeEventListener('pointerup', onPointerEnd);
+        handle.removeEventListener('pointercancel', onPointerEnd);
+        window.removeEventListener('resize', onResize);
+        if (frame) {
+            cancelAnimationFrame(frame);
+            frame = 0;
+        }
+        delete handle.vpSplitterStop;
+    }
+
+    handle.addEventListener('pointerdown', onPointerDown);
+    handle.addEventListener('pointermove', onPointerMove);
+    handle.addEventListener('pointerup', onPointerEnd);
+    handle.addEventListener('pointercancel', onPointerEnd);
+    window.addEventListener('resize', onResize);
+    handle.vpSplitterStop = stop;
+    call('OnWindowMeasured', maximum());
+}
+
+// ----- Drag and drop ---------------------------------------------------------------------------
+//
+// The markup names what can be dragged and where it can go:
+//   data-drag-item="kind:id"       something that can be picked up (a media tile, a keyframe card);
+//   data-drag-handle               where an item that has one is picked up by (a card's grip);
+//   data-drag-zone="zone"          where a dragged item can be let go;
+//   data-drag-accepts="kind,kind"  the kinds of item the zone is for, so a zone inside another one
+//                                  that does not take the kind leaves it to the outer one;
+//   data-axis="x" | "y" | "none"   how the zone's [data-drag-slot] children are lined up, so a drop
+//                                  says where among them it goes (the insert index);
+//   data-drag-refusal="text"       what is shown while the zone refuses the item.
+// The workspace decides: CanDrop while the item is over a zone, OnDragDropped once it is let go,
+// refusals included, so the page can say why nothing happened.
+
+const dragRoots = new Map();
+
+/** How far, in pixels, the pointer moves before a press becomes a drag, so a click stays a click. */
+const dragThreshold = 5;
+
+/** The kind part of an item's "kind:id". */
+function dragKindOf(itemID) {
+    const separator = itemID.indexOf(':');
+    return separator > 0 ? itemID.slice(0, separator) : '';
+}
+
+/** The innermost zone under the point, inside the root, that takes this kind of item. */
+function dragZoneAt(root, element, kind) {
+    let zone = element?.closest('[data-drag-zone]');
+    while (zone && root.contains(zone)) {
+        const accepts = (zone.getAttribute('data-drag-accepts') ?? '').split(',').map(part => part.trim());
+        if (accepts.includes(kind)) {
+            return zone;
+        }
+        zone = zone.parentElement?.closest('[data-drag-zone]');
+    }
+    return null;
+}
+
+/**
+ * Where among the zone's slots a drop at the point goes: the number of slots before the point
+ * along the zone's axis, not counting the slot the dragged item came from, so letting an item go
+ * where it was names its own place. A zone with no axis gives 0.
+ */
+function dragInsertIndex(zone, item, x, y) {
+    const axis = zone.getAttribute('data-axis');
+    if (axis !== 'x' && axis !== 'y') {
+        return 0;
+    }
+    let index = 0;
+    for (const slot of zone.querySelectorAll('[data-drag-slot]')) {
+        if (slot.closest('[data-drag-zone]') !== zone || slot.contains(item)) {
+            continue;
+        }
+        const rect = slot.getBoundingClientRect();
+        const middle = axis === 'x' ? rect.left + rect.width / 2 : rect.top + rect.height / 2;
+        if ((axis === 'x' ? x : y) > middle) {
+            index++;
+        }
+    }
+    return index;
+}
+
+/**
+ * Lets the items inside this root be dragged onto its zones, asking the component (CanDrop,
+ * OnDragDropped) what each drop does. Registering a root again replaces its first registration;
+ * a root no longer on the page is let go of.
+ */
+export function dragInit(root, dotNet) {
+    if (!root) {
+        return;
+    }
+    dragDispose(root);
+
+    let press = null;
+    let drag = null;
+
+    const markZone = (zone, state) => {
+        if (zone) {
+            if (state) {
+                zone.setAttribute('data-drag-over', state);
+            } else {
+                zone.removeAttribute('data-drag-over');
+            }
+        }
+    };
+    const showRefusal = (text, x, y) => {
+        if (!text) {
+            drag.label?.remove();
+            drag.label = null;
+            return;
+        }
+        if (!drag.label) {
+            drag.label = document.createElement('div');
+            drag.label.setAttribute('aria-hidden', 'true');
+            drag.label.style.cssText = 'position:fixed;z-index:2000;pointer-events:none;padding:0.125rem 0.375rem;'
+                + 'background:Canvas;color:CanvasText;border:1px solid currentColor;border-radius:0.25rem;';
+            document.body.appendChild(drag.label);
+        }
+        drag.label.textContent = text;
+        drag.label.style.left = `${x + 14}px`;
+        drag.label.style.top = `${y + 14}px`;
+    };
+    /** Shows what the zone under the pointer makes of the item, as far as the component has said. */
+    const showVerdict = () => {
+        const zone = drag.zone;
+        const verdict = zone ? drag.verdicts.get(zone.getAttribute('data-drag-zone')) : undefined;
+        markZone(zone, verdict === undefined ? 'pending' : verdict ? 'accepts' : 'refuses');
+        document.body.style.cursor = !zone || verdict === false ? 'not-allowed' : verdict ? 'copy' : 'grabbing';
+        showRefusal(zone && verdict === false ? zone.getAttribute('data-drag-refusal') : null, drag.x, drag.y);
+    };
+    const ask = zone => {
+        const name = zone.getAttribute('data-drag-zone');
+        if (drag.verdicts.has(name) || drag.asked.has(name)) {
+            return;
+        }
+        drag.asked.add(name);
+        const current = drag;
+        dotNet.invokeMethodAsync('CanDrop', drag.itemID, name)
+            .then(accepted => {
+                current.verdicts.set(name, accepted === true);
+                if (drag === current && drag.zone === zone) {
+                    showVerdict();
+                }
+            })
+            .catch(() => current.verdicts.set(name, false));
+    };
+    const moveTo = (x, y) => {
+        drag.x = x;
+        drag.y = y;
+        const zone = dragZoneAt(root, document.elementFromPoint(x, y), drag.kind);
+        if (zone !== drag.zone) {
+            markZone(drag.zone, null);
+            drag.zone = zone;
+            if (zone) {
+                ask(zone);
+            }
+        }
+        showVerdict();
+    };
+    const swallowClick = event => {
+        event.preventDefault();
+        event.stopPropagation();
+    };
+    const end = () => {
+        document.removeEventListener('pointermove', onPointerMove, true);
+        document.removeEventListener('pointerup', onPointerUp, true);
+        document.removeEventListener('pointercancel', cancel, true);
+        document.removeEventListener('keydown', onKeyDown, true);
+        document.removeEventListener('selectstart', swallowClick, true);
+        press = null;
+        if (!drag) {
+            return;
+        }
+        markZone(drag.zone, null);
+        drag.item.removeAttribute('data-dragging');
+        drag.label?.remove();
+        document.body.style.cursor = drag.cursor;
+        drag = null;
+    };
+    function cancel() {
+        end();
+    }
+    function onKeyDown(event) {
+        if (event.key === 'Escape' && drag) {
+            event.preventDefault();
+            event.stopPropagation();
+            end();
+        }
+    }
+    function onPointerMove(event) {
+        if (!press || event.pointerId !== press.pointerId) {
+            return;
+        }
+        if (!drag) {
+            if (Math.hypot(event.clientX - press.x, event.clientY - press.y) < dragThreshold) {
+                return;
+            }
+            const source = press.item.parentElement?.closest('[data-drag-zone]');
+            drag = {
+                item: press.item,
+                itemID: press.itemID,
+                kind: dragKindOf(press.itemID),
+                sourceZone: source && root.contains(source) ? source.getAttribute('data-drag-zone') : '',
+                zone: null,
+                verdicts: new Map(),
+                asked: new Set(),
+                label: null,
+                cursor: document.body.style.cursor,
+                x: event.clientX,
+                y: event.clientY,
+            };
+            drag.item.setAttribute('data-dragging', '');
+            window.getSelection()?.removeAllRanges();
+            document.addEventListener('selectstart', swallowClick, true);
+        }
+        event.preventDefault();
+        moveTo(event.clientX, event.clientY);
+    }
+    function onPointerUp(event) {
+        if (!press || event.pointerId !== press.pointerId) {
+            return;
+        }
+        const finished = drag;
+        if (finished) {
+            moveTo(event.clientX, event.clientY);
+        }
+        const zone = finished?.zone;
+        const insertIndex = zone ? dragInsertIndex(zone, finished.item, event.clientX, event.clientY) : 0;
+        end();
+        if (!finished) {
+            return;
+        }
+        // The click that follows letting go belongs to the drag, not to what lies under it.
+        window.addEventListener('click', swallowClick, true);
+        setTimeout(() => window.removeEventListener('click', swallowClick, true), 0);
+        if (zone) {
+            dotNet.invokeMethodAsync('OnDragDropped', finished.itemID, finished.sourceZone,
+                zone.getAttribute('data-drag-zone'), insertIndex).catch(() => { });
+        }
+    }
+    const onPointerDown = event => {
+        if (event.button !== 0 || !event.isPrimary || press) {
+            return;
+        }
+        const item = event.target.closest?.('[data-drag-item]');
+        const itemID = item?.getAttribute('data-drag-item');
+        if (!item || !itemID || !root.contains(item)) {
+            return;
+        }
+        // An item with a handle is picked up only by it; one without, anywhere but its controls.
+        const handles = item.querySelectorAll('[data-drag-handle]');
+        if (handles.length > 0) {
+            if (![...handles].some(handle => handle.contains(event.target))) {
+                return;
+            }
+        } else {
+            const control = event.target.closest('button, input, textarea, select, a[href], [contenteditable="true"]');
+            if (control && control !== item && item.contains(control)) {
+                return;
+            }
+        }
+        press = { item, itemID, pointerId: event.pointerId, x: event.clientX, y: event.clientY };
+        document.addEventListener('pointermove', onPointerMove, true);
+        document.addEventListener('pointerup', onPointerUp, true);
+        document.addEventListener('pointercancel', cancel, true);
+        document.addEventListener('keydown', onKeyDown, true);
+    };
+    // The page's own dragging of the items (a tile marked draggable, a picture) would take the
+    // pointer away from this one.
+    const onNativeDragStart = event => {
+        if (event.target.closest?.('[data-drag-item]')) {
+            event.preventDefault();
+        }
+    };
+
+    root.addEventListener('pointerdown', onPointerDown);
+    root.addEventListener('dragstart', onNativeDragStart);
+    dragRoots.set(root, () => {
+        end();
+        root.removeEventListener('pointerdown', onPointerDown);
+        root.removeEventListener('dragstart', onNativeDragStart);
+    });
+}
+
+/** Stops the dragging dragInit set up on this root, and on any root no longer on the page. */
+export function dragDispose(root) {
+    for (const [registered, stop] of [...dragRoots]) {
+        if (registered === root || !registered.isConnected) {
+            stop();
+            dragRoots.delete(registered);
+        }
+    }
+}

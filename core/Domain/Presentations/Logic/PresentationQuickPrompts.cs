@@ -8,6 +8,13 @@ namespace TELTATRO.VideoProducerContext.Core.Domain.Presentations.Logic;
 public static class PresentationQuickPrompts
 {
     /// <summary>
+    /// The chat's quick prompts while a shot is open: the check of its start image against the
+    /// sheets, when there is one to ask for; none otherwise.
+    /// </summary>
+    public static IEnumerable<string> ForShot(Storyboard storyboard, Keyframe keyframe, IEnumerable<MediaItem> rows) =>
+        CheckShotAgainstSheets(storyboard, keyframe, rows) is { } check ? [check] : [];
+
+    /// <summary>
     /// The instruction to check the shot's start image against the sheets of the people on screen,
     /// each named with its file: their outfit's picture where one is picked and linked, otherwise
     /// their sheet. Null while there is nothing to check: the start image is not on disk, or no one

@@ -11,6 +11,9 @@ public sealed class Storyboard : PersistableEntityMinimal
     /// <summary>What the storyboard is called.</summary>
     public string Title { get; set; } = "";
 
+    /// <summary>The short name people call it by, shown beside its title.</summary>
+    public string FriendlyID { get; set; } = "";
+
     /// <summary>The folder, relative to the files root, that holds the storyboard's media.</summary>
     public string BinFolder { get; set; } = "";
 
