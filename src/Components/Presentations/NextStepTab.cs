@@ -1,8 +1,6 @@
 namespace TELTATRO.VideoProducerContext.Blick.Components.Presentations;
 
-using TELTATRO.Blicks.Contracts.Hosting;
 using TELTATRO.Common.Logging;
-using TELTATRO.FilesContext.Blick.Errors;
 using TELTATRO.FilesContext.Core.Files;
 using TELTATRO.FilesContext.Core.Stores;
 using TELTATRO.VideoProducerContext.Blick.Display;

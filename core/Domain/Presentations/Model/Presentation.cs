@@ -18,6 +18,15 @@ public sealed class Presentation : PersistableEntityMinimal
 
     public string Purpose { get; set; } = "";
 
+    /// <summary>Who the video is for.</summary>
+    public string Audience { get; set; } = "";
+
+    /// <summary>The question or line the video opens with.</summary>
+    public string Hook { get; set; } = "";
+
+    /// <summary>How long the video should run, in seconds; null where no length is set.</summary>
+    public double? TargetSeconds { get; set; }
+
     public PresentationStatus Status { get; set; }
 
     /// <summary>The full path of its media folder on this computer, or null where none is chosen.</summary>

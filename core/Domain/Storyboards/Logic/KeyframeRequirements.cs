@@ -58,6 +58,27 @@ public enum KeyframeRequirementKind
     /// <summary>A place chosen for the shot, where none is chosen yet or the chosen one was deleted.</summary>
     NoLocation,
 
+    /// <summary>
+    /// A picture one or more shots are drawn with, such as a character's sheet, an outfit, a
+    /// location or a view, that has not been made or linked yet. The subject is the picture's record.
+    /// </summary>
+    MissingReference,
+
+    /// <summary>
+    /// A picture shots are drawn with that is there, but the picture it was made from was replaced
+    /// after its prompt was copied, so it is made again.
+    /// </summary>
+    ReferenceSourceReplaced,
+
+    /// <summary>A picture shots are drawn with that is linked, but whose file has gone from disk.</summary>
+    ReferenceImageLost,
+
+    /// <summary>
+    /// A generated shot whose start image is made from a picture or shot that no longer exists. It
+    /// is blocked while the shot has no start image, since nothing is left to make it from.
+    /// </summary>
+    ReferenceSourceGone,
+
     /// <summary>The shot screen's name for <see cref="Character"/>: a character chosen for the shot, and their picture.</summary>
     CharacterSelected = Character,
 
@@ -72,6 +93,9 @@ public enum KeyframeRequirementKind
 
     /// <summary>The shot screen's name for <see cref="Video2"/>: the file linked as the shot's own, on disk.</summary>
     FileExists = Video2,
+
+    /// <summary>The next step's name for <see cref="Video"/>: the generated shot itself, its clip, made.</summary>
+    MissingShotImage = Video,
 }
 
 /// <summary>One need of a shot: what it is, about which subject, and whether it is met.</summary>
@@ -97,6 +121,12 @@ public sealed class KeyframeRequirement
     /// the link has to be chosen again.
     /// </summary>
     public bool IsBrokenLink { get; set; }
+
+    /// <summary>
+    /// Whether nothing can be done about the need as it stands, because what it would be made from
+    /// is gone; its <see cref="ToMeet"/> words say what happened.
+    /// </summary>
+    public bool IsBlocked { get; set; }
 
     /// <summary>What the writer does to meet the need, as the shot's card says it.</summary>
     public string ToMeet { get; set; } = "";

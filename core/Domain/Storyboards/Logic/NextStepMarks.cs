@@ -34,6 +34,34 @@ public static class NextStepMarks
         mark.ExpectedFileName = name;
     }
 
+    /// <summary>
+    /// Remembers that the target's prompt was copied at <paramref name="at"/>, with the pictures it
+    /// was to be made from then.
+    /// </summary>
+    public static void Copied(Storyboard storyboard, TakeTarget target, DateTimeOffset at, IEnumerable<Guid> sources)
+    {
+        var mark = Ensure(storyboard, target);
+        mark.PromptCopiedAt = at;
+        mark.Sources = [.. sources];
+    }
+
+    /// <summary>Puts the target's step aside, or brings it back with false.</summary>
+    public static void SetAside(Storyboard storyboard, TakeTarget target, bool isSetAside) =>
+        Ensure(storyboard, target).IsSetAside = isSetAside;
+
+    /// <summary>The target's mark, added to the storyboard first where it has none.</summary>
+    private static NextStepMark Ensure(Storyboard storyboard, TakeTarget target)
+    {
+        if (Find(storyboard, target) is { } mark)
+        {
+            return mark;
+        }
+
+        mark = new NextStepMark { Target = target };
+        storyboard.NextStepMarks.Add(mark);
+        return mark;
+    }
+
     /// <summary>Drops the marks of targets no longer on the storyboard.</summary>
     public static void Prune(Storyboard storyboard) =>
         storyboard.NextStepMarks.RemoveAll(mark => !TakeTargets.Exists(storyboard, mark.Target));

@@ -22,4 +22,10 @@ public static class PromptFileNames
     /// <summary>A keyframe's start image prompt, such as "keyframe-4-image.txt".</summary>
     public static string ForKeyframeImage(int sequence) =>
         "keyframe-" + sequence.ToString(CultureInfo.InvariantCulture) + "-image.txt";
+
+    /// <summary>
+    /// The prompt of a picture shots are drawn with, named as the take it asks for, such as
+    /// "character-anna-sheet-take-1.txt" for the stem "character-anna-sheet-take-1".
+    /// </summary>
+    public static string ForReference(string stem) => stem + ".txt";
 }

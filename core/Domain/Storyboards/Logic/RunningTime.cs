@@ -33,6 +33,40 @@ public static class RunningTime
     }
 
     /// <summary>
+    /// Reads a length as <see cref="Format"/> writes it, or as plain seconds: "2:40", "1:02:03",
+    /// "0:02.5", "160" or "160.5". Minutes and seconds after a colon run to 59; only the last part
+    /// may have a fraction. False, with 0, where the text is none of these.
+    /// </summary>
+    public static bool TryParse(string text, out double seconds)
+    {
+        seconds = 0;
+        var parts = text.Trim().Split(':');
+        if (parts.Length > 3)
+        {
+            return false;
+        }
+
+        var total = 0.0;
+        for (var index = 0; index < parts.Length; index++)
+        {
+            var part = parts[index].Trim();
+            var isLast = index == parts.Length - 1;
+            // Only digits and, in the last part, one decimal point: no signs, spaces or exponents.
+            if (part.Length == 0 || part.Any(character => !char.IsAsciiDigit(character) && !(isLast && character == '.'))
+                || !double.TryParse(part, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var value)
+                || index > 0 && value >= 60)
+            {
+                return false;
+            }
+
+            total = total * 60 + value;
+        }
+
+        seconds = total;
+        return true;
+    }
+
+    /// <summary>
     /// When the shot starts in the cut: the seconds of every shot before it on the board.
     /// </summary>
     public static double StartOf(Storyboard storyboard, Keyframe keyframe) =>

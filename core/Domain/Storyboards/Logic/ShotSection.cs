@@ -10,6 +10,9 @@ public enum ShotSection
     /// <summary>The start image section, as the shot cards name it.</summary>
     Images = StartImage,
 
+    /// <summary>The start image section, as the next step's drawn shot rows name the place a shot's picture is.</summary>
+    Image = StartImage,
+
     Clip,
     File,
 

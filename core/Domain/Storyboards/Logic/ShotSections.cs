@@ -50,9 +50,10 @@ public static class ShotSections
     };
 
     /// <summary>The section where a need is met.</summary>
-    private static ShotSection SectionOf(KeyframeRequirementKind kind) => kind switch
+    public static ShotSection SectionOf(KeyframeRequirementKind kind) => kind switch
     {
-        KeyframeRequirementKind.StartPrompt or KeyframeRequirementKind.StartImage => ShotSection.StartImage,
+        KeyframeRequirementKind.StartPrompt or KeyframeRequirementKind.StartImage
+            or KeyframeRequirementKind.ReferenceSourceGone => ShotSection.StartImage,
         KeyframeRequirementKind.VideoPrompt or KeyframeRequirementKind.Video => ShotSection.Clip,
         KeyframeRequirementKind.Video2 => ShotSection.File,
         KeyframeRequirementKind.Voice => ShotSection.Story,

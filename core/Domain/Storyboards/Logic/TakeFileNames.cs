@@ -49,9 +49,17 @@ public static class TakeFileNames
     /// when the record holding the target's slot is no longer on the storyboard.
     /// </summary>
     internal static string? NameOf(Storyboard storyboard, TakeTarget target, int number) =>
-        StemOf(storyboard, target) is { } stem
-            ? $"{Folder(target.Kind)}/{stem}-take-{number}{DefaultExtension(target.Kind)}"
+        Stem(storyboard, target, number) is { } stem
+            ? $"{Folder(target.Kind)}/{stem}{DefaultExtension(target.Kind)}"
             : null;
+
+    /// <summary>
+    /// A target's take name with the given number, without its folder and extension, such as
+    /// "character-anna-sheet-take-1", or null when the record holding the target's slot is no longer
+    /// on the storyboard.
+    /// </summary>
+    public static string? Stem(Storyboard storyboard, TakeTarget target, int number) =>
+        StemOf(storyboard, target) is { } stem ? $"{stem}-take-{number}" : null;
 
     /// <summary>
     /// What a target's take names start with: the shot's number and slot, such as "shot-4-clip",

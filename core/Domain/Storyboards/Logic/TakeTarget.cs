@@ -64,4 +64,7 @@ public enum TakeTargetKind
 
     /// <summary>The shot screen's name for <see cref="KeyframeImage"/>: a shot's start image.</summary>
     StartImage = KeyframeImage,
+
+    /// <summary>The next step's name for <see cref="Keyframe"/>: a generated shot's one result, its clip.</summary>
+    ShotImage = Keyframe,
 }
