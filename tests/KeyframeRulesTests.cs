@@ -26,29 +26,33 @@ public sealed class KeyframeRulesTests
     // ── what a shot needs ──
 
     [Fact]
-    public void AGeneratedShotNeedsItsPlaceAndItsPictureWhatItShowsAStartImageAClipAndNarration()
+    public void AGeneratedShotNeedsWhoAndWhereWhatItShowsAStartImageHowItMovesAClipAndNarration()
     {
+        var sheetPicture = Row("characters/dez.png");
         var backdrop = Row("locations/kitchen.png");
         var still = Row("shots/dez.png");
         var clip = Row("clips/dez.mp4");
+        var dez = new CharacterSheet { Name = " Dez ", ReferenceMediaItemID = sheetPicture._id };
         var kitchen = new Location { Name = " Kitchen ", ReferenceMediaItemID = backdrop._id };
-        var storyboard = new Storyboard { Locations = [kitchen] };
+        var storyboard = new Storyboard { CharacterSheets = [dez], Locations = [kitchen] };
         var shot = new Keyframe
         {
-            LocationID = kitchen._id, Prompt = "Dez waves.", ImageMediaItemID = still._id,
-            AssetMediaItemID = clip._id, Narration = "Hello.",
+            Characters = [new KeyframeCharacter(dez._id)], LocationID = kitchen._id, Prompt = "Dez waves.",
+            ImageMediaItemID = still._id, Motion = "Dez turns.", AssetMediaItemID = clip._id, Narration = "Hello.",
         };
 
-        var ready = KeyframeRequirements.Of(storyboard, shot, [backdrop, still, clip]);
+        var ready = KeyframeRequirements.Of(storyboard, shot, [sheetPicture, backdrop, still, clip]);
 
         Assert.Equal(
             [
-                (KeyframeRequirementKind.Location, true), (KeyframeRequirementKind.Reference, true),
-                (KeyframeRequirementKind.StartPrompt, true), (KeyframeRequirementKind.StartImage, true),
+                (KeyframeRequirementKind.WhoIsOnScreen, true), (KeyframeRequirementKind.Character, true),
+                (KeyframeRequirementKind.Location, true), (KeyframeRequirementKind.StartPrompt, true),
+                (KeyframeRequirementKind.StartImage, true), (KeyframeRequirementKind.VideoPrompt, true),
                 (KeyframeRequirementKind.Video, true), (KeyframeRequirementKind.Voice, true),
             ],
             Needs(ready));
-        Assert.Equal(("Kitchen", "Kitchen"), (ready.Requirements[0].SubjectName, ready.Requirements[1].SubjectName));
+        Assert.Equal([(dez._id, "Dez"), (kitchen._id, "Kitchen")],
+            ready.Requirements.Skip(1).Take(2).Select(requirement => (requirement.SubjectID, requirement.SubjectName)));
         Assert.True(ready.IsReady);
         Assert.Null(ready.FirstMissing);
 
@@ -57,18 +61,20 @@ public sealed class KeyframeRulesTests
         var notAClip = Row("clips/dez.png");
         shot.ImageMediaItemID = stillGone._id;
         shot.AssetMediaItemID = notAClip._id;
+        shot.Motion = " ";
         shot.Narration = " ";
 
-        var lacking = KeyframeRequirements.Of(storyboard, shot, [backdrop, stillGone, notAClip]);
+        var lacking = KeyframeRequirements.Of(storyboard, shot, [sheetPicture, backdrop, stillGone, notAClip]);
 
-        Assert.Equal([true, true, true, false, false, false], lacking.Requirements.Select(requirement => requirement.IsMet));
-        Assert.Equal((3, false), (lacking.MetCount, lacking.IsReady));
+        Assert.Equal([true, true, true, true, false, false, false, false], lacking.Requirements.Select(requirement => requirement.IsMet));
+        Assert.Equal((4, false), (lacking.MetCount, lacking.IsReady));
         Assert.Equal("Pick or make the start image", lacking.FirstMissing!.ToMeet);
-        Assert.Equal(["Make or link the clip", "Write the narration"], lacking.Requirements.Skip(4).Select(requirement => requirement.ToMeet));
+        Assert.Equal(["Write how the shot moves", "Make or link the clip", "Write the narration"],
+            lacking.Requirements.Skip(5).Select(requirement => requirement.ToMeet));
     }
 
     [Fact]
-    public void AShotMadeOtherwiseNeedsAStartImageItsOwnFileOfAnyKindAndNarration()
+    public void ASuppliedShotNeedsItsFileOfAnyKindAndNarrationAndAnyOtherAStartImageToo()
     {
         var still = Row("shots/dez.png");
         var supplied = Row("shots/dez-final.png");
@@ -83,34 +89,58 @@ public sealed class KeyframeRulesTests
             [(KeyframeRequirementKind.StartImage, true), (KeyframeRequirementKind.Video2, true), (KeyframeRequirementKind.Voice, true)],
             Needs(ready));
 
+        shot.Making = KeyframeMaking.Supplied;
         shot.AssetMediaItemID = null;
-        Assert.Equal("Link the shot's file", KeyframeRequirements.Of(new Storyboard(), shot, [still]).FirstMissing!.ToMeet);
+        var suppliedShot = KeyframeRequirements.Of(new Storyboard(), shot, [still]);
+
+        Assert.Equal([(KeyframeRequirementKind.Video2, false), (KeyframeRequirementKind.Voice, true)], Needs(suppliedShot));
+        Assert.Equal("Link the shot's file", suppliedShot.FirstMissing!.ToMeet);
     }
 
     [Fact]
-    public void AShotsPlaceNeedsItsViewsPictureAndALinkToAnythingDeletedIsBroken()
+    public void WhoAndWhereAskForEachPictureAndALinkToAnythingDeletedIsBroken()
     {
+        var outfitPicture = Row("characters/dez-coat.png");
+        var coat = new CharacterVariant { Outfit = "Coat", MediaItemID = outfitPicture._id };
+        var dez = new CharacterSheet { Name = "Dez", Variants = [coat] };
         var night = new LocationView { Name = "Night" };
         var kitchen = new Location { Name = "Kitchen", Views = [night] };
-        var storyboard = new Storyboard { Locations = [kitchen] };
-        var inView = new Keyframe { LocationID = kitchen._id, LocationViewID = night._id };
-        var unplaced = new Keyframe();
-        var placeGone = new Keyframe { LocationID = Guid.NewGuid() };
-        var viewGone = new Keyframe { LocationID = kitchen._id, LocationViewID = Guid.NewGuid() };
+        var storyboard = new Storyboard { CharacterSheets = [dez], Locations = [kitchen] };
+        var (goneSheet, goneProp) = (Guid.NewGuid(), Guid.NewGuid());
+        var crowded = new Keyframe
+        {
+            Characters = [new KeyframeCharacter(dez._id), new KeyframeCharacter(dez._id, coat._id), new KeyframeCharacter(goneSheet)],
+            Props = [new KeyframeProp(goneProp)], LocationID = kitchen._id, LocationViewID = night._id,
+        };
 
-        var view = KeyframeRequirements.Of(storyboard, inView, []).Requirements[1];
-        var none = KeyframeRequirements.Of(storyboard, unplaced, []).FirstMissing!;
-        var gone = KeyframeRequirements.Of(storyboard, placeGone, []).FirstMissing!;
-        var deleted = KeyframeRequirements.Of(storyboard, viewGone, []).Requirements[1];
+        var needs = KeyframeRequirements.Of(storyboard, crowded, [outfitPicture]).Requirements.Take(6)
+            .Select(need => (need.Kind, need.SubjectID, need.IsMet, need.IsBrokenLink, need.ToMeet));
 
-        Assert.Equal((KeyframeRequirementKind.Scene, "Night", false, false, "Make or link the image of Kitchen · Night"),
-            (view.Kind, view.SubjectName, view.IsMet, view.IsBrokenLink, view.ToMeet));
-        Assert.Equal((KeyframeRequirementKind.Location, false, "Choose where the shot is set"), (none.Kind, none.IsBrokenLink, none.ToMeet));
-        Assert.Equal((KeyframeRequirementKind.Location, true, "Choose the location again: the one chosen was deleted"),
+        Assert.Equal(
+            [
+                (KeyframeRequirementKind.WhoIsOnScreen, Guid.Empty, true, false, "Say who is on screen"),
+                (KeyframeRequirementKind.Character, dez._id, false, false, "Make or link the sheet for Dez"),
+                (KeyframeRequirementKind.Character, dez._id, true, false, "Make or link the picture of Dez in Coat"),
+                (KeyframeRequirementKind.CharacterLink, goneSheet, false, true, "Take out the character that was deleted"),
+                (KeyframeRequirementKind.PropLink, goneProp, false, true, "Take out the prop that was deleted"),
+                (KeyframeRequirementKind.LocationView, night._id, false, false, "Make or link the image of Kitchen · Night"),
+            ],
+            needs);
+
+        // No one on screen asks for no one's picture; a view that is gone leaves the location's own image to need.
+        crowded.NoOneOnScreen = true;
+        crowded.Props = [];
+        crowded.LocationViewID = Guid.NewGuid();
+        Assert.Equal([(KeyframeRequirementKind.WhoIsOnScreen, true), (KeyframeRequirementKind.Location, false)],
+            Needs(KeyframeRequirements.Of(storyboard, crowded, [])).Take(2));
+
+        var none = KeyframeRequirements.Of(storyboard, new Keyframe(), []);
+        var gone = KeyframeRequirements.Of(storyboard, new Keyframe { LocationID = Guid.NewGuid() }, []).Requirements[1];
+
+        Assert.Equal([(KeyframeRequirementKind.WhoIsOnScreen, false), (KeyframeRequirementKind.NoLocation, false)], Needs(none).Take(2));
+        Assert.Equal((false, "Choose where the shot is set"), (none.Requirements[1].IsBrokenLink, none.Requirements[1].ToMeet));
+        Assert.Equal((KeyframeRequirementKind.NoLocation, true, "Choose the location again: the one chosen was deleted"),
             (gone.Kind, gone.IsBrokenLink, gone.ToMeet));
-        Assert.Equal((KeyframeRequirementKind.Scene, KeyframeRequirements.DeletedViewName, false, true),
-            (deleted.Kind, deleted.SubjectName, deleted.IsMet, deleted.IsBrokenLink));
-        Assert.Equal(5, KeyframeRequirements.Of(storyboard, unplaced, []).Requirements.Count);
     }
 
     [Fact]
@@ -119,11 +149,54 @@ public sealed class KeyframeRulesTests
         var kitchen = new Location { Name = "Kitchen", ReferenceMediaItemID = Guid.NewGuid() };
         var shot = new Keyframe
         {
-            LocationID = kitchen._id, Prompt = "Dez waves.", ImageMediaItemID = Guid.NewGuid(), AssetMediaItemID = Guid.NewGuid(), Narration = "Hello.",
+            NoOneOnScreen = true, LocationID = kitchen._id, Prompt = "Dez waves.", ImageMediaItemID = Guid.NewGuid(),
+            Motion = "Still.", AssetMediaItemID = Guid.NewGuid(), Narration = "Hello.",
         };
 
         Assert.True(KeyframeRequirements.Of(new Storyboard { Locations = [kitchen] }, shot, null).IsReady);
         Assert.False(KeyframeRequirements.Of(new Storyboard { Locations = [kitchen] }, shot, []).IsReady);
+    }
+
+    // ── the shot screen's sections ──
+
+    private static KeyframeReadiness Readiness(KeyframeMaking making, params (KeyframeRequirementKind Kind, bool IsMet)[] needs) => new()
+    {
+        Making = making,
+        Requirements = [.. needs.Select(need => new KeyframeRequirement { Kind = need.Kind, IsMet = need.IsMet, ToMeet = need.Kind.ToString() })],
+    };
+
+    [Fact]
+    public void EachWayOfMakingAShotHasItsSectionsEachMetWhileNothingItHoldsIsMissing()
+    {
+        var generated = Readiness(KeyframeMaking.Generated, (KeyframeRequirementKind.WhoIsOnScreen, true),
+            (KeyframeRequirementKind.NoLocation, false), (KeyframeRequirementKind.StartPrompt, true), (KeyframeRequirementKind.StartImage, true),
+            (KeyframeRequirementKind.VideoPrompt, false), (KeyframeRequirementKind.Video, true), (KeyframeRequirementKind.Voice, true));
+
+        Assert.Equal(
+            [
+                new(ShotSection.WhoAndWhere, false), new(ShotSection.StartImage, true), new ShotSectionState(ShotSection.Clip, false),
+                new(ShotSection.Story, true),
+            ],
+            ShotSections.Of(generated));
+        Assert.Equal([ShotSection.File, ShotSection.Story],
+            ShotSections.Of(Readiness(KeyframeMaking.Supplied)).Select(state => state.Section));
+        Assert.Equal([new(ShotSection.File, false), new(ShotSection.StartImage, true), new ShotSectionState(ShotSection.Story, true)],
+            ShotSections.Of(Readiness(KeyframeMaking.GeminiVideo, (KeyframeRequirementKind.Video2, false))));
+    }
+
+    [Fact]
+    public void AShotOpensOnTheSectionAskedWhereItHasItOtherwiseOnWhatItStillNeeds()
+    {
+        var needsClip = Readiness(KeyframeMaking.Generated, (KeyframeRequirementKind.StartImage, true),
+            (KeyframeRequirementKind.VideoPrompt, true), (KeyframeRequirementKind.Video, false), (KeyframeRequirementKind.Voice, false));
+        var supplied = Readiness(KeyframeMaking.Supplied, (KeyframeRequirementKind.Video2, true), (KeyframeRequirementKind.Voice, false));
+
+        Assert.Equal(ShotSection.Story, ShotSections.Resolve(needsClip, ShotSection.Story));
+        Assert.Equal(ShotSection.Clip, ShotSections.Resolve(needsClip, null));
+        Assert.Equal(ShotSection.Story, ShotSections.Resolve(supplied, ShotSection.WhoAndWhere));
+        Assert.Equal(ShotSection.File, ShotSections.Resolve(Readiness(KeyframeMaking.Supplied), null));
+        Assert.Equal(KeyframeRequirementKind.Video, ShotSections.FirstMissingIn(needsClip, ShotSection.Clip)!.Kind);
+        Assert.Null(ShotSections.FirstMissingIn(needsClip, ShotSection.StartImage));
     }
 
     // ── the running time ──

@@ -428,7 +428,7 @@ public sealed class StoryboardRailTests : WorkspaceHarness
         await Press(cut, $"#{K(shot._id)}open-shot");
         Assert.Equal("Dez waves again", (await Saved()).Keyframes.Single(keyframe => keyframe._id == shot._id).Title);
         await Press(cut, $"#{K(shot._id)}needs");
-        Assert.StartsWith("0 of 5 ready · Choose where the shot is set", cut.Find($"#{K(shot._id)}needs").TextContent);
+        Assert.StartsWith("0 of 7 ready · Say who is on screen", cut.Find($"#{K(shot._id)}needs").TextContent);
         await Press(cut, $"#{K(shot._id)}made-from");
 
         Assert.Equal([(shot._id, null, false), (shot._id, null, true), (shot._id, ShotSection.Images, true)], _shotsShown);

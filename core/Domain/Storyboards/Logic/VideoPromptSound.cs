@@ -14,19 +14,22 @@ public static partial class VideoPromptSound
     {
         var removed = new List<string>();
 
-        var text = SoundPart().Replace(prompt, match =>
-        {
-            removed.AddRange(match.Groups["sounds"].Value
-                .Split([',', ';'], StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries));
-            return "";
-        });
+        // Taken out line by line: lines the removal left empty go; the rest, the blank lines
+        // between blocks among them, keep their order.
+        var lines = prompt.Split('\n')
+            .Select(line => (Before: line, After: SoundPart().Replace(line, match =>
+            {
+                removed.AddRange(match.Groups["sounds"].Value
+                    .Split([',', ';'], StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries));
+                return "";
+            })))
+            .Where(line => line.After.Trim().Length > 0 || line.Before.Trim().Length == 0)
+            .Select(line => MoreSpaces().Replace(line.After, " ").TrimEnd());
 
-        // Lines the removal left empty go; the rest keep their order.
-        var lines = text.Split('\n')
-            .Select(line => MoreSpaces().Replace(line, " ").TrimEnd())
-            .Where(line => line.Trim().Length > 0);
+        // A block the removal emptied leaves one blank line between its neighbours, not two.
+        var text = BlankLines().Replace(string.Join("\n", lines), "\n\n");
 
-        return new SoundSafePrompt(string.Join("\n", lines).Trim(), removed);
+        return new SoundSafePrompt(text.Trim(), removed);
     }
 
     /// <summary>
@@ -46,6 +49,10 @@ public static partial class VideoPromptSound
 
     [GeneratedRegex(@"(?<=\S) {2,}")]
     private static partial Regex MoreSpaces();
+
+    /// <summary>Two blank lines or more in a row.</summary>
+    [GeneratedRegex(@"\n{3,}")]
+    private static partial Regex BlankLines();
 
     /// <summary>A line break, or the space after a sentence's closing mark.</summary>
     [GeneratedRegex(@"\n|(?<=[.!?])\s+")]
