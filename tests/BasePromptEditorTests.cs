@@ -190,11 +190,11 @@ public sealed class BasePromptEditorTests : WorkspaceHarness
         var cut = await Open();
         await cut.Find("#bp-more-toggle").ClickAsync(new());
 
-        cut.Find("#bp-headroom").Input("15");
+        await cut.Find("#bp-headroom").InputAsync(new() { Value = "15" });
         await cut.Find("#bp-headroom").BlurAsync(new());
         Assert.Equal(15, (await Saved()).HeadroomPercent);
 
-        cut.Find("#bp-headroom").Input("12.5");
+        await cut.Find("#bp-headroom").InputAsync(new() { Value = "12.5" });
         Assert.Equal("Headroom is a whole number of percent, 0 or more. 15% is kept.", cut.Find("#bp-headroom-error").TextContent);
         await cut.Find("#bp-headroom").BlurAsync(new());
 

@@ -187,22 +187,22 @@ public sealed class RecordSheetTests : WorkspaceHarness
     public async Task WritesAFixUpPromptForThePictureThenCopiesAndSendsIt()
     {
         var cut = RenderSheet(await AnnaWithSheetPicture());
-        cut.Find($"#{Prefix}fix-up").Click();
+        await cut.Find($"#{Prefix}fix-up").ClickAsync(new());
         Assert.NotNull(cut.Find($"#{FixUpPromptDialog.WaitingID}"));
 
-        cut.Find($"#{FixUpPromptDialog.ExpressionID}").Change(true);
-        cut.Find($"#{FixUpPromptDialog.ExpressionTextID}").Input("a small, tired smile");
+        await cut.Find($"#{FixUpPromptDialog.ExpressionID}").ChangeAsync(new() { Value = true });
+        await cut.Find($"#{FixUpPromptDialog.ExpressionTextID}").InputAsync(new() { Value = "a small, tired smile" });
         var prompt = cut.Find($"#{FixUpPromptDialog.PromptBodyID}").TextContent;
         Assert.StartsWith("Edit the first attached image (character-anna-sheet-take-1.png).\n"
             + "Change only one thing: change anna's expression to a small, tired smile.", prompt);
 
-        cut.Find(".vp-modal-card .vp-copy-button").Click();
-        Assert.Equal(prompt, Copied());
+        await cut.Find(".vp-modal-card .vp-copy-button").ClickAsync(new());
+        cut.WaitForAssertion(() => Assert.Equal(prompt, Copied()));
 
-        cut.Find($"#{FixUpPromptDialog.PromptBodyID}-send").Click();
+        await cut.Find($"#{FixUpPromptDialog.PromptBodyID}-send").ClickAsync(new());
         cut.WaitForAssertion(() => Assert.Equal([prompt], SentPrompts()));
 
-        cut.Find("#vp-fix-close").Click();
+        await cut.Find("#vp-fix-close").ClickAsync(new());
         Assert.Empty(cut.FindAll(".vp-modal-card"));
     }
 
