@@ -4,9 +4,7 @@ using TELTATRO.Data.Core;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
-using TELTATRO.VideoProducerContext.Core.Domain.MediaItems.App;
 using TELTATRO.VideoProducerContext.Core.Domain.MediaItems.Model;
-using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.App;
 using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Model;
 using TELTATRO.VideoProducerContext.Blick.Components.Media;
 using TELTATRO.VideoProducerContext.Blick.Forms;
@@ -161,7 +159,7 @@ public class CharacterVariantRow : BlurCommitEditor
         __builder.AddContent(37, "Prompt");
         __builder.CloseElement();
         __builder.AddMarkupContent(38, "\n                ");
-        __builder.OpenComponent<global::TELTATRO.VideoProducerContext.Blick.Components.Characters.CopyButton>(39);
+        __builder.OpenComponent<global::TELTATRO.VideoProducerContext.Blick.Components.CopyButton>(39);
         // Passed as a function, so the copy takes the prompt as it is at click time, including
         // edits not yet committed.
         __builder.AddComponentParameter(40, "Text", (object)(global::System.Func<string>)(() => Variant.Prompt));
@@ -200,7 +198,7 @@ public class CharacterVariantRow : BlurCommitEditor
         // The dialog is in the tree only while the flag is set, so cancelling or confirming
         // removes it.
         if (_isRemoveOpen) {
-            __builder.OpenComponent<global::TELTATRO.VideoProducerContext.Blick.Components.Characters.ConfirmDialog>(58);
+            __builder.OpenComponent<global::TELTATRO.VideoProducerContext.Blick.Components.ConfirmDialog>(58);
             __builder.AddComponentParameter(59, "Title", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>("Remove the " + OutfitName + " outfit?"));
             __builder.AddComponentParameter(60, "ConfirmLabel", "Remove outfit");
             __builder.AddComponentParameter(61, "IsDestructive", (object)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(true));

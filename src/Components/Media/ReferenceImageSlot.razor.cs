@@ -1,5 +1,3 @@
-using TELTATRO.FilesContext.Blick.Components.Files;
-using TELTATRO.FilesContext.Core.Domain.UploadedFiles.Logic;
 using TELTATRO.VideoProducerContext.Blick.Display;
 using TELTATRO.VideoProducerContext.Blick.Hosting;
 using TELTATRO.VideoProducerContext.Core.Domain.MediaItems.Model;

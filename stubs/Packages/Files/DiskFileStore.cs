@@ -1,7 +1,7 @@
 // Stand-in for TELTATRO.FilesContext.Blick: the files context's service registration, and a file
 // store over one folder on this computer (the files root), in place of the product's own store: it
-// lists, stores and deletes files, tells their paths on this computer, and watches the root for
-// changes made by anyone.
+// lists, stores, copies and deletes files, tells their paths on this computer, and watches the root
+// for changes made by anyone.
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Options;
@@ -92,6 +92,15 @@ public sealed class DiskFileStore : IFileQueries, IFileCommands, IFileChangeSour
         {
             File.Delete(path);
         }
+        return Task.CompletedTask;
+    }
+
+    public Task CopyInto(string relativePath, string relativeFolder, CancellationToken token = default)
+    {
+        var source = FullPath(relativePath);
+        var folder = FullPath(relativeFolder);
+        Directory.CreateDirectory(folder);
+        File.Copy(source, Path.Combine(folder, Path.GetFileName(source)), overwrite: false);
         return Task.CompletedTask;
     }
 

@@ -25,6 +25,12 @@ public interface IFileCommands
 
     /// <summary>Removes the file; a file already gone is no error.</summary>
     Task Delete(string relativePath, CancellationToken token = default);
+
+    /// <summary>
+    /// Copies a file into a folder under the same name, making the folder where it is not there
+    /// yet; a file of that name already in the folder is an error and stays as it was.
+    /// </summary>
+    Task CopyInto(string relativePath, string relativeFolder, CancellationToken token = default);
 }
 
 /// <summary>Tells when what the files root holds changes, whoever changed it.</summary>
