@@ -141,8 +141,12 @@ public sealed class PresentationSaveLoop : IDisposable
 
         Reloaded?.Invoke( taken );
         // Saves the merged copy, so the values the writer kept in a conflict become the stored
-        // ones.
-        await CommitNow( );
+        // ones. With no edit of its own waiting nothing was kept, and a save would only stamp the
+        // copy anew for every other open copy to follow, and they this one, without end.
+        if ( _isDirty )
+        {
+            await CommitNow( );
+        } // if
     } // FollowOutsideChange
 
     public void Dispose( ) => this._debouncer.Dispose( );

@@ -56,6 +56,7 @@ public static class HostStandIns
         services.AddSingleton<IProjectFolderCommands>(p => p.GetRequiredService<ProjectFolderService>());
         services.AddSingleton<IProjectFolderQueries>(p => p.GetRequiredService<ProjectFolderService>());
         services.AddSingleton<IFolderChooser, SettingFolderChooser>();
+        services.AddSingleton<IProjectFileProblemQueries, BinFileProblemReader>();
         services.AddLogging();
         services.AddSingleton<IFileRevealer, LoggingFileRevealer>();
         return services;

@@ -19,3 +19,10 @@ public interface IProjectFolderQueries
 {
     Task<IReadOnlyList<ProjectFolderState>> All();
 }
+
+/// <summary>The project files of a presentation that could not be read, for the presentation page to name.</summary>
+public interface IProjectFileProblemQueries
+{
+    /// <summary>Each of the presentation's files that did not read, and why; none when all read.</summary>
+    Task<IReadOnlyList<ProjectFileProblem>> For(Presentation presentation);
+}
