@@ -31,7 +31,10 @@ public sealed class JsonStoryboardStore : IStoryboardQueries, IStoryboardCommand
         Task.FromResult(_records.All().FirstOrDefault(storyboard =>
             string.Equals(storyboard.BinFolder, binFolder, StringComparison.OrdinalIgnoreCase)));
 
-    /// <summary>Writes the storyboard, unless it was saved elsewhere since this copy was read.</summary>
+    /// <summary>
+    /// Writes the storyboard, unless it was saved elsewhere since this copy was read. A new
+    /// storyboard gets the next friendly ID, and a character without one its name.
+    /// </summary>
     public Task<Storyboard> Save(Storyboard storyboard, CancellationToken token = default)
     {
         lock (_lock)
@@ -39,6 +42,16 @@ public sealed class JsonStoryboardStore : IStoryboardQueries, IStoryboardCommand
             if (_records.ByID(storyboard._id) is { } stored && stored.Version != storyboard.Version)
             {
                 throw new StoryboardChangedException();
+            }
+            if (string.IsNullOrWhiteSpace(storyboard.FriendlyID))
+            {
+                storyboard.FriendlyID = NextFriendlyID();
+            }
+            // A named character gets its name as the friendly ID prompts and captions call it by,
+            // kept from then on.
+            foreach (var sheet in storyboard.CharacterSheets.Where(sheet => string.IsNullOrWhiteSpace(sheet.FriendlyID)))
+            {
+                sheet.FriendlyID = sheet.Name.Trim();
             }
             storyboard.Version++;
             storyboard.DateUpdated = _time.GetUtcNow();
@@ -122,6 +135,16 @@ public sealed class JsonStoryboardStore : IStoryboardQueries, IStoryboardCommand
             }
             return replaced;
         }
+    }
+
+    private string NextFriendlyID()
+    {
+        var highest = _records.All()
+            .Select(storyboard => storyboard.FriendlyID.StartsWith("S-", StringComparison.Ordinal)
+                && int.TryParse(storyboard.FriendlyID.AsSpan(2), out var number) ? number : 0)
+            .DefaultIfEmpty(0)
+            .Max();
+        return $"S-{highest + 1:000}";
     }
 
     private Storyboard Holding(Guid keyframeID) =>
