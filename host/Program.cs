@@ -23,6 +23,9 @@ builder.Services.AddHostStandIns(
 blick.ConfigureServices(builder.Services);
 
 var app = builder.Build();
+// The project folders are read as the host starts, so a presentation opened from one is written
+// back to it from its first save.
+app.Services.GetRequiredService<ProjectFolderService>();
 app.UseAntiforgery();
 app.MapStaticAssets();
 // The files root, at the address the file store gives its files.

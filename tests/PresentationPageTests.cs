@@ -218,6 +218,30 @@ public sealed class PresentationPageTests : WorkspaceHarness
     }
 
     [Fact]
+    public async Task WritesABriefEditBackToAProjectFolderKnownBeforeTheHostStarted()
+    {
+        var storyboard = await Service<IStoryboardCommands>().Save(new Storyboard { Title = "Bolt Garage", BinFolder = "presentations/p-007" });
+        var presentation = new Presentation
+        {
+            FriendlyID = "P-007", FolderName = "p-007", Prospect = "Bolt Garage", StoryboardID = storyboard._id,
+        };
+        var folder = Path.Combine(Root, "projects", "bolt");
+        var file = Path.Combine(folder, ProjectFolderService.FileName);
+        Directory.CreateDirectory(folder);
+        Directory.CreateDirectory(DataFolder);
+        await File.WriteAllTextAsync(file, System.Text.Json.JsonSerializer.Serialize(presentation, JsonRecords<Presentation>.Options));
+        await File.WriteAllTextAsync(Path.Combine(DataFolder, "project-folders.json"), System.Text.Json.JsonSerializer.Serialize(new[] { folder }));
+        // As the host starts, before any page lists the folders.
+        Service<ProjectFolderService>();
+        var page = Open(presentation._id);
+        await Tab(page, "brief");
+
+        await Type(page, "#vp-brief-audience", "Van drivers");
+
+        Assert.Contains("Van drivers", await File.ReadAllTextAsync(file));
+    }
+
+    [Fact]
     public void SaysAnUnknownPresentationWasNotFound()
     {
         var page = Open(Guid.NewGuid());

@@ -167,6 +167,24 @@ public sealed class PresentationsPageTests : BunitContext
     }
 
     [Fact]
+    public void AFolderOpenedWithConflictMarkersStaysAsACardThatOpensOnTryAgainOnceMerged()
+    {
+        var presentation = new Presentation { FriendlyID = "P-010", FolderName = "p-010", Prospect = "Elm Dental" };
+        var path = FolderWith("elm", "<<<<<<< HEAD\n{}\n=======\n{}\n>>>>>>> theirs");
+        Host();
+        var cut = Render<PresentationsPage>();
+        cut.WaitForElement("#vp-open-project-folder").Click();
+        cut.Find("#vp-open-project-path").Input(path);
+        cut.Find("#vp-open-project-form").Submit();
+        cut.WaitForAssertion(() => Assert.Contains(ProjectFolders.MergeConflictLine, cut.Find("#vp-project-folder-0").TextContent));
+
+        File.WriteAllText(Path.Combine(path, ProjectFolderService.FileName), JsonOf(presentation));
+        cut.FindAll("button").Single(button => button.TextContent == "Try again").Click();
+
+        cut.WaitForAssertion(() => Assert.Contains("Elm Dental", cut.Find("a.vp-presentation-card").TextContent));
+    }
+
+    [Fact]
     public void OpensAReadableFolderAtItsPresentation()
     {
         var presentation = new Presentation { FriendlyID = "P-007", FolderName = "p-007", Prospect = "Bolt Garage" };

@@ -20,7 +20,7 @@ public sealed class ProjectFolderService : IProjectFolderCommands, IProjectFolde
     private readonly JsonPresentationStore _store;
     private readonly string _listFile;
     private readonly SemaphoreSlim _queue = new(1, 1);
-    private List<ProjectFolderState>? _states;
+    private List<ProjectFolderState> _states;
 
     public ProjectFolderService(JsonPresentationStore store, IOptions<HostDataOptions> options)
     {
@@ -28,17 +28,14 @@ public sealed class ProjectFolderService : IProjectFolderCommands, IProjectFolde
         var dataFolder = Path.GetFullPath(options.Value.DataFolder);
         Directory.CreateDirectory(dataFolder);
         _listFile = Path.Combine(dataFolder, "project-folders.json");
+        // The known folders are read at once, so a presentation opened from one is written back
+        // to it from its first save, whether or not the list has been shown since the host started.
+        _states = ReadAll(KnownNow());
         _store.Saved += WriteBack;
     }
 
-    public async Task<IReadOnlyList<ProjectFolderState>> All()
-    {
-        if (_states is null)
-        {
-            await Recheck();
-        }
-        return [.. _states!];
-    }
+    public Task<IReadOnlyList<ProjectFolderState>> All() =>
+        Task.FromResult<IReadOnlyList<ProjectFolderState>>([.. _states]);
 
     public Task<Presentation> Create(Presentation presentation, string projectFolder) => Locked(async () =>
     {
@@ -74,7 +71,7 @@ public sealed class ProjectFolderService : IProjectFolderCommands, IProjectFolde
             return new ProjectFolderState { Path = path, Status = ProjectFolderStatus.NotFound };
         }
         var known = await Known();
-        var state = Read(path, id => _states?.FirstOrDefault(other => other.PresentationID == id
+        var state = Read(path, id => _states.FirstOrDefault(other => other.PresentationID == id
             && other.Status == ProjectFolderStatus.Loaded && !SamePath(other.Path, path)));
         switch (state.Status)
         {
@@ -84,6 +81,9 @@ public sealed class ProjectFolderService : IProjectFolderCommands, IProjectFolde
             case ProjectFolderStatus.AlreadyOpen:
                 state.Status = ProjectFolderStatus.StorageUnavailable;
                 return state;
+            // A presentation.json that did not read is still a project folder: it stays on the
+            // list, where its card offers Try again once the file is mended.
+            case ProjectFolderStatus.ReadingFailure:
             case ProjectFolderStatus.Loaded:
                 if (!known.Any(other => SamePath(other, path)))
                 {
@@ -99,25 +99,15 @@ public sealed class ProjectFolderService : IProjectFolderCommands, IProjectFolde
     {
         var known = await Known();
         await Save([.. known.Where(other => !SamePath(other, path))]);
-        var state = _states?.FirstOrDefault(other => SamePath(other.Path, path));
-        _states?.RemoveAll(other => SamePath(other.Path, path));
+        var state = _states.FirstOrDefault(other => SamePath(other.Path, path));
+        _states.RemoveAll(other => SamePath(other.Path, path));
         if (state?.PresentationID is { } presentationID)
         {
             await _store.Delete(presentationID);
         }
     });
 
-    public Task Recheck() => Locked(async () =>
-    {
-        var known = await Known();
-        var states = new List<ProjectFolderState>();
-        foreach (var path in known)
-        {
-            states.Add(Read(path, id => states.FirstOrDefault(other => other.PresentationID == id
-                && other.Status == ProjectFolderStatus.Loaded)));
-        }
-        _states = states;
-    });
+    public Task Recheck() => Locked(async () => _states = ReadAll(await Known()));
 
     public void Dispose() => _store.Saved -= WriteBack;
 
@@ -171,7 +161,7 @@ public sealed class ProjectFolderService : IProjectFolderCommands, IProjectFolde
     /// <summary>Writes a saved presentation back to the folder that holds it.</summary>
     private void WriteBack(Presentation presentation)
     {
-        var state = _states?.FirstOrDefault(other => other.PresentationID == presentation._id
+        var state = _states.FirstOrDefault(other => other.PresentationID == presentation._id
             && other.Status == ProjectFolderStatus.Loaded);
         var path = state?.Path;
         if (path is null || !Directory.Exists(path))
@@ -188,7 +178,6 @@ public sealed class ProjectFolderService : IProjectFolderCommands, IProjectFolde
 
     private void SetState(string path, ProjectFolderState state)
     {
-        _states ??= [];
         _states.RemoveAll(other => SamePath(other.Path, path));
         _states.Add(state);
     }
@@ -197,6 +186,21 @@ public sealed class ProjectFolderService : IProjectFolderCommands, IProjectFolde
         File.Exists(_listFile)
             ? JsonSerializer.Deserialize<List<string>>(await File.ReadAllTextAsync(_listFile)) ?? []
             : [];
+
+    private List<string> KnownNow() =>
+        File.Exists(_listFile) ? JsonSerializer.Deserialize<List<string>>(File.ReadAllText(_listFile)) ?? [] : [];
+
+    /// <summary>What each known folder holds now; of two holding one presentation, the first keeps it.</summary>
+    private List<ProjectFolderState> ReadAll(List<string> known)
+    {
+        var states = new List<ProjectFolderState>();
+        foreach (var path in known)
+        {
+            states.Add(Read(path, id => states.FirstOrDefault(other => other.PresentationID == id
+                && other.Status == ProjectFolderStatus.Loaded)));
+        }
+        return states;
+    }
 
     private Task Save(List<string> known) =>
         File.WriteAllTextAsync(_listFile, JsonSerializer.Serialize(known));
