@@ -142,4 +142,16 @@ public sealed class PictureStampsTests
         Assert.Equal("Chrome, green shade", Lamp.PictureStamp.Texts.Single(text => text.Field == "look").Text);
         Assert.Equal(("Screen", Now), (Lamp.PictureStamp.StampedBy, Lamp.PictureStamp.StampedAt));
     }
+
+    [Fact]
+    public void LinkingATakeToItsSlotStampsTheRecordInTheSameChange()
+    {
+        var picture = Picture("prop-lamp-take-1.png");
+
+        TakeTargets.SetLinked(_storyboard, new TakeTarget(TakeTargetKind.Prop, Lamp._id), picture._id);
+
+        Assert.Equal(picture._id, Lamp.PictureStamp!.MediaItemID);
+        Lamp.Look = "Chrome, green shade";
+        Assert.Equal("look", Assert.Single(PictureStamps.ChangeOf(LampRecord)!.Fields).Field);
+    }
 }

@@ -147,8 +147,9 @@ public sealed class TakeBlockTests : WorkspaceHarness
         cut.Find($"#{Takes}-wrong").Input("her hair is shoulder-length");
         cut.Find($"#{Takes}-show-prompt").Click();
 
-        const string retry = "Three panels of Anna, front, side and back.\n\n"
-                             + "What was wrong with earlier takes, to get right this time:\n- her hair is shoulder-length";
+        // The prompt comes back as Anna's sheet composes it now, not as an earlier prompt stored.
+        var retry = CharacterSheetPromptComposer.ComposeMain(Storyboard, _anna, null, null, null) + "\n\n"
+                    + "What was wrong with earlier takes, to get right this time:\n- her hair is shoulder-length";
         cut.WaitForAssertion(() => Assert.Equal(retry, cut.Find($"#{Takes}-prompt").TextContent));
         Assert.Equal(new MediaTake(Target, 1, "her hair is shoulder-length", null), (await Row(image._id)).Take);
         Module.Setup<bool>("copyText", retry).SetResult(true);

@@ -149,11 +149,19 @@ export function modalFocus(card) {
     (first ?? card)?.focus();
 }
 
-/** Forgets a closed modal window. */
+/**
+ * Forgets a closed modal window. Focus that went with the window goes back to the control that
+ * opened it, while that control is still on the page.
+ */
 export function modalUnregister(id) {
     const index = modals.findIndex(modal => modal.id === id);
     if (index >= 0) {
-        modals.splice(index, 1);
+        const [{ card, opener }] = modals.splice(index, 1);
+        const active = document.activeElement;
+        if (opener?.isConnected && !card?.contains(opener)
+            && (!active || active === document.body || !active.isConnected || card?.contains(active))) {
+            opener.focus();
+        }
     }
     if (modals.length === 0) {
         document.removeEventListener('keydown', onModalKey);

@@ -13,25 +13,36 @@ public sealed record TakePrompt(string Title, string Text, IReadOnlyList<ImagePr
 public static class TakePrompts
 {
     /// <summary>
-    /// The step's prompt as its record stores it, with the project's extra lines and what was wrong
-    /// with the step's earlier takes added, and the storyboard's style reference to send with it
-    /// where its file is on disk. A shot's clip instead takes its video prompt as the shot
-    /// composes it, with its frames named and its sound wording taken out. Null where the record
-    /// is gone, stores no prompt, or the step is not made from one, such as a shot's supplied file.
+    /// The step's prompt with what was wrong with the step's earlier takes added, and the images to
+    /// send with it where their files are on disk. A character, an outfit, a location, a view, a
+    /// prop or a state gives its prompt as its record's prompt area composes it, with the same
+    /// images; a shot's start image gives the prompt the shot stores, with the project's extra
+    /// lines and the style reference; a shot's clip gives its video prompt as the shot composes
+    /// it, with its frames named and its sound wording taken out. Null where the record is gone,
+    /// has no prompt, or the step is not made from one, such as a shot's supplied file.
     /// </summary>
     public static TakePrompt? For(Storyboard storyboard, TakeTarget target, IEnumerable<MediaItem> rows,
         IReadOnlyList<string>? extraPromptLines)
     {
-        if (!TakeTargets.Exists(storyboard, target) || Stored(storyboard, target) is not { } stored
-            || string.IsNullOrWhiteSpace(stored.Prompt))
+        if (!TakeTargets.Exists(storyboard, target))
+        {
+            return null;
+        }
+
+        var rowList = rows.ToList();
+        var takes = rowList.Where(row => row.Take?.Target == target);
+
+        if (Composed(storyboard, target, rowList, extraPromptLines) is { } composedPrompt)
+        {
+            return composedPrompt with { Text = TakeLessons.Append(composedPrompt.Text, takes) };
+        }
+
+        if (Stored(storyboard, target) is not { } stored || string.IsNullOrWhiteSpace(stored.Prompt))
         {
             return null;
         }
 
         var (title, prompt) = stored;
-
-        var rowList = rows.ToList();
-        var takes = rowList.Where(row => row.Take?.Target == target);
 
         if (target.Kind is TakeTargetKind.Keyframe)
         {
@@ -56,6 +67,85 @@ public static class TakePrompts
 
         return new TakePrompt(title, text, references);
     }
+
+    /// <summary>
+    /// The prompt of a character, an outfit, a location, a view, a prop or a state as its record's
+    /// prompt area composes it, with the images that area sends; null for a shot's step.
+    /// </summary>
+    private static TakePrompt? Composed(Storyboard storyboard, TakeTarget target, List<MediaItem> rows,
+        IReadOnlyList<string>? extraPromptLines)
+    {
+        var id = target.SubjectID;
+        var style = ImagePromptReferences.OnDisk(rows, storyboard.BasePrompt.StyleReferenceMediaItemID, "style reference");
+        var styleName = NameOf(style);
+
+        switch (target.Kind)
+        {
+            case TakeTargetKind.Character:
+                var sheet = storyboard.CharacterSheets.First(candidate => candidate._id == id);
+                var title = Stored(storyboard, target)!.Value.Title;
+                if (SheetSourceChoice.Saved(storyboard, sheet, rows) is { } source)
+                {
+                    var redraw = SheetRedrawComposer.Compose(storyboard, sheet, source, rows, extraPromptLines);
+                    return new TakePrompt(title, redraw.Text, ImagePromptReferences.Of(rows, redraw.Attachments
+                        .Select(attachment => attachment.Kind == PromptAttachmentKind.Image
+                            ? attachment with { Label = "sheet to redraw" } : attachment)));
+                }
+                var starter = ImagePromptReferences.OnDisk(rows, sheet.StarterMediaItemID, "starter image");
+                return new TakePrompt(title,
+                    CharacterSheetPromptComposer.ComposeMain(storyboard, sheet,
+                        styleName is null ? null : [styleName], NameOf(starter), extraPromptLines),
+                    Present(starter, style));
+
+            case TakeTargetKind.Place:
+                var location = storyboard.Locations.First(candidate => candidate._id == id);
+                return new TakePrompt(Stored(storyboard, target)!.Value.Title,
+                    LocationPrompt.ForBackdrop(storyboard, location, styleName, extraPromptLines), Present(style));
+
+            case TakeTargetKind.Thing:
+                var prop = storyboard.Props.First(candidate => candidate._id == id);
+                return new TakePrompt(Stored(storyboard, target)!.Value.Title,
+                    PropPromptComposer.ComposeMain(storyboard, prop, styleName, extraPromptLines), Present(style));
+
+            case TakeTargetKind.Picture:
+                var pictureTitle = Stored(storyboard, target)!.Value.Title;
+                if (storyboard.CharacterSheets.FirstOrDefault(owner => owner.Variants.Any(variant => variant._id == id)) is { } wearer)
+                {
+                    var mainSheet = ImagePromptReferences.OnDisk(rows, wearer.ReferenceMediaItemID, "main sheet");
+                    return new TakePrompt(pictureTitle,
+                        CharacterSheetPromptComposer.ComposeOutfit(storyboard, wearer, wearer.Variants.First(variant => variant._id == id),
+                            NameOf(mainSheet) is { } mainName ? [mainName] : null, extraPromptLines),
+                        Present(mainSheet));
+                }
+                if (storyboard.Locations.FirstOrDefault(place => place.Views.Any(view => view._id == id)) is { } place)
+                {
+                    var main = LocationPrompt.MainImageToAttach(place) is { } attached
+                        ? ImagePromptReferences.OnDisk(rows, attached.MediaItemID, attached.Label)
+                        : null;
+                    return new TakePrompt(pictureTitle,
+                        LocationPrompt.ForView(storyboard, place, place.Views.First(view => view._id == id),
+                            NameOf(main), styleName, extraPromptLines),
+                        Present(main, style));
+                }
+                var thing = TakeTargets.OwnerOfState(storyboard, id)!;
+                var mainImage = ImagePromptReferences.OnDisk(rows, thing.ReferenceMediaItemID, PropLabels.Of(thing));
+                return new TakePrompt(pictureTitle,
+                    PropPromptComposer.ComposeState(storyboard, thing, TakeTargets.FindState(storyboard, id)!,
+                        NameOf(mainImage), styleName, extraPromptLines),
+                    Present(mainImage, style));
+
+            default:
+                return null;
+        }
+    }
+
+    /// <summary>An image to send as the prompt names it: its file name and the part it plays.</summary>
+    private static ReferenceImageName? NameOf(ImagePromptReference? reference) =>
+        reference is null ? null : new ReferenceImageName(reference.RelativePath[(reference.RelativePath.LastIndexOf('/') + 1)..], reference.Label);
+
+    /// <summary>The images whose files are on disk, in order.</summary>
+    private static IReadOnlyList<ImagePromptReference> Present(params ImagePromptReference?[] references) =>
+        references.OfType<ImagePromptReference>().ToList();
 
     /// <summary>The step's heading and the prompt its record stores; null for a step with no prompt of its own.</summary>
     private static (string Title, string Prompt)? Stored(Storyboard storyboard, TakeTarget target)

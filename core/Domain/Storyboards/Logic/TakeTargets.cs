@@ -13,9 +13,19 @@ public static class TakeTargets
     public static Guid? LinkedMediaID(Storyboard storyboard, TakeTarget target) =>
         SlotOf(storyboard, target)?.Get();
 
-    /// <summary>Points the target's slot at a row, or empties it with null. A target that is gone changes nothing.</summary>
-    public static void SetLinked(Storyboard storyboard, TakeTarget target, Guid? mediaID) =>
+    /// <summary>
+    /// Points the target's slot at a row, or empties it with null. A target that is gone changes
+    /// nothing. A linked picture is stamped on its record in the same change, so the save that
+    /// links it also keeps the texts it was made from (<see cref="PictureStamps.StampLinked"/>).
+    /// </summary>
+    public static void SetLinked(Storyboard storyboard, TakeTarget target, Guid? mediaID)
+    {
         SlotOf(storyboard, target)?.Set(mediaID);
+        if (mediaID is { } linkedID)
+        {
+            PictureStamps.StampLinked(storyboard, linkedID);
+        }
+    }
 
     /// <summary>The prop that has the state with this ID, if any.</summary>
     public static Prop? OwnerOfState(Storyboard storyboard, Guid stateID) =>

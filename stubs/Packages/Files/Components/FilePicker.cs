@@ -41,12 +41,34 @@ public sealed class FilePicker : ComponentBase
     private IReadOnlyList<FileEntry> _entries = [];
     private readonly List<FileEntry> _picked = [];
 
-    private string Listed => string.Join('/', new[] { RootFolder, Folder }.Where(part => part.Length > 0));
+    // The folder listed now, under RootFolder: Folder until the person goes up from it.
+    private string? _folder;
+    private string? _givenFolder;
+
+    private string Listed => string.Join('/', new[] { RootFolder, _folder ?? Folder }.Where(part => part.Length > 0));
 
     protected override async Task OnParametersSetAsync()
     {
+        if (_givenFolder != Folder)
+        {
+            _givenFolder = Folder;
+            _folder = Folder;
+        }
+        await List();
+    }
+
+    private async Task List()
+    {
         _entries = [.. (await Files.ListRecursive(Listed)).OrderBy(entry => entry.RelativePath, StringComparer.OrdinalIgnoreCase)];
         _picked.RemoveAll(entry => !_entries.Contains(entry));
+    }
+
+    /// <summary>Lists the folder above the one listed, never above <see cref="RootFolder"/>.</summary>
+    private Task Up()
+    {
+        var folder = _folder ?? "";
+        _folder = folder.Contains('/') ? folder[..folder.LastIndexOf('/')] : "";
+        return List();
     }
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
@@ -61,6 +83,17 @@ public sealed class FilePicker : ComponentBase
         builder.AddContent(7, Title);
         builder.CloseElement();
         builder.AddContent(8, HeaderContent?.Invoke(Listed));
+        if (!string.IsNullOrEmpty(_folder))
+        {
+            builder.OpenRegion(36);
+            builder.OpenElement(0, "button");
+            builder.AddAttribute(1, "type", "button");
+            builder.AddAttribute(2, "class", "files-picker-up");
+            builder.AddAttribute(3, "onclick", EventCallback.Factory.Create(this, Up));
+            builder.AddContent(4, "Up one folder");
+            builder.CloseElement();
+            builder.CloseRegion();
+        }
         if (_entries.Count == 0)
         {
             builder.OpenElement(9, "p");
