@@ -1,4 +1,5 @@
 using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Model;
+using static TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Logic.PromptSentences;
 
 namespace TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Logic;
 
@@ -36,15 +37,7 @@ public static class BasePromptComposer
         return string.Join("\n\n", blocks.Where(block => block.Length > 0));
     }
 
-    /// <summary>The field as a labelled sentence, such as "Mood: calm."; empty where the field is blank.</summary>
-    private static string Labelled(string label, string? text) =>
-        string.IsNullOrWhiteSpace(text) ? "" : label + ": " + EndSentence(text.Trim());
-
     /// <summary>The non-empty lines, one to a line.</summary>
     private static string Lines(params string[] lines) =>
         string.Join("\n", lines.Where(line => line.Length > 0));
-
-    /// <summary>The writer's words as a sentence: a full stop added where they end without one.</summary>
-    private static string EndSentence(string words) =>
-        words.EndsWith('.') || words.EndsWith('!') || words.EndsWith('?') ? words : words + ".";
 }

@@ -1,4 +1,6 @@
+using TELTATRO.VideoProducerContext.Core.Domain.MediaItems.Model;
 using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Model;
+using static TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Logic.PromptSentences;
 
 namespace TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Logic;
 
@@ -108,7 +110,36 @@ public static class CharacterSheetPromptComposer
     private static string Lines(IEnumerable<string> lines) =>
         string.Join("\n", lines.Where(line => line.Length > 0));
 
-    /// <summary>The writer's words as a sentence: a full stop added where they end without one.</summary>
-    internal static string EndSentence(string words) =>
-        words.EndsWith('.') || words.EndsWith('!') || words.EndsWith('?') ? words : words + ".";
+    /// <summary>The Look and the accent that give a new character drawn after another's image, one to a line.</summary>
+    internal static string NewCharacter(CharacterSheet sheet)
+    {
+        var person = new List<string>();
+        if (!string.IsNullOrWhiteSpace(sheet.Look))
+        {
+            person.Add("The new character: " + EndSentence(sheet.Look.Trim()));
+        }
+        if (CharacterAccentSentence.Of(sheet.Accent, "The new character") is { } accent)
+        {
+            person.Add(accent);
+        }
+        return string.Join("\n", person);
+    }
+
+    /// <summary>
+    /// Attaches the style reference where the Base prompt has a house style to go with it, and
+    /// answers the line that points at it while its file is on disk; otherwise "".
+    /// </summary>
+    internal static string StyleReferenceLine(Storyboard storyboard, IReadOnlyCollection<MediaItem> rows,
+        List<PromptAttachment> attachments)
+    {
+        if (!IsStyled(storyboard.BasePrompt) || storyboard.BasePrompt.StyleReferenceMediaItemID is not { } styleID)
+        {
+            return "";
+        }
+        var reference = FixUpPromptComposer.Attachment(rows, styleID, "style reference",
+            PromptAttachmentKind.BaseReferenceImage, storyboard._id);
+        attachments.Add(reference);
+        // The prompt only points at a reference that goes with it.
+        return reference.IsOnDisk ? $"Match the drawing style of the attached style reference ({reference.FileName})." : "";
+    }
 }

@@ -1,5 +1,6 @@
 using System.Globalization;
 using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Model;
+using static TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Logic.PromptSentences;
 
 namespace TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Logic;
 
@@ -45,12 +46,4 @@ public static class ClipPromptComposer
     /// <summary>Seconds as the prompt says them, such as "2.5 seconds" or "1 second".</summary>
     private static string SecondsText(double seconds) =>
         seconds.ToString("0.##", CultureInfo.InvariantCulture) + (seconds == 1 ? " second" : " seconds");
-
-    /// <summary>The field as a labelled sentence, such as "Motion: leaves drift."; empty where the field is blank.</summary>
-    private static string Labelled(string label, string? text) =>
-        string.IsNullOrWhiteSpace(text) ? "" : label + ": " + EndSentence(text.Trim());
-
-    /// <summary>The writer's words as a sentence: a full stop added where they end without one.</summary>
-    private static string EndSentence(string words) =>
-        words.EndsWith('.') || words.EndsWith('!') || words.EndsWith('?') ? words : words + ".";
 }

@@ -1,5 +1,6 @@
 using TELTATRO.VideoProducerContext.Core.Domain.MediaItems.Model;
 using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Model;
+using static TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Logic.PromptSentences;
 
 namespace TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Logic;
 
@@ -125,8 +126,4 @@ public static class FixUpPromptComposer
             IsOnDisk = row is { IsMissing: false },
         };
     }
-
-    /// <summary>The writer's words as a sentence: a full stop added where they end without one.</summary>
-    private static string EndSentence(string words) =>
-        words.EndsWith('.') || words.EndsWith('!') || words.EndsWith('?') ? words : words + ".";
 }

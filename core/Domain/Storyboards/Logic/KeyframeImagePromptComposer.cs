@@ -100,7 +100,7 @@ public static class KeyframeImagePromptComposer
 
             if (!string.IsNullOrWhiteSpace(prop.Never))
             {
-                nevers.Add($"Never show of the {prop.Name.Trim()}: " + CharacterSheetPromptComposer.EndSentence(prop.Never.Trim()));
+                nevers.Add($"Never show of the {prop.Name.Trim()}: " + PromptSentences.EndSentence(prop.Never.Trim()));
             }
         }
 

@@ -1,4 +1,5 @@
 using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Model;
+using static TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Logic.PromptSentences;
 
 namespace TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Logic;
 
@@ -152,8 +153,4 @@ public static class LocationPrompt
     /// <summary>The non-empty lines, one to a line.</summary>
     private static string Lines(params string[] lines) =>
         string.Join("\n", lines.Where(line => line.Length > 0));
-
-    /// <summary>The writer's words as a sentence: a full stop added where they end without one.</summary>
-    private static string EndSentence(string words) =>
-        words.EndsWith('.') || words.EndsWith('!') || words.EndsWith('?') ? words : words + ".";
 }

@@ -64,7 +64,7 @@ public static class SheetRedrawComposer
         var owner = storyboard.CharacterSheets.FirstOrDefault(candidate => candidate._id == source.CharacterSheetID);
         var ownerName = owner is null || string.IsNullOrWhiteSpace(owner.Name) ? "Unnamed character" : owner.Name.Trim();
 
-        var guide = Attachment(rowList, source.MediaItemID, ownerName + "'s sheet", PromptAttachmentKind.Image,
+        var guide = FixUpPromptComposer.Attachment(rowList, source.MediaItemID, ownerName + "'s sheet", PromptAttachmentKind.Image,
             source.CharacterSheetID);
         var attachments = new List<PromptAttachment> { guide };
 
@@ -79,51 +79,12 @@ public static class SheetRedrawComposer
             "Do not copy the person in it: give the new character their own face, hair, build, clothes and colours.",
         };
 
-        var person = new List<string>();
-        if (!string.IsNullOrWhiteSpace(sheet.Look))
-        {
-            person.Add("The new character: " + CharacterSheetPromptComposer.EndSentence(sheet.Look.Trim()));
-        }
-        if (CharacterAccentSentence.Of(sheet.Accent, "The new character") is { } accent)
-        {
-            person.Add(accent);
-        }
-
-        var style = "";
-        if (CharacterSheetPromptComposer.IsStyled(storyboard.BasePrompt)
-            && storyboard.BasePrompt.StyleReferenceMediaItemID is { } styleID)
-        {
-            var reference = Attachment(rowList, styleID, "style reference", PromptAttachmentKind.BaseReferenceImage,
-                storyboard._id);
-            attachments.Add(reference);
-            // The prompt only points at a reference that goes with it.
-            if (reference.IsOnDisk)
-            {
-                style = $"Match the drawing style of the attached style reference ({reference.FileName}).";
-            }
-        }
+        var person = CharacterSheetPromptComposer.NewCharacter(sheet);
+        var style = CharacterSheetPromptComposer.StyleReferenceLine(storyboard, rowList, attachments);
 
         var text = CharacterSheetPromptComposer.Join(storyboard,
-            [string.Join("\n", redraw), string.Join("\n", person), style], extraPromptLines);
+            [string.Join("\n", redraw), person, style], extraPromptLines);
 
         return new SheetRedrawPrompt(text, attachments);
-    }
-
-    /// <summary>
-    /// An image to attach, by its media row: its file name where the row is known, and whether the
-    /// file is on disk to attach.
-    /// </summary>
-    private static PromptAttachment Attachment(IReadOnlyCollection<MediaItem> rows, Guid mediaItemID, string label,
-        PromptAttachmentKind kind, Guid subjectID)
-    {
-        var row = rows.FirstOrDefault(candidate => candidate._id == mediaItemID);
-
-        return new PromptAttachment(mediaItemID, label)
-        {
-            Kind = kind,
-            SubjectID = subjectID,
-            FileName = row is null ? "" : ReferenceImageFiles.NameOf(row),
-            IsOnDisk = row is { IsMissing: false },
-        };
     }
 }

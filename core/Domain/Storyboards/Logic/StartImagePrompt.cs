@@ -95,7 +95,7 @@ public sealed record StartImagePrompt(StartImagePromptKind Kind, FixUpPrompt? Fr
         var lines = new List<string>
         {
             $"Edit the first attached image ({source.FileName}).",
-            "Change only this: " + CharacterSheetPromptComposer.EndSentence(change),
+            "Change only this: " + PromptSentences.EndSentence(change),
             "Keep everything else exactly as it is: the camera, the framing, the lighting, the room and where the people are.",
         };
 
@@ -111,7 +111,7 @@ public sealed record StartImagePrompt(StartImagePromptKind Kind, FixUpPrompt? Fr
 
         if (!string.IsNullOrWhiteSpace(storyboard.BasePrompt.Style))
         {
-            lines.Add("Style: " + CharacterSheetPromptComposer.EndSentence(storyboard.BasePrompt.Style.Trim()));
+            lines.Add("Style: " + PromptSentences.EndSentence(storyboard.BasePrompt.Style.Trim()));
         }
 
         return new StartImagePrompt(StartImagePromptKind.Composed,

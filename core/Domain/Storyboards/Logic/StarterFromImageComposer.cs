@@ -73,32 +73,11 @@ public static class StarterFromImageComposer
             "One picture of the new character alone: full body from the front, standing, on a plain gray background. No text or labels.",
         };
 
-        var person = new List<string>();
-        if (!string.IsNullOrWhiteSpace(sheet.Look))
-        {
-            person.Add("The new character: " + CharacterSheetPromptComposer.EndSentence(sheet.Look.Trim()));
-        }
-        if (CharacterAccentSentence.Of(sheet.Accent, "The new character") is { } accent)
-        {
-            person.Add(accent);
-        }
-
-        var style = "";
-        if (CharacterSheetPromptComposer.IsStyled(storyboard.BasePrompt)
-            && storyboard.BasePrompt.StyleReferenceMediaItemID is { } styleID)
-        {
-            var reference = FixUpPromptComposer.Attachment(rowList, styleID, "style reference",
-                PromptAttachmentKind.BaseReferenceImage, storyboard._id);
-            attachments.Add(reference);
-            // The prompt only points at a reference that goes with it.
-            if (reference.IsOnDisk)
-            {
-                style = $"Match the drawing style of the attached style reference ({reference.FileName}).";
-            }
-        }
+        var person = CharacterSheetPromptComposer.NewCharacter(sheet);
+        var style = CharacterSheetPromptComposer.StyleReferenceLine(storyboard, rowList, attachments);
 
         var text = CharacterSheetPromptComposer.Join(storyboard,
-            [string.Join("\n", draw), string.Join("\n", person), style], null);
+            [string.Join("\n", draw), person, style], null);
 
         return new SheetRedrawPrompt(text, attachments);
     }
