@@ -35,13 +35,13 @@ public sealed class PictureStampsTests
     private static MediaItem Picture(string name) => new() { RelativePath = "p/generated/" + name, Kind = FileKind.Image };
 
     /// <summary>
-    /// Links a picture to the lamp's slot as the link and pick paths do: the slot is written, then
-    /// the picture's style stamp is asked for.
+    /// Links a picture to the lamp's slot as the link and pick paths do: the slot is written and the
+    /// records showing the picture are stamped in the same change.
     /// </summary>
     private void Link(MediaItem picture)
     {
         Lamp.ReferenceMediaItemID = picture._id;
-        StyleStamps.For(picture, _storyboard);
+        PictureStamps.StampLinked(_storyboard, picture._id);
     }
 
     [Fact]

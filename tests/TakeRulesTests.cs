@@ -184,7 +184,25 @@ public sealed class TakeRulesTests : WorkspaceHarness
         await Linker().Link(new TakeTarget(TakeTargetKind.KeyframeImage, Shot._id), row);
 
         Assert.Equal(row._id, (await Saved()).Keyframes.Single().ImageMediaItemID);
+        Assert.Equal("Anna waves.", (await Saved()).Keyframes.Single().PictureStamp?.Texts.Single().Text);
         Assert.Equal(1, (await Row(row._id)).Take?.Number);
+    }
+
+    [Fact]
+    public async Task AShotMadeFromAnothersFrameTriesAgainWithItsFramePromptAndWithNoneWhileThatWaits()
+    {
+        var source = Shot;
+        source.ImageMediaItemID = (await AddFile("generated/start.png"))._id;
+        var next = new Keyframe { Sequence = 5, DurationSeconds = 5, Prompt = "Anna sits.", MadeFromKeyframeID = source._id };
+        Storyboard.Keyframes.Add(next);
+        var target = new TakeTarget(TakeTargetKind.KeyframeImage, next._id);
+
+        Assert.Null(TakePrompts.For(Storyboard, target, Media.Values, null));
+        next.ChangeFromSource = "she sits down";
+        var retry = TakePrompts.For(Storyboard, target, Media.Values, null)!;
+
+        Assert.StartsWith("Edit the first attached image (start.png).\nChange only this: she sits down.", retry.Text);
+        Assert.Equal([source.ImageMediaItemID!.Value], retry.References.Select(reference => reference.MediaItemID));
     }
 
     [Fact]

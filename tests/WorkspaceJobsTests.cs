@@ -1,9 +1,12 @@
+using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
 using Bunit;
 using Microsoft.AspNetCore.Components.Web;
 using TELTATRO.VideoProducerContext.Blick.Forms;
 using TELTATRO.VideoProducerContext.Blick.Pages;
 using TELTATRO.VideoProducerContext.Blick.Workspace;
 using TELTATRO.VideoProducerContext.Core.Domain.MediaItems.Queries;
+using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Commands;
 using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Logic;
 using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Model;
 using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Queries;
@@ -172,4 +175,64 @@ public sealed class WorkspaceJobsTests : WorkspaceHarness
         Assert.Equal(moved._id, (await StoredShots()).Single(shot => shot._id == card._id).ImageMediaItemID);
         cut.WaitForAssertion(() => Assert.Empty(cut.FindAll($"#{StoryboardWorkspace.SuppliedStillsNoticeID}")));
     }
+
+    [Fact]
+    public async Task APictureDroppedOnAShotOrARecordIsStampedInTheSameSaveSoAnEditAfterAReloadFlagsIt()
+    {
+        var picture = await AddFile("picture.png");
+        var card = Shot();
+        card.Prompt = "Mara waves.";
+        var mara = new CharacterSheet { _id = Guid.NewGuid(), Name = "Mara", Look = "tall" };
+        Storyboard.CharacterSheets.Add(mara);
+        var cut = await Open(files: 1);
+
+        await Workspace(cut).OnDragDropped(DragIDs.Media(picture._id), "media", DragZones.Keyframe(card._id), 0);
+        await Workspace(cut).OnDragDropped(DragIDs.Media(picture._id), "media", DragZones.Character(mara._id), 0);
+        await DisposeComponentsAsync();
+        var stored = await Stored();
+        stored.Keyframes.Single().Prompt = "Mara runs.";
+        stored.CharacterSheets.Single().Look = "short";
+        await Service<IStoryboardCommands>().Save(stored);
+        cut = Render<StoryboardPage>(p => p.Add(x => x.ID, Storyboard._id));
+
+        cut.WaitForAssertion(() => Assert.Equal("2 pictures to check", cut.Find("#vp-picture-checks").TextContent));
+    }
+
+    [Fact]
+    public async Task TryingAShotsStartImageAgainShowsThePromptItsStartImageSectionShows()
+    {
+        var start = await AddFile("start.png");
+        var kitchen = new Location { _id = Guid.NewGuid(), Name = "Kitchen" };
+        Storyboard.Locations.Add(kitchen);
+        var card = Shot(start._id);
+        (card.Prompt, card.LocationID, card.NoOneOnScreen) = ("The kettle boils.", kitchen._id, true);
+        var cut = await Open(files: 1);
+        await cut.InvokeAsync(() => Workspace(cut).ShowShot(card._id, ShotSection.StartImage));
+
+        await cut.WaitForElement("#vp-shot-start-more").ClickAsync(new MouseEventArgs());
+        await cut.Find("#vp-shot-start-takes-toggle").ClickAsync(new MouseEventArgs());
+        await cut.WaitForElement("#vp-shot-start-takes-try-again").ClickAsync(new MouseEventArgs());
+        await cut.Find("#vp-shot-start-takes-show-prompt").ClickAsync(new MouseEventArgs());
+
+        var shown = cut.Find("#vp-shot-start-prompt").TextContent;
+        Assert.Contains("Place: Kitchen.", shown);
+        cut.WaitForAssertion(() => Assert.Equal(shown, cut.Find("#vp-shot-start-takes-prompt").TextContent));
+    }
+
+    [Fact]
+    public async Task TheRailLaysItsCardsOutInTheRowItsDropsAreReadAlong()
+    {
+        Shot();
+        Shot();
+        var cut = await Open();
+
+        Assert.Equal("x", cut.Find("ol.vp-storyboard-rail").GetAttribute("data-axis"));
+        var rule = Regex.Match(File.ReadAllText(StyleSheet()), @"\.vp-storyboard-rail\s*\{(?<body>[^}]*)\}").Groups["body"].Value;
+        Assert.Contains("display: flex", rule);
+        Assert.DoesNotContain("column", rule);
+    }
+
+    /// <summary>The plug-in's stylesheet, beside these tests in the source tree.</summary>
+    private static string StyleSheet([CallerFilePath] string here = "") =>
+        Path.Combine(Path.GetDirectoryName(here)!, "..", "src", "wwwroot", "videoproducer.css");
 }

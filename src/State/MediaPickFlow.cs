@@ -114,9 +114,10 @@ public sealed class MediaPickFlow
 					return;
 				// The keyframe is copied and written through WriteKeyframe rather than changed in
 				// place. If the save fails, the callout shows the error and nothing is announced
-				// or stamped.
+				// or stamped on the image's row.
 				var updated = keyframe.Copy();
 				updated.ImageMediaItemID = item._id;
+				PictureStamps.StampLinked(PictureStamps.Of(updated), item._id);
 				CalloutChanged?.Invoke(null);
 				try
 				{
@@ -154,7 +155,7 @@ public sealed class MediaPickFlow
 					return;
 				// ChangeAndSave failures are not caught here. When called from ImagePicked or
 				// UseFirstFrame, they reach those methods' handlers.
-				await _loop.ChangeAndSave(_ => sheet.ReferenceMediaItemID = item._id);
+				await LinkAndSave(() => sheet.ReferenceMediaItemID = item._id, item);
 				_currentCards.CurrentCharacterID = sheet._id;
 				Announced?.Invoke($"3-panel sheet set for {NameOr(sheet.Name, "the unnamed character")}.");
 				await StampComposedResult(item);
@@ -173,7 +174,7 @@ public sealed class MediaPickFlow
 				var variant = ownerOfVariant?.Variants.First(candidate => candidate._id == target.TargetID);
 				if (ownerOfVariant is null || variant is null)
 					return;
-				await _loop.ChangeAndSave(_ => variant.MediaItemID = item._id);
+				await LinkAndSave(() => variant.MediaItemID = item._id, item);
 				_currentCards.CurrentCharacterID = ownerOfVariant._id;
 				Announced?.Invoke($"Image set for the {NameOr(variant.Outfit, "unnamed")} outfit of {NameOr(ownerOfVariant.Name, "the unnamed character")}.");
 				await StampComposedResult(item);
@@ -181,7 +182,7 @@ public sealed class MediaPickFlow
 			case DragDropKind.SetLocationImage:
 				if (_storyboard.Locations.FirstOrDefault(candidate => candidate._id == target.TargetID) is not { } location)
 					return;
-				await _loop.ChangeAndSave(_ => location.ReferenceMediaItemID = item._id);
+				await LinkAndSave(() => location.ReferenceMediaItemID = item._id, item);
 				_currentCards.CurrentLocationID = location._id;
 				Announced?.Invoke($"Reference image set for {NameOr(location.Name, "the unnamed location")}.");
 				await StampComposedResult(item);
@@ -193,7 +194,7 @@ public sealed class MediaPickFlow
 				var locationView = ownerOfView?.Views.First(candidate => candidate._id == target.TargetID);
 				if (ownerOfView is null || locationView is null)
 					return;
-				await _loop.ChangeAndSave(_ => locationView.MediaItemID = item._id);
+				await LinkAndSave(() => locationView.MediaItemID = item._id, item);
 				_currentCards.CurrentLocationID = ownerOfView._id;
 				_currentCards.CurrentLocationViewID = locationView._id;
 				Announced?.Invoke($"Image set for the {NameOr(locationView.Name, "unnamed")} view of {NameOr(ownerOfView.Name, "the unnamed location")}.");
@@ -202,7 +203,7 @@ public sealed class MediaPickFlow
 			case DragDropKind.SetPropImage:
 				if (_storyboard.Props.FirstOrDefault(candidate => candidate._id == target.TargetID) is not { } prop)
 					return;
-				await _loop.ChangeAndSave(_ => prop.ReferenceMediaItemID = item._id);
+				await LinkAndSave(() => prop.ReferenceMediaItemID = item._id, item);
 				_currentCards.CurrentPropID = prop._id;
 				Announced?.Invoke($"Reference image set for {NameOr(prop.Name, "the unnamed prop")}.");
 				await StampComposedResult(item);
@@ -212,7 +213,7 @@ public sealed class MediaPickFlow
 				var state = TakeTargets.FindState(_storyboard, target.TargetID);
 				if (owner is null || state is null)
 					return;
-				await _loop.ChangeAndSave(_ => state.MediaItemID = item._id);
+				await LinkAndSave(() => state.MediaItemID = item._id, item);
 				_currentCards.CurrentPropID = owner._id;
 				_currentCards.CurrentPropStateID = state._id;
 				Announced?.Invoke($"Image set for the {NameOr(state.Name, "unnamed")} state of {NameOr(owner.Name, "the unnamed prop")}.");
@@ -226,6 +227,17 @@ public sealed class MediaPickFlow
 				break;
 		}
 	}
+
+	/// <summary>
+	/// Links the picture and stamps the records it is now linked from in one save, so the texts
+	/// it was made from are kept even if nothing else is saved afterwards.
+	/// </summary>
+	private Task LinkAndSave(Action link, MediaItem item) =>
+		_loop!.ChangeAndSave(changed =>
+		{
+			link();
+			PictureStamps.StampLinked(changed, item._id);
+		});
 
 	/// <summary>
 	/// Invoking a multicast Func&lt;Task&gt; returns only the last handler's task, so with several

@@ -338,6 +338,11 @@ public sealed class TakeLinker
 				if (target.Kind is TakeTargetKind.KeyframeImage)
 				{
 					card.ImageMediaItemID = mediaID;
+					// A linked start image is stamped on the copy, so the same save keeps it.
+					if (mediaID is { } linkedID)
+					{
+						PictureStamps.StampLinked(PictureStamps.Of(card), linkedID);
+					}
 				}
 				else
 				{

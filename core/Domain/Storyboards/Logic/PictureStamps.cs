@@ -114,10 +114,19 @@ public static class PictureStamps
     {
         foreach (var record in Of(storyboard))
         {
-            if (record.PictureID == mediaItemID && record.Stamp?.MediaItemID != mediaItemID)
-            {
-                record.Stamp = new PictureStamp { MediaItemID = mediaItemID, Texts = TextsNow(record) };
-            }
+            StampLinked(record, mediaItemID);
+        }
+    }
+
+    /// <summary>
+    /// Stamps one record as <see cref="StampLinked(Storyboard, Guid)"/> does, such as a shot's copy
+    /// before it is written, so the stamp goes in the save that links the picture.
+    /// </summary>
+    public static void StampLinked(PictureRecord record, Guid mediaItemID)
+    {
+        if (record.PictureID == mediaItemID && record.Stamp?.MediaItemID != mediaItemID)
+        {
+            record.Stamp = new PictureStamp { MediaItemID = mediaItemID, Texts = TextsNow(record) };
         }
     }
 

@@ -9,15 +9,10 @@ public static class StyleStamps
 {
     /// <summary>
     /// The stamp for a file made now: the base prompt's style and style reference, with the tool the
-    /// file was already recorded as made with. Every link and pick of a picture into a record's slot
-    /// asks for it, so the records the picture is now linked from get their picture stamp here too
-    /// (<see cref="PictureStamps.StampLinked"/>): the texts it was made from, stamped on the record.
+    /// file was already recorded as made with.
     /// </summary>
-    public static StyleStamp For(MediaItem row, Storyboard storyboard)
-    {
-        PictureStamps.StampLinked(storyboard, row._id);
-        return new(storyboard.BasePrompt.Style, storyboard.BasePrompt.StyleReferenceMediaItemID, row.StyleStamp?.MadeWith);
-    }
+    public static StyleStamp For(MediaItem row, Storyboard storyboard) =>
+        new(storyboard.BasePrompt.Style, storyboard.BasePrompt.StyleReferenceMediaItemID, row.StyleStamp?.MadeWith);
 
     /// <summary>
     /// Whether the file was made in a style the storyboard has since left: its stamp names another

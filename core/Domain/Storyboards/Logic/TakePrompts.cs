@@ -16,10 +16,11 @@ public static class TakePrompts
     /// The step's prompt with what was wrong with the step's earlier takes added, and the images to
     /// send with it where their files are on disk. A character, an outfit, a location, a view, a
     /// prop or a state gives its prompt as its record's prompt area composes it, with the same
-    /// images; a shot's start image gives the prompt the shot stores, with the project's extra
-    /// lines and the style reference; a shot's clip gives its video prompt as the shot composes
-    /// it, with its frames named and its sound wording taken out. Null where the record is gone,
-    /// has no prompt, or the step is not made from one, such as a shot's supplied file.
+    /// images; a shot's start image gives the prompt its Start image section shows, the frame
+    /// prompt for a shot made from another image (none while that waits); a shot's clip gives its
+    /// video prompt as the shot composes it, with its frames named and its sound wording taken out.
+    /// Null where the record is gone, has no prompt, or the step is not made from one, such as a
+    /// shot's supplied file.
     /// </summary>
     public static TakePrompt? For(Storyboard storyboard, TakeTarget target, IEnumerable<MediaItem> rows,
         IReadOnlyList<string>? extraPromptLines)
@@ -37,40 +38,26 @@ public static class TakePrompts
             return composedPrompt with { Text = TakeLessons.Append(composedPrompt.Text, takes) };
         }
 
-        if (Stored(storyboard, target) is not { } stored || string.IsNullOrWhiteSpace(stored.Prompt))
+        // Every other step with a prompt of its own is composed above, so only a shot's clip is left.
+        if (target.Kind is not TakeTargetKind.Keyframe || Stored(storyboard, target) is not { } stored
+            || string.IsNullOrWhiteSpace(stored.Prompt))
         {
             return null;
         }
 
-        var (title, prompt) = stored;
+        var shot = TakeTargets.KeyframeOf(storyboard, target)!;
+        var composed = KeyframePromptComposer.ComposeVideo(storyboard, shot,
+            new KeyframeImageNames(FileNameOnDisk(rowList, shot.ImageMediaItemID),
+                FileNameOnDisk(rowList, KeyframeEndImage.Of(storyboard, shot))),
+            extraPromptLines);
 
-        if (target.Kind is TakeTargetKind.Keyframe)
-        {
-            var shot = TakeTargets.KeyframeOf(storyboard, target)!;
-            var composed = KeyframePromptComposer.ComposeVideo(storyboard, shot,
-                new KeyframeImageNames(FileNameOnDisk(rowList, shot.ImageMediaItemID),
-                    FileNameOnDisk(rowList, KeyframeEndImage.Of(storyboard, shot))),
-                extraPromptLines);
-
-            return new TakePrompt(title, VideoPromptSound.Finish(TakeLessons.Append(composed.Text, takes)).Text, []);
-        }
-
-        var extra = (extraPromptLines ?? []).Select(line => line.Trim()).Where(line => line.Length > 0);
-        var text = string.Join("\n\n", new[] { prompt.Trim(), string.Join("\n", extra) }.Where(block => block.Length > 0));
-
-        text = TakeLessons.Append(text, takes);
-
-        var references = ImagePromptReferences.OnDisk(rowList, storyboard.BasePrompt.StyleReferenceMediaItemID,
-            "style reference") is { } style
-            ? new[] { style }
-            : [];
-
-        return new TakePrompt(title, text, references);
+        return new TakePrompt(stored.Title, VideoPromptSound.Finish(TakeLessons.Append(composed.Text, takes)).Text, []);
     }
 
     /// <summary>
-    /// The prompt of a character, an outfit, a location, a view, a prop or a state as its record's
-    /// prompt area composes it, with the images that area sends; null for a shot's step.
+    /// The prompt of a character, an outfit, a location, a view, a prop, a state or a shot's start
+    /// image as its record's prompt area composes it, with the images that area sends; null for a
+    /// shot's clip or file, and for a start image whose frame prompt is still waiting.
     /// </summary>
     private static TakePrompt? Composed(Storyboard storyboard, TakeTarget target, List<MediaItem> rows,
         IReadOnlyList<string>? extraPromptLines)
@@ -133,6 +120,21 @@ public static class TakePrompts
                     PropPromptComposer.ComposeState(storyboard, thing, TakeTargets.FindState(storyboard, id)!,
                         NameOf(mainImage), styleName, extraPromptLines),
                     Present(mainImage, style));
+
+            case TakeTargetKind.KeyframeImage:
+                var shot = TakeTargets.KeyframeOf(storyboard, target)!;
+                var shotTitle = Stored(storyboard, target)!.Value.Title;
+                if (StartImagePrompt.Decide(storyboard, shot, rows) is { Kind: not StartImagePromptKind.Unset } madeFrom)
+                {
+                    return madeFrom.Frame is { } frame
+                        ? new TakePrompt(shotTitle, frame.Text, ImagePromptReferences.Of(rows, frame.Attachments))
+                        : null;
+                }
+                var references = ImagePromptReferences.Of(rows, KeyframeReferenceImages.Of(storyboard, shot));
+                return new TakePrompt(shotTitle,
+                    KeyframeImagePromptComposer.Compose(storyboard, shot, [.. references.Select(reference => NameOf(reference)!)],
+                        extraPromptLines),
+                    references);
 
             default:
                 return null;
