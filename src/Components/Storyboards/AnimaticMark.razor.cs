@@ -155,10 +155,11 @@ namespace TELTATRO.VideoProducerContext.Blick.Components.Storyboards
 
         private async Task ConfirmClear()
         {
-            if (Handle != null)
+            if (Handle == null || IsBusy)
             {
-                await Handle.ChangeAndSave(AnimaticApprovalRules.Clear);
+                return;
             }
+            await Handle.ChangeAndSave(AnimaticApprovalRules.Clear);
             // This is closed only after the save finishes, so a save that throws leaves the
             // confirmation open.
             _isClearOpen = false;
