@@ -370,6 +370,12 @@ public class StartFromFrameDialog : ComponentBase
 
         _filledFor = Draft._id;
         _change = Draft.ChangeFromSource;
+        _choice = SourceChoice.None;
+        _shotID = null;
+        _projectImageID = null;
+        _pickedRow = null;
+        _refusal = null;
+        _pickNotice = null;
 
         // When the draft names both a source shot and a source file, the shot wins.
         if (Draft.MadeFromKeyframeID is { } shot)
