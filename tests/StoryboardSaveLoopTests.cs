@@ -139,10 +139,15 @@ public sealed class StoryboardSaveLoopTests : WorkspaceHarness
         edited.Narration = "Anna opens her eyes.";
 
         await Assert.ThrowsAsync<IOException>(() => loop.WriteKeyframe(edited));
+        await Assert.ThrowsAsync<IOException>(() => loop.RemoveKeyframe(shot._id));
         Assert.True(loop.HasUnsavedChanges);
         Assert.Equal(SaveState.Error, loop.State);
 
         commands.Fails = false;
+        Storyboard.Title = "Acme Plumbing";
+        loop.Edited();
+        await Until(() => Stored().Title == "Acme Plumbing" && loop.State != SaveState.Saving);
+        Assert.Equal((SaveState.Error, FailingCommands.Message), (loop.State, loop.ErrorText));
         await loop.Flush();
 
         Assert.Equal("Anna opens her eyes.", Stored().Keyframes.Single().Narration);

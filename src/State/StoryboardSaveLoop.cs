@@ -213,7 +213,7 @@ public sealed class StoryboardSaveLoop : IDisposable
 
             _storyboard.Keyframes = before.Where(keyframe => keyframe._id != keyframeID).ToList();
             // So a later retry does not send the removed keyframe again.
-            _failedKeyframes.TryRemove(keyframeID, out _);
+            _failedKeyframes.TryRemove(keyframeID, out var failed);
 
             try
             {
@@ -223,6 +223,8 @@ public sealed class StoryboardSaveLoop : IDisposable
             catch (Exception ex)
             {
                 _storyboard.Keyframes = before;
+                if (failed is not null)
+                    _failedKeyframes[keyframeID] = failed;
                 _logger.AddToErrorLog(ex, "Could not remove a keyframe.");
                 throw;
             }
@@ -357,12 +359,16 @@ public sealed class StoryboardSaveLoop : IDisposable
         // Cleared before the write, so an edit made while it is out sets the flag again and is not
         // lost.
         _isDirty = false;
+        var errorText = ErrorText;
         SetState(SaveState.Saving);
 
         try
         {
             await SaveStoryboardStamps();
-            SetState(SaveState.Saved);
+            if (_failedKeyframes.IsEmpty)
+                SetState(SaveState.Saved);
+            else
+                SetState(SaveState.Error, errorText);
         }
         catch (Exception ex)
         {
@@ -380,12 +386,16 @@ public sealed class StoryboardSaveLoop : IDisposable
         var wasDirty = _isDirty;
 
         _isDirty = false;
+        var errorText = ErrorText;
         SetState(SaveState.Saving);
 
         try
         {
             await SaveStoryboardStamps();
-            SetState(SaveState.Saved);
+            if (_failedKeyframes.IsEmpty)
+                SetState(SaveState.Saved);
+            else
+                SetState(SaveState.Error, errorText);
         }
         catch (Exception ex)
         {
