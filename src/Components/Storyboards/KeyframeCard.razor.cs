@@ -942,6 +942,12 @@ public class KeyframeCard : ComponentBase, System.IAsyncDisposable
 
     private async Task ConfirmRemove()
     {
+        // Like the Remove button, a confirmation taken while a run is in flight is not acted on.
+        if (IsBusy)
+        {
+            return;
+        }
+
         // The dialog closes only after the host's removal completes. If OnRemove throws, it stays
         // open.
         await OnRemove.InvokeAsync();
