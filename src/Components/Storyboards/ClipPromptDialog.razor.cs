@@ -543,10 +543,8 @@ public class ClipPromptDialog : ComponentBase
         {
             // Composed is rebuilt from the inputs at this moment, so the file carries unsaved
             // edits too and can differ from the last saved prompt.
-            PromptFileResult result = await Writer.Write(
+            _written = await Writer.Write(
                 Storyboard._id, FileName, Composed, overwrite);
-
-            _written = result;
 
             // A file already there that wasn't written over asks whether to replace it.
             _isAskingToReplace = _written.AlreadyExists && !_written.WasWritten;

@@ -309,7 +309,7 @@ public class ComposedPromptDialog : ComponentBase
         // The next keyframe's number feeds the note, and a null number means this is the last
         // keyframe. The note is null when the end image is present, and the paragraph is not
         // rendered then, so "" is enough.
-        _endMissingText = EndImageMissingText(end is null ? null : KeyframeNeighbours.PositionOf(Storyboard, end).Item1, _end)
+        _endMissingText = EndImageMissingText(end is null ? null : KeyframeNeighbours.PositionOf(Storyboard, end).Number, _end)
             ?? "";
         _composed = KeyframePromptComposer.Compose(Storyboard, Keyframe, new KeyframeImageNames(FileNameOf(_start), FileNameOf(_end)));
         // The base prompt counts as empty when it composes to zero characters.

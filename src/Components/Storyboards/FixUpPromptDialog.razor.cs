@@ -96,13 +96,13 @@ public class FixUpPromptDialog : ComponentBase
 
 	/// What the person is asking for, in a few words, for the copy button's accessible
 	/// name.
-	private string CopyName => (_kind switch
+	private string CopyName => "Copy fix-up prompt: " + (_kind switch
 	{
 		FixUpKind.Redraw => "redraw " + PersonNameOrSomeone + " from their sheet",
 		FixUpKind.Expression => "change " + PersonNameOrSomeone + "'s expression to " + _text.Trim(),
 		FixUpKind.Lighting => "change the lighting to " + _text.Trim(),
 		_ => _text.Trim(),
-	}) is var what ? "Copy fix-up prompt: " + what : "";
+	});
 
 	protected override void BuildRenderTree(RenderTreeBuilder builder)
 	{

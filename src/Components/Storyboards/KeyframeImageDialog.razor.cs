@@ -95,7 +95,7 @@ public class KeyframeImageDialog : ComponentBase, IAsyncDisposable
 
             content.OpenElement(36, "div");
             content.AddAttribute(37, "class", "vp-image-dialog-name");
-            if (EndImage is { IsMissing: false } endName)
+            if (EndImage is { IsMissing: false } endImage)
             {
                 content.OpenElement(38, "span");
                 content.AddAttribute(39, "class", "vp-image-dialog-label");
@@ -105,7 +105,7 @@ public class KeyframeImageDialog : ComponentBase, IAsyncDisposable
                 content.OpenElement(42, "span");
                 content.AddAttribute(43, "id", "kf-image-end-name");
                 content.AddAttribute(44, "class", "vp-image-dialog-file");
-                content.AddContent(45, FileNameOf(endName));
+                content.AddContent(45, FileNameOf(endImage));
                 content.CloseElement();
             }
             else

@@ -9,14 +9,14 @@ namespace TELTATRO.VideoProducerContext.Blick.Components.Storyboards;
 /// What one keyframe's made-from line is made of - its wording and the source
 /// image shown beside it.
 /// </summary>
-/// <param name="State">WHICH kind of line this is.</param>
+/// <param name="State">Which kind of line this is.</param>
 /// <param name="SourceName">The source's own name - a shot's name, an
 /// image's file name.</param>
-/// <param name="Change">THE ONE-LINE CHANGE, trimmed, or empty.</param>
-/// <param name="SourceShot">THE SOURCE SHOT when the source is a shot - the one
-/// to JUMP TO (null for an image source).</param>
-/// <param name="SourceImage">THE SOURCE'S START IMAGE when it has one on disk (null when not).</param>
-/// <param name="HasImageNow">WHETHER THE KEYFRAME HAS A USABLE IMAGE NOW.</param>
+/// <param name="Change">The one-line change, trimmed, or empty.</param>
+/// <param name="SourceShot">The source shot when the source is a shot - the one
+/// to jump to (null for an image source).</param>
+/// <param name="SourceImage">The source's start image when it has one on disk (null when not).</param>
+/// <param name="HasImageNow">Whether the keyframe has a usable image now.</param>
 public sealed record MadeFromLine(MadeFromLineState State, string SourceName, string Change,
     Keyframe? SourceShot, MediaItem? SourceImage, bool HasImageNow)
 {
@@ -27,7 +27,7 @@ public sealed record MadeFromLine(MadeFromLineState State, string SourceName, st
     public const string DeletedImageName = "an image that was deleted";
 
     /// <summary>
-    /// WHAT LINE THIS SHOT GETS, and every name and piece the line needs - NULL
+    /// What line this shot gets, and every name and piece the line needs - null
     /// when the shot has nothing to say.
     /// </summary>
     public static MadeFromLine? Of(Storyboard storyboard, Keyframe keyframe, IReadOnlyDictionary<Guid, MediaItem> mediaByID)
@@ -51,7 +51,7 @@ public sealed record MadeFromLine(MadeFromLineState State, string SourceName, st
         var imageID = keyframe.ImageMediaItemID;
         // False when there is no image ID, when the ID is not in mediaByID, or when its file is
         // missing.
-        var workingImage = imageID is Guid id && mediaByID.TryGetValue(id, out var image) && !image.IsMissing;
+        var hasImageNow = imageID is Guid id && mediaByID.TryGetValue(id, out var image) && !image.IsMissing;
         var name = NameOf(keyframe, sourceShot, mediaByID);
         // A change of only spaces trims to empty, so Text shows no " · " separator.
         var change = keyframe.ChangeFromSource.Trim();
@@ -69,11 +69,11 @@ public sealed record MadeFromLine(MadeFromLineState State, string SourceName, st
             change,
             sourceShot,
             sourceImage,
-            workingImage);
+            hasImageNow);
     }
 
     /// <summary>
-    /// THE NAME SAID FOR THE SOURCE.
+    /// The name said for the source.
     /// </summary>
     private static string NameOf(Keyframe keyframe, Keyframe? sourceShot, IReadOnlyDictionary<Guid, MediaItem> mediaByID)
     {
@@ -97,16 +97,16 @@ public sealed record MadeFromLine(MadeFromLineState State, string SourceName, st
             : DeletedImageName;
     }
 
-    /// <summary>WHETHER THE SOURCE IS A SHOT TO JUMP TO.</summary>
+    /// <summary>Whether the source is a shot to jump to.</summary>
     public bool IsShotSource => SourceShot is not null;
 
-    /// <summary>THE LINE WITHOUT ITS CHANGE - for the card's mark text, which
+    /// <summary>The line without its change - for the card's mark text, which
     /// says the change in its own paragraph.</summary>
     public string Lead => State is MadeFromLineState.NotMade or MadeFromLineState.MakeSourceFirst
         ? "To be made from " + SourceName
         : "Made from " + SourceName;
 
-    /// <summary>THE WORDING (the grid cell's line): the lead, then the change.</summary>
+    /// <summary>The wording (the grid cell's line): the lead, then the change.</summary>
     public string Text => Change.Length == 0 ? Lead : Lead + " · " + Change;
 
     /// <summary>The card's line: the plain wording, except a replaced source

@@ -73,31 +73,31 @@ public class MadeWithField : ComponentBase
     // A different image means another tool: take whatever it was recorded as.
     protected override void OnParametersSet()
     {
-        string end = Image.StyleStamp?.MadeWith ?? "";
+        string recorded = Image.StyleStamp?.MadeWith ?? "";
         // Unsaved typing survives new parameters for the same image. The text is replaced only
         // when the image changes or there is no pending edit (the text still equals the last saved
         // value).
         if (Image._id != _shownFor || _text == _saved)
-            _text = end;
+            _text = recorded;
 
         _shownFor = Image._id;
-        _saved = end;
+        _saved = recorded;
     }
 
     private async Task Commit()
     {
         // The value is trimmed before comparing, so " X " against a saved "X" saves nothing.
         // Clearing the box saves an empty name, because the tool is optional.
-        string before = _text.Trim();
-        if (before == _saved) return;
+        string typed = _text.Trim();
+        if (typed == _saved) return;
 
         _error = null;
         try
         {
-            await Stamps.SetMadeWith(Image._id, before);
+            await Stamps.SetMadeWith(Image._id, typed);
             // The saved value moves only after the store succeeds, so a failed save is tried again
             // on the next blur.
-            _saved = before;
+            _saved = typed;
 
             // Reload the media so the board shows the new name now, rather than
             // waiting for the next reload.

@@ -193,8 +193,7 @@ public class PromptWriteRow : ComponentBase
         _written = null;
         try
         {
-            var result = await Writer.Write(StoryboardID, FileName, Text(), overwrite);
-            _written = result;
+            _written = await Writer.Write(StoryboardID, FileName, Text(), overwrite);
             // The user is asked only when the file exists and this write did not replace it.
             _isAskingToReplace = _written.AlreadyExists && !_written.WasWritten;
             // The focus is moved after the next render, once the Keep existing button exists and

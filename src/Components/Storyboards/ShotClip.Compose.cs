@@ -20,7 +20,7 @@ public partial class ShotClip
     /// </summary>
     protected override void OnParametersSet()
     {
-        if (Draft == _composedFrom.Draft && Storyboard == _composedFrom.Storyboard && MediaByID == _composedFrom.Badges)
+        if (Draft == _composedFrom.Draft && Storyboard == _composedFrom.Storyboard && MediaByID == _composedFrom.MediaByID)
         {
             return;
         }

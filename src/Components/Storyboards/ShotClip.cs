@@ -72,7 +72,7 @@ public partial class ShotClip : ComponentBase
     private const string WriteShotWordsFirst =
         "Write what this shot shows under Start image first.";
 
-    private (Keyframe Draft, Storyboard Storyboard, IReadOnlyDictionary<Guid, MediaItem> Badges) _composedFrom;
+    private (Keyframe Draft, Storyboard Storyboard, IReadOnlyDictionary<Guid, MediaItem> MediaByID) _composedFrom;
     private string _composed = "";
     private IReadOnlyList<string> _soundRemoved = [];
     private IReadOnlyList<string> _soundFlagged = [];

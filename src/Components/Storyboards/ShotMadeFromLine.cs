@@ -85,10 +85,10 @@ public class ShotMadeFromLine : ComponentBase
         if (image != null)
         {
             __builder.OpenComponent<TELTATRO.VideoProducerContext.Blick.Components.Media.MediaThumb>(6);
-            __builder.AddComponentParameter(7, "RelativePath", (object?)image.RelativePath);
-            __builder.AddComponentParameter(8, "Kind", (object?)image.Kind);
+            __builder.AddComponentParameter(7, "RelativePath", image.RelativePath);
+            __builder.AddComponentParameter(8, "Kind", image.Kind);
             // The thumbnail is always framed at 16:9, whatever the source image's own shape.
-            __builder.AddComponentParameter(9, "AspectRatio", (object?)"16 / 9");
+            __builder.AddComponentParameter(9, "AspectRatio", "16 / 9");
             __builder.CloseComponent();
         }
         else
@@ -127,8 +127,8 @@ public class ShotMadeFromLine : ComponentBase
             {
                 case MadeFromLineState.SourceReplaced:
                     __builder.OpenComponent<MetMark>(24);
-                    __builder.AddComponentParameter(25, "IsMet", (object?)false);
-                    __builder.AddComponentParameter(26, "Text", (object?)(
+                    __builder.AddComponentParameter(25, "IsMet", false);
+                    __builder.AddComponentParameter(26, "Text", (
                         "Possibly out of date: shot " + Line.SourceName + "'s start image has changed since this was made."));
                     __builder.CloseComponent();
                     __builder.AddMarkupContent(27, "\n                        ");
@@ -152,8 +152,8 @@ public class ShotMadeFromLine : ComponentBase
                     break;
                 case MadeFromLineState.MakeSourceFirst:
                     __builder.OpenComponent<MetMark>(41);
-                    __builder.AddComponentParameter(42, "IsMet", (object?)false);
-                    __builder.AddComponentParameter(43, "Text", (object?)("Make shot " + Line.SourceName + "'s start image first"));
+                    __builder.AddComponentParameter(42, "IsMet", false);
+                    __builder.AddComponentParameter(43, "Text", "Make shot " + Line.SourceName + "'s start image first");
                     __builder.CloseComponent();
                     __builder.AddMarkupContent(44, "\n                        ");
                     __builder.OpenElement(45, "button");
@@ -167,8 +167,8 @@ public class ShotMadeFromLine : ComponentBase
                     break;
                 default:
                     __builder.OpenComponent<MetMark>(52);
-                    __builder.AddComponentParameter(53, "IsMet", (object?)false);
-                    __builder.AddComponentParameter(54, "Text", (object?)(
+                    __builder.AddComponentParameter(53, "IsMet", false);
+                    __builder.AddComponentParameter(54, "Text", (
                         "Source is gone: the shot or image this was made from was deleted. Your change text is kept."));
                     __builder.CloseComponent();
                     break;

@@ -152,7 +152,7 @@ public class ShotPicture : ComponentBase
     private List<Frame> Frames()
     {
         var frames = new List<Frame>();
-        var this_was_there = false;
+        var isThisShotPlaced = false;
         // Shots run in storyboard order by Sequence. With no storyboard the loop is empty and only
         // this shot is added below.
         foreach (var shot in Storyboard?.Keyframes.OrderBy(shot => shot.Sequence)
@@ -161,7 +161,7 @@ public class ShotPicture : ComponentBase
             if (shot._id == Keyframe._id)
             {
                 // Marks that this shot was placed in order, so it is not added again at the front.
-                this_was_there = true;
+                isThisShotPlaced = true;
 
                 // The loaded image, which includes a start image just picked.
                 frames.Add(new Frame(Keyframe, Image));
@@ -179,7 +179,7 @@ public class ShotPicture : ComponentBase
 
         // This shot must be among them, and whatever is loaded for it is what is on show — the
         // storyboard is not reloaded when the image is attached or picked.
-        if (!this_was_there) frames.Insert(0, new Frame(Keyframe, Image));
+        if (!isThisShotPlaced) frames.Insert(0, new Frame(Keyframe, Image));
         return frames;
     }
 
@@ -200,11 +200,11 @@ public class ShotPicture : ComponentBase
         // Frames always holds at least this shot, so a count below two means there is nothing else
         // to step to.
         if (frames.Count < 2) return;
-        var counted_from = ShownIndex(frames);
+        var shownIndex = ShownIndex(frames);
         // Adding the count before the remainder keeps a backward step from going below zero. With
         // 5 frames, stepping -1 from index 0 gives (0 - 1 + 5) % 5 = 4, the last frame, and
         // stepping +1 from 4 gives (4 + 1 + 5) % 5 = 0, so the lightbox wraps both ways.
-        _shownID = frames[(counted_from + by + frames.Count) % frames.Count].Keyframe._id;
+        _shownID = frames[(shownIndex + by + frames.Count) % frames.Count].Keyframe._id;
     }
 
     /// <summary>A double-click opens it; Enter and Space open the same button, and these follow.</summary>

@@ -269,8 +269,8 @@ public partial class ShotScreen : ComponentBase, IAsyncDisposable
         (_previous, _next) = KeyframeNeighbours.Of(Storyboard, Keyframe);
         // True when the shown panel is not among the panels this shot now has, such as after its
         // making changed. That alone forces the panel to be resolved again.
-        bool openedHoldsEverything = ShotSections.Of(Readiness).All(state => state.Section != _sectionShown);
-        if (shotChanged || Section != _seenSectionParameter || openedHoldsEverything)
+        bool isShownSectionGone = ShotSections.Of(Readiness).All(state => state.Section != _sectionShown);
+        if (shotChanged || Section != _seenSectionParameter || isShownSectionGone)
         {
             _seenSectionParameter = Section;
 

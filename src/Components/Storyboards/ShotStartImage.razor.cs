@@ -57,7 +57,7 @@ public class ShotStartImage : ComponentBase
     /// <summary>
     /// The draft, storyboard and media map the fields below were last built from.
     /// </summary>
-    private (Keyframe, Storyboard, IReadOnlyDictionary<Guid, MediaItem>) _composedFrom;
+    private (Keyframe Draft, Storyboard Storyboard, IReadOnlyDictionary<Guid, MediaItem> MediaByID) _composedFrom;
 
     /// <summary>The sheet check's prompt: the check button shows only when there is one.</summary>
     private string _checkPrompt;
@@ -483,11 +483,11 @@ public class ShotStartImage : ComponentBase
             builder.AddComponentParameter(214, "OnReveal", OnReveal);
             builder.CloseComponent();
 
-            if (StartImage is { } madeWith)
+            if (StartImage is { } shownImage)
             {
                 builder.OpenComponent<MadeWithField>(215);
                 builder.AddComponentParameter(216, "ID", "vp-shot-made-with");
-                builder.AddComponentParameter(217, "Image", madeWith);
+                builder.AddComponentParameter(217, "Image", shownImage);
                 builder.CloseComponent();
             }
 
@@ -542,7 +542,7 @@ public class ShotStartImage : ComponentBase
         // prompt follows the draft, not the Prompt parameter. The first call always rebuilds
         // unless a null map is passed, since the map defaults to a new dictionary while the stored
         // one starts null.
-        if (Draft == _composedFrom.Item1 && Storyboard == _composedFrom.Item2 && MediaByID == _composedFrom.Item3)
+        if (Draft == _composedFrom.Draft && Storyboard == _composedFrom.Storyboard && MediaByID == _composedFrom.MediaByID)
         {
             return;
         }

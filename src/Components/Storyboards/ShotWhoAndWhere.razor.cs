@@ -213,8 +213,7 @@ public partial class ShotWhoAndWhere : ComponentBase
 
          // With no view picked, the place's own picture is used.
          if (Fields.LocationViewID is not { } viewID) return location.ReferenceMediaItemID;
-         var view = location.Views.FirstOrDefault(view => view._id == viewID);
-         return view?.MediaItemID;
+         return location.Views.FirstOrDefault(view => view._id == viewID)?.MediaItemID;
       }
    }
 
@@ -229,9 +228,9 @@ public partial class ShotWhoAndWhere : ComponentBase
          builder.OpenElement(298, "span");
          builder.AddAttribute(299, "class", "vp-shot-cast-thumb");
          builder.OpenComponent<MediaThumb>(300);
-         builder.AddComponentParameter(301, "RelativePath", (object?)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(media.RelativePath));
-         builder.AddComponentParameter(302, "Kind", (object?)global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<FileKind>(media.Kind));
-         builder.AddComponentParameter(303, "AspectRatio", (object?)"1 / 1");
+         builder.AddComponentParameter(301, "RelativePath", media.RelativePath);
+         builder.AddComponentParameter(302, "Kind", media.Kind);
+         builder.AddComponentParameter(303, "AspectRatio", "1 / 1");
          builder.CloseComponent();
          builder.CloseElement();
          builder.AddMarkupContent(304, "\n");
@@ -459,14 +458,12 @@ public partial class ShotWhoAndWhere : ComponentBase
       Guid? locationID = Guid.TryParse(Text(e), out var picked) ? picked : null;
       // Picking the same place again keeps the view. Clearing the place, or picking another one,
       // drops the view.
-      var fields = Fields with
+      return Change(Fields with
       {
          LocationID = locationID,
          LocationViewID = locationID == Fields.LocationID
              ? Fields.LocationViewID : null
-      };
-
-      return Change(fields);
+      });
    }
 
    private Task LocationViewChanged(ChangeEventArgs e) => Change(Fields with

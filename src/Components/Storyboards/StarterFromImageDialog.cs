@@ -143,8 +143,7 @@ public class StarterFromImageDialog : ComponentBase
                 builder.AddComponentParameter(49, "Label", "Images to attach with the starter prompt");
                 builder.AddComponentParameter(50, "MediaByID", MediaByID);
                 builder.AddComponentParameter(51, "OnGoTo",
-                    EventCallback.Factory.Create<PromptAttachment>(this,
-                        new Func<PromptAttachment, Task>(GoTo)));
+                    EventCallback.Factory.Create<PromptAttachment>(this, GoTo));
                 builder.CloseComponent();
             }
         }

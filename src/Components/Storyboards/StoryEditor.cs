@@ -115,7 +115,7 @@ __builder.CloseElement();
         if (Numbers.Count == 0)
         {
             __builder.OpenComponent<EmptyState>(39);
-            __builder.AddComponentParameter(40, "HeadingLevel", (object)(3));
+            __builder.AddComponentParameter(40, "HeadingLevel", 3);
             __builder.AddComponentParameter(41, "Title", "No scenes yet");
             __builder.AddAttribute(42, "ChildContent", (RenderFragment)((__builder2) => {
                 __builder2.AddContent(43, "Add a scene, or give the cards on the Storyboard tab a scene number.");
@@ -140,21 +140,21 @@ __builder.OpenElement(47, "li");
 // placeholder's id, so the editor also survives that.
 __builder.SetKey(scene._id);
 __builder.OpenComponent<SceneEditor>(48);
-__builder.AddComponentParameter(49, "Scene", (object)(scene));
+__builder.AddComponentParameter(49, "Scene", scene);
 // Whether this card holds a saved record, which decides how its edits are forwarded.
-__builder.AddComponentParameter(50, "IsRecord", (object)(existing is not null));
-__builder.AddComponentParameter(51, "CardCount", (object)(CardCount(number)));
+__builder.AddComponentParameter(50, "IsRecord", existing is not null);
+__builder.AddComponentParameter(51, "CardCount", CardCount(number));
 // Excluded by id, so a placeholder is refused every number a record holds.
-__builder.AddComponentParameter(52, "OtherNumbers", (object)(OtherRecordNumbers(scene)));
+__builder.AddComponentParameter(52, "OtherNumbers", OtherRecordNumbers(scene));
 // The scene's own number is left out, so its cards never count against it. Each number is listed
 // once.
-__builder.AddComponentParameter(53, "CardNumbers", (object)(OtherCardNumbers(scene)));
+__builder.AddComponentParameter(53, "CardNumbers", OtherCardNumbers(scene));
 // Each pass of the loop has its own scene variable, so every card's callbacks act on that card's
 // scene.
-__builder.AddComponentParameter(54, "OnChanged", (object)(EventCallback.Factory.Create(this, () => Changed(scene))));
-__builder.AddComponentParameter(55, "OnCommitNow", (object)(EventCallback.Factory.Create(this, () => CommitNow(scene))));
-__builder.AddComponentParameter(56, "OnRenumber", (object)(EventCallback.Factory.Create<int>(this, (int newNumber) => Renumber(scene, newNumber))));
-__builder.AddComponentParameter(57, "OnRemove", (object)(EventCallback.Factory.Create(this, () => Remove(scene))));
+__builder.AddComponentParameter(54, "OnChanged", EventCallback.Factory.Create(this, () => Changed(scene)));
+__builder.AddComponentParameter(55, "OnCommitNow", EventCallback.Factory.Create(this, () => CommitNow(scene)));
+__builder.AddComponentParameter(56, "OnRenumber", EventCallback.Factory.Create<int>(this, (int newNumber) => Renumber(scene, newNumber)));
+__builder.AddComponentParameter(57, "OnRemove", EventCallback.Factory.Create(this, () => Remove(scene)));
 __builder.CloseComponent();
 __builder.CloseElement();
                 }

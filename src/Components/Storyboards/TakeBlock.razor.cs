@@ -318,10 +318,10 @@ public class TakeBlock : ComponentBase, IDisposable
 
         var composed = ComposedClipPrompt(shot);
         // Notes from every take at this step are added, not just the linked one.
-        var settleResups = TakeLessons.Append(
+        var withLessons = TakeLessons.Append(
             composed.Text,
             rows.Where(row => row.Take?.Target == Target));
-        var prompt = VideoPromptSound.Finish(settleResups);
+        var prompt = VideoPromptSound.Finish(withLessons);
         // Set as a side effect of building the retry prompt, so it only changes while retrying. It
         // holds what both the composer and the final pass took out, with case-insensitive
         // duplicates dropped: "Rain" and "rain" count once.
@@ -535,8 +535,8 @@ public class TakeBlock : ComponentBase, IDisposable
             {
                 // A result with no take yet becomes the next numbered take at this step. It
                 // carries the note and no made time.
-                var name = ExpectedTakeFile.NextNumber(Target, Handle!.MediaByID.Values);
-                var take = new MediaTake(Target, name, note, null);
+                var number = ExpectedTakeFile.NextNumber(Target, Handle!.MediaByID.Values);
+                var take = new MediaTake(Target, number, note, null);
                 await Takes.SetTake(row._id, take);
             }
             else
@@ -581,10 +581,10 @@ public class TakeBlock : ComponentBase, IDisposable
 
         _revealNotice = null;
         // With a linked row its file is revealed; otherwise the step's store folder is.
-        var folder = _view?.Linked?.RelativePath ?? TakeFileNames.StorePath(storyboard, TakeFileNames.Folder(Target.Kind));
+        var path = _view?.Linked?.RelativePath ?? TakeFileNames.StorePath(storyboard, TakeFileNames.Folder(Target.Kind));
         try
         {
-            await Handle.Reveal(folder);
+            await Handle.Reveal(path);
         }
         catch (Exception exception)
         {
