@@ -332,8 +332,7 @@ public class PresentationsPage : ComponentBase, IDisposable
         _loadError = null;
         try
         {
-            var presentations = await Queries.All();
-            _presentations = presentations;
+            _presentations = await Queries.All();
             await LoadFolders();
         }
         catch (Exception exception)

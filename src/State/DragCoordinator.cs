@@ -63,26 +63,26 @@ public static class DragCoordinator
                 DecideTake(itemGuid, take, isImage),
 
             _ when itemKind == "media" && media is not null &&
-                   DragZones.ParseCard(targetZone) is { } card => (card.Item1, isImage) switch
+                   DragZones.ParseCard(targetZone) is { } card => (card.Kind, isImage) switch
                 {
-                    ("keyframe", true) => new(DragDropKind.SetKeyframeImage, itemGuid, card.Item2, 0),
+                    ("keyframe", true) => new(DragDropKind.SetKeyframeImage, itemGuid, card.ID, 0),
                     ("keyframe", false) => Refused(itemGuid, KeyframesTakeImages),
-                    ("keyframe-end-image", true) => new(DragDropKind.SetKeyframeEndImage, itemGuid, card.Item2, 0),
+                    ("keyframe-end-image", true) => new(DragDropKind.SetKeyframeEndImage, itemGuid, card.ID, 0),
                     ("keyframe-end-image", false) => Refused(itemGuid, KeyframesTakeImages),
-                    ("keyframe-asset", _) => new(DragDropKind.SetKeyframeAsset, itemGuid, card.Item2, 0),
-                    ("character", true) => new(DragDropKind.SetCharacterImage, itemGuid, card.Item2, 0),
+                    ("keyframe-asset", _) => new(DragDropKind.SetKeyframeAsset, itemGuid, card.ID, 0),
+                    ("character", true) => new(DragDropKind.SetCharacterImage, itemGuid, card.ID, 0),
                     ("character", false) => Refused(itemGuid, ReferencesMustBeImages),
-                    ("character-starter", true) => new(DragDropKind.SetCharacterStarter, itemGuid, card.Item2, 0),
+                    ("character-starter", true) => new(DragDropKind.SetCharacterStarter, itemGuid, card.ID, 0),
                     ("character-starter", false) => Refused(itemGuid, ReferencesMustBeImages),
-                    ("variant", true) => new(DragDropKind.SetVariantImage, itemGuid, card.Item2, 0),
+                    ("variant", true) => new(DragDropKind.SetVariantImage, itemGuid, card.ID, 0),
                     ("variant", false) => Refused(itemGuid, ReferencesMustBeImages),
-                    ("location", true) => new(DragDropKind.SetLocationImage, itemGuid, card.Item2, 0),
+                    ("location", true) => new(DragDropKind.SetLocationImage, itemGuid, card.ID, 0),
                     ("location", false) => Refused(itemGuid, ReferencesMustBeImages),
-                    ("location-view", true) => new(DragDropKind.SetLocationViewImage, itemGuid, card.Item2, 0),
+                    ("location-view", true) => new(DragDropKind.SetLocationViewImage, itemGuid, card.ID, 0),
                     ("location-view", false) => Refused(itemGuid, ReferencesMustBeImages),
-                    ("prop", true) => new(DragDropKind.SetPropImage, itemGuid, card.Item2, 0),
+                    ("prop", true) => new(DragDropKind.SetPropImage, itemGuid, card.ID, 0),
                     ("prop", false) => Refused(itemGuid, ReferencesMustBeImages),
-                    ("prop-state", true) => new(DragDropKind.SetPropStateImage, itemGuid, card.Item2, 0),
+                    ("prop-state", true) => new(DragDropKind.SetPropStateImage, itemGuid, card.ID, 0),
                     ("prop-state", false) => Refused(itemGuid, ReferencesMustBeImages),
                     _ => DragDecision.Nothing
                 },

@@ -187,8 +187,8 @@ public sealed class OutsideChangeMerge<T> where T : class
             Dictionary<Guid, object> freshByID = ByID( fresh );
             // The writer's identities in order. A duplicate here, or in the known or fresh list,
             // makes the whole list unmergeable.
-            IList<Guid> outTaken = working.Cast<object>( ).Select( IDOf ).ToList( );
-            if ( knownByID == null || freshByID == null || outTaken.Distinct( ).Count( ) != outTaken.Count )
+            IList<Guid> workingIDs = working.Cast<object>( ).Select( IDOf ).ToList( );
+            if ( knownByID == null || freshByID == null || workingIDs.Distinct( ).Count( ) != workingIDs.Count )
             {
                 return null;
             } // if
@@ -199,29 +199,28 @@ public sealed class OutsideChangeMerge<T> where T : class
             foreach ( object record in working.Cast<object>( ) )
             {
                 Guid id = IDOf( record );
-                object onDisk = knownByID.GetValueOrDefault( id );
-                object saved = freshByID.GetValueOrDefault( id );
-                // In this loop onDisk is the known record and saved is the fresh one. A record the
-                // writer added or changed is kept, even where somebody else removed it.
-                if ( onDisk == null || Json( record ) != Json( onDisk ) )
+                object knownRecord = knownByID.GetValueOrDefault( id );
+                object freshRecord = freshByID.GetValueOrDefault( id );
+                // A record the writer added or changed is kept, even where somebody else removed it.
+                if ( knownRecord == null || Json( record ) != Json( knownRecord ) )
                 {
-                    if ( onDisk != null && saved != null )
+                    if ( knownRecord != null && freshRecord != null )
                     {
-                        TakeUntouchedFields( record, onDisk, saved );
+                        TakeUntouchedFields( record, knownRecord, freshRecord );
                     } // if
                     merged.Add( record );
 
                     continue;
                 } // if
                 // Left untouched here and removed elsewhere, so it is dropped.
-                if ( saved == null )
+                if ( freshRecord == null )
                 {
                     continue;
                 } // if
 
                 // The writer's own object is kept where the contents match, so only a real change
                 // replaces it.
-                merged.Add( Json( saved ) == Json( record ) ? record : saved );
+                merged.Add( Json( freshRecord ) == Json( record ) ? record : freshRecord );
             } // foreach
 
             // The place in merged of the last fresh record already there. Starting at -1 puts
@@ -239,7 +238,7 @@ public sealed class OutsideChangeMerge<T> where T : class
                 } // if
                 // A known record missing from merged was removed by the writer or dropped above,
                 // so it is not brought back.
-                if ( !knownByID.ContainsKey( id ) && !outTaken.Contains( id ) )
+                if ( !knownByID.ContainsKey( id ) && !workingIDs.Contains( id ) )
                 {
                     // Moving the anchor keeps several new records in their fresh order. With
                     // merged [A, B] and fresh [A, X, Y, B], A sets the anchor to 0, X goes in at

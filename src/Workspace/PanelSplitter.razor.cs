@@ -1,6 +1,7 @@
 namespace TELTATRO.VideoProducerContext.Blick.Workspace;
 
 using TELTATRO.VideoProducerContext.Blick.Hosting;
+using TELTATRO.VideoProducerContext.Blick.State;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
@@ -45,7 +46,7 @@ public partial class PanelSplitter : ComponentBase, IDisposable
 		int? width = e.Key switch
 		{
 			"ArrowLeft" or "ArrowRight" => Width + (Grows(e.Key) ? KeyStep : -KeyStep),
-			"Home" => 240,
+			"Home" => WorkspaceLayout.MinimumPanelWidth,
 			"End" when Maximum > 0 => Maximum,
 			_ => null,
 		};

@@ -35,7 +35,7 @@ public partial class StoryboardWorkspace : ComponentBase, IAsyncDisposable
     {
         // This needs a non-null _storyboard, and every caller checks for it first. A null imageID
         // makes an empty keyframe.
-        var keyframe = new Keyframe
+        return new Keyframe
         {
             _id = Guid.NewGuid(),
             StoryboardID = _storyboard!._id,
@@ -43,7 +43,6 @@ public partial class StoryboardWorkspace : ComponentBase, IAsyncDisposable
             DurationSeconds = 5,
             ImageMediaItemID = imageID,
         };
-        return keyframe;
     }
 
     /// <summary>

@@ -60,9 +60,9 @@ namespace TELTATRO.VideoProducerContext.Blick.Workspace;
 public partial class StoryboardWorkspace : ComponentBase, IAsyncDisposable
 {
 	[Parameter]
-	public int MediaWidth { get; set; } = 280;
+	public int MediaWidth { get; set; } = WorkspaceLayout.DefaultMediaWidth;
 	[Parameter]
-	public int ChatWidth { get; set; } = 760;
+	public int ChatWidth { get; set; } = WorkspaceLayout.DefaultChatWidth;
 	[Inject]
 	IStoryboardPromptLinesSource PromptLinesSource { get; set; } = default!;
 	[Inject]
@@ -71,7 +71,7 @@ public partial class StoryboardWorkspace : ComponentBase, IAsyncDisposable
 	IErrorLogger Logger { get; set; } = default!;
 	[Inject]
 	TimeProvider Time { get; set; } = default!;
-	/// <summary>The hosted AI — read at each send, so a host started after this workspace finds a live session.</summary>
+	/// <summary>The page's script module.</summary>
 	[Inject]
 	VideoProducerScript Script { get; set; } = default!;
 	/// <summary>The defaults this workspace's tabs build from.</summary>
@@ -93,7 +93,7 @@ public partial class StoryboardWorkspace : ComponentBase, IAsyncDisposable
 	readonly WorkspaceLayout _layout = new();
 	readonly CurrentCardTracker _currentCards = new();
 	/// <summary>The selectable assortment tabs — read by the tab strip and the JS shortcuts.</summary>
-	IReadOnlyList<TabItem> _tabItems = _builtInTabs.Select(entry => entry.Item1).ToList();
+	IReadOnlyList<TabItem> _tabItems = _builtInTabs.Select(entry => entry.Tab).ToList();
 	/// <summary>The active tab — a built-in assortment's key or an extension's instance ID.</summary>
 	string _tab = StoryboardTabKey;
 	string _title = "";
@@ -190,7 +190,7 @@ public partial class StoryboardWorkspace : ComponentBase, IAsyncDisposable
 		_callout = null;
 		// Non-images are refused before any card is looked up, so the "add first" prompts never
 		// appear for them.
-		if (use.Item1.Kind != FileKind.Image)
+		if (use.Item.Kind != FileKind.Image)
 		{
 			_announcement = "Reference images must be images.";
 			return;
@@ -198,7 +198,7 @@ public partial class StoryboardWorkspace : ComponentBase, IAsyncDisposable
 		// The style reference needs no current card, so this target is never refused for lack of
 		// one.
 		if (use.Target == MediaUseTarget.StyleReference)
-			await _pick!.AssignImage(new ImageTarget(DragDropKind.SetStyleReference, Guid.Empty), use.Item1);
+			await _pick!.AssignImage(new ImageTarget(DragDropKind.SetStyleReference, Guid.Empty), use.Item);
 		else if (use.Target == MediaUseTarget.PropImage)
 		{
 			if (CurrentPropTarget is not { } propTarget)
@@ -207,7 +207,7 @@ public partial class StoryboardWorkspace : ComponentBase, IAsyncDisposable
 				_callout = _announcement = "Add a prop on the Props tab first.";
 				return;
 			}
-			await _pick!.AssignImage(propTarget, use.Item1);
+			await _pick!.AssignImage(propTarget, use.Item);
 		}
 		else if (use.Target == MediaUseTarget.LocationViewImage)
 		{
@@ -218,7 +218,7 @@ public partial class StoryboardWorkspace : ComponentBase, IAsyncDisposable
 			}
 			await _pick!.AssignImage(
 				new ImageTarget(DragDropKind.SetLocationViewImage, targetView._id),
-				use.Item1);
+				use.Item);
 		}
 		else if (use.Target is MediaUseTarget.CharacterImage or MediaUseTarget.CharacterStarter)
 		{
@@ -233,7 +233,7 @@ public partial class StoryboardWorkspace : ComponentBase, IAsyncDisposable
 			var kind = use.Target == MediaUseTarget.CharacterStarter
 				? DragDropKind.SetCharacterStarter
 				: DragDropKind.SetCharacterImage;
-			await _pick!.AssignImage(new ImageTarget(kind, currentCharacterID.Value), use.Item1);
+			await _pick!.AssignImage(new ImageTarget(kind, currentCharacterID.Value), use.Item);
 		}
 		else
 		{
@@ -245,7 +245,7 @@ public partial class StoryboardWorkspace : ComponentBase, IAsyncDisposable
 			}
 			await _pick!.AssignImage(
 				new ImageTarget(DragDropKind.SetLocationImage, currentLocationID.Value),
-				use.Item1);
+				use.Item);
 		}
 	}
 
@@ -357,7 +357,7 @@ public partial class StoryboardWorkspace : ComponentBase, IAsyncDisposable
 	{
 		// Only a keyframe card dropped on the storyboard zone can be a no-op. Every other item or
 		// zone goes on to be decided.
-		if (_storyboard is null || targetZone != StoryboardTabKey
+		if (_storyboard is null || targetZone != DragZones.Storyboard
 			|| DragIDs.Parse(itemID) is not ("keyframe", var keyframeID))
 			return false;
 		// The index is counted in Sequence order and compared with the 0-based insert index. A

@@ -162,12 +162,12 @@ public partial class StoryboardWorkspace : ComponentBase, IAsyncDisposable
         if (MediaWidth != _seenMediaWidth)
         {
             // Only a floor: a parameter of 180 becomes 240, one of 300 stays 300.
-            _layout.MediaWidth = Math.Max(240, (_seenMediaWidth = MediaWidth).Value);
+            _layout.MediaWidth = Math.Max(WorkspaceLayout.MinimumPanelWidth, (_seenMediaWidth = MediaWidth).Value);
         }
 
         if (ChatWidth != _seenChatWidth)
         {
-            _layout.ChatWidth = Math.Max(240, (_seenChatWidth = ChatWidth).Value);
+            _layout.ChatWidth = Math.Max(WorkspaceLayout.MinimumPanelWidth, (_seenChatWidth = ChatWidth).Value);
         }
     }
 

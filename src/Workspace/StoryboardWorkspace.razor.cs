@@ -146,7 +146,7 @@ public partial class StoryboardWorkspace : ComponentBase, IAsyncDisposable
 
 	private WorkspaceTab? ExtraTab(string key) => ExtraTabs?.FirstOrDefault(tab => tab.Key == key);
 
-	private StoryboardWorkTab? WorkTabOf(string key) => _builtInTabs.Where(entry => entry.Item1.Key == key).Select(entry => entry.Item2).FirstOrDefault();
+	private StoryboardWorkTab? WorkTabOf(string key) => _builtInTabs.Where(entry => entry.Tab.Key == key).Select(entry => entry.Category).FirstOrDefault();
 
 	// The chat's quick prompts for one tab: the tab's own, then those of the open shot, then the host's, with none repeated.
 	private IReadOnlyList<string> QuickPromptsFor(string key) =>
@@ -173,7 +173,7 @@ public partial class StoryboardWorkspace : ComponentBase, IAsyncDisposable
 	// The built-in tabs with the extra ones placed among them: a tab with a Position is inserted at that place, the rest go last in the order they are listed. TabOrder then puts the tabs it names first, in its order.
 	private static IReadOnlyList<TabItem> ArrangeTabs(IReadOnlyList<WorkspaceTab>? extraTabs, IReadOnlyList<string>? tabOrder)
 	{
-		var tabs = _builtInTabs.Select(entry => entry.Item1).ToList();
+		var tabs = _builtInTabs.Select(entry => entry.Tab).ToList();
 		if (extraTabs is not null)
 		{
 			foreach (var tab in extraTabs.Where(tab => tab.Position is not null)

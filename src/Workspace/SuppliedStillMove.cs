@@ -34,11 +34,11 @@ internal static class SuppliedStillMove
         var isAnyTakeSet = false;
 
         // A failing take is collected and the loop goes on.
-        foreach (var by in SuppliedFileStills.StrandedTakes(storyboard, mediaItems))
+        foreach (var stranded in SuppliedFileStills.StrandedTakes(storyboard, mediaItems))
         {
             try
             {
-                await takes.SetTake(by.MediaItemID, by.Take);
+                await takes.SetTake(stranded.MediaItemID, stranded.Take);
                 isAnyTakeSet = true;
             }
             catch (Exception failure)

@@ -540,9 +540,8 @@ public class CharacterPanel : BlurCommitEditor
 
     private CharacterAccent AccentOf()
     {
-        CharacterSheet sheet = Sheet;
         // Lazily present, so edits to the accent have somewhere to land.
-        return sheet.Accent ??= new CharacterAccent();
+        return Sheet.Accent ??= new CharacterAccent();
     }
 
     private Task Place(AccentPlacement placement)

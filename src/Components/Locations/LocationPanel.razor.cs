@@ -208,10 +208,9 @@ public class LocationPanel : BlurCommitEditor
 
     VideoProducerContext.Core.Domain.Storyboards.Model.LocationTint TintOf()
     {
-      var location = Location;
       // The tint is created on the first colour write only. Reads elsewhere use Tint?.… ?? "" so
       // that rendering alone never creates one.
-      return location.Tint ??= new VideoProducerContext.Core.Domain.Storyboards.Model.LocationTint();
+      return Location.Tint ??= new VideoProducerContext.Core.Domain.Storyboards.Model.LocationTint();
     }
 
     /// <summary>

@@ -218,8 +218,7 @@ public class NewPresentationDialog : ComponentBase
         }
         _seenErrorText = ErrorText;
 
-        string? error = ErrorText;
-        _error = error;
+        _error = ErrorText;
         // A refusal from outside is not tied to one field, so no field stays marked invalid.
         _invalidFieldID = null;
     }

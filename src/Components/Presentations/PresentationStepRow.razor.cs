@@ -53,9 +53,8 @@ public class PresentationStepRow : BlurCommitEditor
     /// </summary>
     private Task DoneToggled(ChangeEventArgs e)
     {
-        var toggled = OnDoneChanged.InvokeAsync(e.Value is true ||
+        return OnDoneChanged.InvokeAsync(e.Value is true ||
             string.Equals(e.Value?.ToString(), "true", StringComparison.OrdinalIgnoreCase));
-        return toggled;
     }
 
     private Task DateChanged(ChangeEventArgs e)

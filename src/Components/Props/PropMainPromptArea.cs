@@ -132,7 +132,7 @@ public class PropMainPromptArea : BlurCommitEditor
     /// <summary><c>Reveal</c> on a placeholder line, passed through to the style reference column.</summary>
     [Parameter] public EventCallback<string> OnReveal { get; set; }
 
-    /// <summary>Takes the author to Page 1, passed through to the style reference column and the missing-style line.</summary>
+    /// <summary>Takes the author to the base prompt, passed through to the style reference column and the missing-style line.</summary>
     [Parameter] public EventCallback OnGoToBasePrompt { get; set; }
 
     /// <summary>The id of the missing-style line's InlineHint, also the DOM id of its message region.</summary>
