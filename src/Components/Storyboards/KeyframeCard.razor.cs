@@ -631,7 +631,7 @@ public class KeyframeCard : ComponentBase, System.IAsyncDisposable
     {
         // Empty, unreadable, negative or below-half-second text all give null. For example, "0.3"
         // and "-1" are null, while "0.5" passes on to rounding.
-        if (ParseSeconds(_durationText) is not { } seconds || seconds < 0.5)
+        if (ParseSeconds(_durationText) is not { } seconds || seconds < Seconds.Minimum)
         {
             return null;
         }

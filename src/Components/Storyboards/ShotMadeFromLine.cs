@@ -4,18 +4,17 @@ using Microsoft.AspNetCore.Components;
 namespace TELTATRO.VideoProducerContext.Blick.Components.Storyboards;
 
 /// <summary>
-/// "Made from" AS A LINE above the change box on <c>/storyboards/{id}/shots/{shotId}</c>: a small reference
-/// to the image the shot's change was made from, then the change text, so the text is read in that context
-/// (PRODUCT.md "A change reads in context", STORYBOARDS.md "Made from"). There is no connector: the
-/// proximity above the box relates them (PRODUCT.md "Make the relationship structural"). NAMED, not bare:
+/// "Made from" as a line above the change box on <c>/storyboards/{id}/shots/{shotId}</c>: a small reference
+/// to the image the shot's change was made from, then the change text, so the text is read in that context.
+/// There is no connector: the proximity above the box relates them. Named, not bare:
 /// with the producer's name for the source and, on source drift or deletion, a mark and the recoverable
-/// action in words (PRODUCT.md "Show drift honestly", "Never lose recorded user data").
+/// action in words.
 /// </summary>
 /// <remarks>
-/// SHAPE: PRESENTATIONAL: the render shape is projected into a <see cref="MadeFromLine"/> and handed in.
+/// Presentational: the render shape is projected into a <see cref="MadeFromLine"/> and handed in.
 /// The actions (Change, Clear, and the source/redo actions under drift) are buttons hoisted to the
-/// parent: they ASK, they do not create (STRUCTURE.md "VPC action naming").
-/// NAMING: ShotName exists only for the button aria-labels (screen-readers list buttons out of context).
+/// parent: they ask, they do not create.
+/// ShotName exists only for the button aria-labels (screen-readers list buttons out of context).
 /// </remarks>
 public class ShotMadeFromLine : ComponentBase
 {

@@ -3,11 +3,11 @@ using Microsoft.AspNetCore.Components;
 namespace TELTATRO.VideoProducerContext.Blick.Components.Storyboards;
 
 /// <summary>
-/// The "More" / "Less" expander on a shot's change editor (STORYBOARDS.md "The page shape"): opens or
-/// closes the region it controls (PRODUCT.md "Expand for higher-information controls").
+/// The "More" / "Less" expander on a shot's change editor: opens or
+/// closes the region it controls.
 /// </summary>
 /// <remarks>
-/// SHAPE: PRESENTATIONAL: the open flag lives in the parent, and the parent decides what the region holds
+/// Presentational: the open flag lives in the parent, and the parent decides what the region holds
 /// and whether the button shows at all. It only reports OnToggle; the parent owns the state. The chevron
 /// is an inline SVG element.
 /// </remarks>

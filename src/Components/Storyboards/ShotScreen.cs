@@ -340,7 +340,7 @@ public partial class ShotScreen : ComponentBase, IAsyncDisposable
         double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out double seconds) ? seconds : null;
 
     private double? TypedDuration() =>
-        ParseSeconds(_durationText) is { } seconds && seconds >= 0.5
+        ParseSeconds(_durationText) is { } seconds && seconds >= Seconds.Minimum
             ? Seconds.RoundToHalf(seconds) : null;
 
     /// <summary>The working copy of this Keyframe, built from what is shown, to be saved and processed as-is.</summary>

@@ -75,7 +75,7 @@ public class TakeBlock : ComponentBase, IDisposable
 
     /// <summary>
     /// The prefix for the control's ids, so forms in several places on one page
-    /// do not share ids (01-general.md: form controls associated with their labels).
+    /// do not share ids, and each control stays associated with its label.
     /// </summary>
     [Parameter]
     public string IDPrefix { get; set; } = "vp-take";
