@@ -86,14 +86,14 @@ public sealed class KeyframeRulesTests
         var ready = KeyframeRequirements.Of(new Storyboard(), shot, [still, supplied]);
 
         Assert.Equal(
-            [(KeyframeRequirementKind.StartImage, true), (KeyframeRequirementKind.Video2, true), (KeyframeRequirementKind.Voice, true)],
+            [(KeyframeRequirementKind.StartImage, true), (KeyframeRequirementKind.LinkedFile, true), (KeyframeRequirementKind.Voice, true)],
             Needs(ready));
 
         shot.Making = KeyframeMaking.Supplied;
         shot.AssetMediaItemID = null;
         var suppliedShot = KeyframeRequirements.Of(new Storyboard(), shot, [still]);
 
-        Assert.Equal([(KeyframeRequirementKind.Video2, false), (KeyframeRequirementKind.Voice, true)], Needs(suppliedShot));
+        Assert.Equal([(KeyframeRequirementKind.LinkedFile, false), (KeyframeRequirementKind.Voice, true)], Needs(suppliedShot));
         Assert.Equal("Link the shot's file", suppliedShot.FirstMissing!.ToMeet);
     }
 
@@ -181,7 +181,7 @@ public sealed class KeyframeRulesTests
         Assert.Equal([ShotSection.File, ShotSection.Story],
             ShotSections.Of(Readiness(KeyframeMaking.Supplied)).Select(state => state.Section));
         Assert.Equal([new(ShotSection.File, false), new(ShotSection.StartImage, true), new ShotSectionState(ShotSection.Story, true)],
-            ShotSections.Of(Readiness(KeyframeMaking.GeminiVideo, (KeyframeRequirementKind.Video2, false))));
+            ShotSections.Of(Readiness(KeyframeMaking.GeminiVideo, (KeyframeRequirementKind.LinkedFile, false))));
     }
 
     [Fact]
@@ -189,7 +189,7 @@ public sealed class KeyframeRulesTests
     {
         var needsClip = Readiness(KeyframeMaking.Generated, (KeyframeRequirementKind.StartImage, true),
             (KeyframeRequirementKind.VideoPrompt, true), (KeyframeRequirementKind.Video, false), (KeyframeRequirementKind.Voice, false));
-        var supplied = Readiness(KeyframeMaking.Supplied, (KeyframeRequirementKind.Video2, true), (KeyframeRequirementKind.Voice, false));
+        var supplied = Readiness(KeyframeMaking.Supplied, (KeyframeRequirementKind.LinkedFile, true), (KeyframeRequirementKind.Voice, false));
 
         Assert.Equal(ShotSection.Story, ShotSections.Resolve(needsClip, ShotSection.Story));
         Assert.Equal(ShotSection.Clip, ShotSections.Resolve(needsClip, null));

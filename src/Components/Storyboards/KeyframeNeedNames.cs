@@ -24,7 +24,7 @@ public static class KeyframeNeedNames
         KeyframeRequirementKind.StartImage => "Start image",
         KeyframeRequirementKind.VideoPrompt => "Video prompt",
         KeyframeRequirementKind.Video => "Clip",
-        KeyframeRequirementKind.Video2 => "Linked file",
+        KeyframeRequirementKind.LinkedFile => "Linked file",
         KeyframeRequirementKind.Voice => "Narration",
         _ => throw new ArgumentOutOfRangeException(nameof(requirement), requirement.Kind, "No words are defined for this requirement."),
     };

@@ -59,9 +59,9 @@ public sealed record MadeFromLine(MadeFromLineState State, string SourceName, st
         return new MadeFromLine(
             state switch
             {
-                MadeFromStateKind.Source => MadeFromLineState.NotMade,
-                MadeFromStateKind.SourceNow => MadeFromLineState.Current,
-                MadeFromStateKind.SourceSafe => MadeFromLineState.SourceReplaced,
+                MadeFromStateKind.NotMade => MadeFromLineState.NotMade,
+                MadeFromStateKind.Current => MadeFromLineState.Current,
+                MadeFromStateKind.SourceReplaced => MadeFromLineState.SourceReplaced,
                 MadeFromStateKind.NoSource => MadeFromLineState.MakeSourceFirst,
                 _ => MadeFromLineState.SourceGone,
             },

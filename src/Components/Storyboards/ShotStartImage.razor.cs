@@ -623,16 +623,16 @@ public class ShotStartImage : ComponentBase
     /// <summary>The waiting hint's reason marker, by the kind of prompt decided.</summary>
     private string WaitingReason => _promptKind switch
     {
-        StartImagePromptKind.SourceStale => "say-what-changes",
-        StartImagePromptKind.SourceChoice => "make-source-first",
+        StartImagePromptKind.ChangeNotWritten => "say-what-changes",
+        StartImagePromptKind.MakeSourceFirst => "make-source-first",
         _ => "pick-new-source",
     };
 
     /// <summary>The empty state's own words: the missing step the writer does next.</summary>
     private string WaitingText(MadeFromLine line) => _promptKind switch
     {
-        StartImagePromptKind.SourceStale => "No prompt yet: say what changes.",
-        StartImagePromptKind.SourceChoice => "No prompt yet: make shot " + line.SourceName + "'s start image first.",
+        StartImagePromptKind.ChangeNotWritten => "No prompt yet: say what changes.",
+        StartImagePromptKind.MakeSourceFirst => "No prompt yet: make shot " + line.SourceName + "'s start image first.",
         _ => "No prompt yet: pick a new source or clear the link.",
     };
 

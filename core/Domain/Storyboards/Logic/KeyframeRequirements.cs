@@ -38,7 +38,7 @@ public enum KeyframeRequirementKind
     Video,
 
     /// <summary>The file linked as the shot's own, for a shot that is not generated.</summary>
-    Video2,
+    LinkedFile,
 
     /// <summary>The narration spoken over the shot.</summary>
     Voice,
@@ -91,8 +91,8 @@ public enum KeyframeRequirementKind
     /// <summary>The shot screen's name for <see cref="Video"/>: the generated shot's clip, on disk.</summary>
     ClipExists = Video,
 
-    /// <summary>The shot screen's name for <see cref="Video2"/>: the file linked as the shot's own, on disk.</summary>
-    FileExists = Video2,
+    /// <summary>The shot screen's name for <see cref="LinkedFile"/>: the file linked as the shot's own, on disk.</summary>
+    FileExists = LinkedFile,
 
     /// <summary>The next step's name for <see cref="Video"/>: the generated shot itself, its clip, made.</summary>
     MissingShotImage = Video,
@@ -195,7 +195,7 @@ public static class KeyframeRequirements
         requirements.Add(isGenerated
             ? Need(KeyframeRequirementKind.Video, IsOnDisk(keyframe.AssetMediaItemID, mediaByID, FileKind.Video),
                 "Make or link the clip")
-            : Need(KeyframeRequirementKind.Video2, IsOnDisk(keyframe.AssetMediaItemID, mediaByID),
+            : Need(KeyframeRequirementKind.LinkedFile, IsOnDisk(keyframe.AssetMediaItemID, mediaByID),
                 "Link the shot's file"));
 
         requirements.Add(Need(KeyframeRequirementKind.Voice, !string.IsNullOrWhiteSpace(keyframe.Narration),

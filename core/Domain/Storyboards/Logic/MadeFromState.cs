@@ -10,13 +10,13 @@ public enum MadeFromStateKind
     None,
 
     /// <summary>The source is there, and the start image is still to be made from it.</summary>
-    Source,
+    NotMade,
 
     /// <summary>The start image is there, and the source is as it was when chosen.</summary>
-    SourceNow,
+    Current,
 
     /// <summary>The start image is there, but the source shot's picture was replaced since it was chosen.</summary>
-    SourceSafe,
+    SourceReplaced,
 
     /// <summary>The source shot has no picture yet to make the start image from.</summary>
     NoSource,
@@ -53,11 +53,11 @@ public static class MadeFromState
             if (hasImage)
             {
                 return keyframe.MadeFromMediaItemID is { } chosen && chosen != sourceShot.ImageMediaItemID
-                    ? MadeFromStateKind.SourceSafe
-                    : MadeFromStateKind.SourceNow;
+                    ? MadeFromStateKind.SourceReplaced
+                    : MadeFromStateKind.Current;
             }
 
-            return IsOnDisk(sourceShot.ImageMediaItemID, mediaByID) ? MadeFromStateKind.Source : MadeFromStateKind.NoSource;
+            return IsOnDisk(sourceShot.ImageMediaItemID, mediaByID) ? MadeFromStateKind.NotMade : MadeFromStateKind.NoSource;
         }
 
         if (!IsOnDisk(keyframe.MadeFromMediaItemID, mediaByID))
@@ -65,7 +65,7 @@ public static class MadeFromState
             return MadeFromStateKind.SourceGone;
         }
 
-        return hasImage ? MadeFromStateKind.SourceNow : MadeFromStateKind.Source;
+        return hasImage ? MadeFromStateKind.Current : MadeFromStateKind.NotMade;
     }
 
     private static bool IsOnDisk(Guid? mediaItemID, IReadOnlyDictionary<Guid, MediaItem> mediaByID) =>

@@ -55,7 +55,7 @@ public static class ShotSections
         KeyframeRequirementKind.StartPrompt or KeyframeRequirementKind.StartImage
             or KeyframeRequirementKind.ReferenceSourceGone => ShotSection.StartImage,
         KeyframeRequirementKind.VideoPrompt or KeyframeRequirementKind.Video => ShotSection.Clip,
-        KeyframeRequirementKind.Video2 => ShotSection.File,
+        KeyframeRequirementKind.LinkedFile => ShotSection.File,
         KeyframeRequirementKind.Voice => ShotSection.Story,
         _ => ShotSection.WhoAndWhere,
     };

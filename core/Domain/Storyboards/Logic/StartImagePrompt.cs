@@ -13,10 +13,10 @@ public enum StartImagePromptKind
     Composed,
 
     /// <summary>The image to start from is there, but no change is written, so there is nothing to ask for yet.</summary>
-    SourceStale,
+    ChangeNotWritten,
 
     /// <summary>The source shot has no start image on disk yet, so it has to be made first.</summary>
-    SourceChoice,
+    MakeSourceFirst,
 
     /// <summary>The source shot or image no longer exists, so a new source is picked or the link cleared.</summary>
     SourceGone,
@@ -37,8 +37,8 @@ public sealed record StartImagePrompt(StartImagePromptKind Kind, FixUpPrompt? Fr
     /// Decides the shot's start image prompt. A shot that names no source is <see
     /// cref="StartImagePromptKind.Unset"/>. A source shot that is gone, or a source image that is
     /// gone or missing, is <see cref="StartImagePromptKind.SourceGone"/>; a source shot whose start
-    /// image is not on disk is <see cref="StartImagePromptKind.SourceChoice"/>; a blank change is
-    /// <see cref="StartImagePromptKind.SourceStale"/>. Otherwise the prompt asks for the one change
+    /// image is not on disk is <see cref="StartImagePromptKind.MakeSourceFirst"/>; a blank change is
+    /// <see cref="StartImagePromptKind.ChangeNotWritten"/>. Otherwise the prompt asks for the one change
     /// to the image to start from, the source shot's start image as it is now or the source image,
     /// with everything else kept, and the sheets of the people on screen attached after it so they
     /// stay themselves.
@@ -62,7 +62,7 @@ public sealed record StartImagePrompt(StartImagePromptKind Kind, FixUpPrompt? Fr
 
             if (sourceShot.ImageMediaItemID is not { } shotImageID || ReferenceImageFiles.OnDisk(rowList, shotImageID) is null)
             {
-                return new StartImagePrompt(StartImagePromptKind.SourceChoice, null);
+                return new StartImagePrompt(StartImagePromptKind.MakeSourceFirst, null);
             }
 
             sourceImageID = shotImageID;
@@ -82,7 +82,7 @@ public sealed record StartImagePrompt(StartImagePromptKind Kind, FixUpPrompt? Fr
         var change = keyframe.ChangeFromSource.Trim();
         if (change.Length == 0)
         {
-            return new StartImagePrompt(StartImagePromptKind.SourceStale, null);
+            return new StartImagePrompt(StartImagePromptKind.ChangeNotWritten, null);
         }
 
         var source = FixUpPromptComposer.Attachment(rowList, sourceImageID, SourceLabel, PromptAttachmentKind.Image, subjectID);
