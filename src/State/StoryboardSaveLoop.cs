@@ -365,10 +365,7 @@ public sealed class StoryboardSaveLoop : IDisposable
         try
         {
             await SaveStoryboardStamps();
-            if (_failedKeyframes.IsEmpty)
-                SetState(SaveState.Saved);
-            else
-                SetState(SaveState.Error, errorText);
+            StoryboardSaved(errorText);
         }
         catch (Exception ex)
         {
@@ -378,6 +375,15 @@ public sealed class StoryboardSaveLoop : IDisposable
             _logger.AddToErrorLog(ex, "Could not save a storyboard.");
             SetState(SaveState.Error, ex.Message);
         }
+    }
+
+    // The storyboard went through: Saved, unless a keyframe is still failing, when its error stays.
+    private void StoryboardSaved(string? keyframeError)
+    {
+        if (_failedKeyframes.IsEmpty)
+            SetState(SaveState.Saved);
+        else
+            SetState(SaveState.Error, keyframeError);
     }
 
     // The explicit save: a save that fails keeps the changes unsaved and passes the failure on.
@@ -392,10 +398,7 @@ public sealed class StoryboardSaveLoop : IDisposable
         try
         {
             await SaveStoryboardStamps();
-            if (_failedKeyframes.IsEmpty)
-                SetState(SaveState.Saved);
-            else
-                SetState(SaveState.Error, errorText);
+            StoryboardSaved(errorText);
         }
         catch (Exception ex)
         {
