@@ -46,44 +46,44 @@ public static class DragCoordinator
         // changes only the index, never the kind.
         return targetZone switch
         {
-            "storyboard" => itemKind switch
+            DragZones.Storyboard => itemKind switch
             {
-                "keyframe" => new(DragDropKind.MoveKeyframe, itemGuid, Guid.Empty, Math.Max(0, insertIndex)),
-                "media" when media is not null && isImage => new(DragDropKind.InsertImageKeyframe, itemGuid,
+                DragIDs.KeyframeKind => new(DragDropKind.MoveKeyframe, itemGuid, Guid.Empty, Math.Max(0, insertIndex)),
+                DragIDs.MediaKind when media is not null && isImage => new(DragDropKind.InsertImageKeyframe, itemGuid,
                     Guid.Empty, Math.Max(0, insertIndex)),
-                "media" when media is not null => Refused(itemGuid, KeyframesTakeImages),
+                DragIDs.MediaKind when media is not null => Refused(itemGuid, KeyframesTakeImages),
                 var _ => DragDecision.Nothing
             },
 
-            "style-reference" => itemKind != "media" || media is null ? DragDecision.Nothing :
+            DragZones.StyleReference => itemKind != DragIDs.MediaKind || media is null ? DragDecision.Nothing :
                 !isImage ? Refused(itemGuid, ReferencesMustBeImages) :
                 new DragDecision(DragDropKind.SetStyleReference, itemGuid, Guid.Empty, 0),
 
-            _ when itemKind == "media" && media is not null && DragZones.ParseTake(targetZone) is { } take =>
+            _ when itemKind == DragIDs.MediaKind && media is not null && DragZones.ParseTake(targetZone) is { } take =>
                 DecideTake(itemGuid, take, isImage),
 
-            _ when itemKind == "media" && media is not null &&
+            _ when itemKind == DragIDs.MediaKind && media is not null &&
                    DragZones.ParseCard(targetZone) is { } card => (card.Kind, isImage) switch
                 {
-                    ("keyframe", true) => new(DragDropKind.SetKeyframeImage, itemGuid, card.ID, 0),
-                    ("keyframe", false) => Refused(itemGuid, KeyframesTakeImages),
-                    ("keyframe-end-image", true) => new(DragDropKind.SetKeyframeEndImage, itemGuid, card.ID, 0),
-                    ("keyframe-end-image", false) => Refused(itemGuid, KeyframesTakeImages),
-                    ("keyframe-asset", _) => new(DragDropKind.SetKeyframeAsset, itemGuid, card.ID, 0),
-                    ("character", true) => new(DragDropKind.SetCharacterImage, itemGuid, card.ID, 0),
-                    ("character", false) => Refused(itemGuid, ReferencesMustBeImages),
-                    ("character-starter", true) => new(DragDropKind.SetCharacterStarter, itemGuid, card.ID, 0),
-                    ("character-starter", false) => Refused(itemGuid, ReferencesMustBeImages),
-                    ("variant", true) => new(DragDropKind.SetVariantImage, itemGuid, card.ID, 0),
-                    ("variant", false) => Refused(itemGuid, ReferencesMustBeImages),
-                    ("location", true) => new(DragDropKind.SetLocationImage, itemGuid, card.ID, 0),
-                    ("location", false) => Refused(itemGuid, ReferencesMustBeImages),
-                    ("location-view", true) => new(DragDropKind.SetLocationViewImage, itemGuid, card.ID, 0),
-                    ("location-view", false) => Refused(itemGuid, ReferencesMustBeImages),
-                    ("prop", true) => new(DragDropKind.SetPropImage, itemGuid, card.ID, 0),
-                    ("prop", false) => Refused(itemGuid, ReferencesMustBeImages),
-                    ("prop-state", true) => new(DragDropKind.SetPropStateImage, itemGuid, card.ID, 0),
-                    ("prop-state", false) => Refused(itemGuid, ReferencesMustBeImages),
+                    (DragZones.KeyframeKind, true) => new(DragDropKind.SetKeyframeImage, itemGuid, card.ID, 0),
+                    (DragZones.KeyframeKind, false) => Refused(itemGuid, KeyframesTakeImages),
+                    (DragZones.KeyframeEndImageKind, true) => new(DragDropKind.SetKeyframeEndImage, itemGuid, card.ID, 0),
+                    (DragZones.KeyframeEndImageKind, false) => Refused(itemGuid, KeyframesTakeImages),
+                    (DragZones.KeyframeAssetKind, _) => new(DragDropKind.SetKeyframeAsset, itemGuid, card.ID, 0),
+                    (DragZones.CharacterKind, true) => new(DragDropKind.SetCharacterImage, itemGuid, card.ID, 0),
+                    (DragZones.CharacterKind, false) => Refused(itemGuid, ReferencesMustBeImages),
+                    (DragZones.CharacterStarterKind, true) => new(DragDropKind.SetCharacterStarter, itemGuid, card.ID, 0),
+                    (DragZones.CharacterStarterKind, false) => Refused(itemGuid, ReferencesMustBeImages),
+                    (DragZones.VariantKind, true) => new(DragDropKind.SetVariantImage, itemGuid, card.ID, 0),
+                    (DragZones.VariantKind, false) => Refused(itemGuid, ReferencesMustBeImages),
+                    (DragZones.LocationKind, true) => new(DragDropKind.SetLocationImage, itemGuid, card.ID, 0),
+                    (DragZones.LocationKind, false) => Refused(itemGuid, ReferencesMustBeImages),
+                    (DragZones.LocationViewKind, true) => new(DragDropKind.SetLocationViewImage, itemGuid, card.ID, 0),
+                    (DragZones.LocationViewKind, false) => Refused(itemGuid, ReferencesMustBeImages),
+                    (DragZones.PropKind, true) => new(DragDropKind.SetPropImage, itemGuid, card.ID, 0),
+                    (DragZones.PropKind, false) => Refused(itemGuid, ReferencesMustBeImages),
+                    (DragZones.PropStateKind, true) => new(DragDropKind.SetPropStateImage, itemGuid, card.ID, 0),
+                    (DragZones.PropStateKind, false) => Refused(itemGuid, ReferencesMustBeImages),
                     _ => DragDecision.Nothing
                 },
 
