@@ -185,7 +185,7 @@ public sealed class BasePromptEditorTests : WorkspaceHarness
     }
 
     [Fact]
-    public async Task KeepsTheHeadroomWhenWhatIsTypedIsNotAWholeNumber()
+    public async Task KeepsTheHeadroomWhenWhatIsTypedIsNotAWholeNumberAndLeavingTheBoxClearsTheError()
     {
         var cut = await Open();
         await cut.Find("#bp-more-toggle").ClickAsync(new());
@@ -200,6 +200,8 @@ public sealed class BasePromptEditorTests : WorkspaceHarness
 
         Assert.Equal("15", cut.Find("#bp-headroom").GetAttribute("value"));
         Assert.Equal(15, (await Saved()).HeadroomPercent);
+        Assert.Empty(cut.FindAll("#bp-headroom-error"));
+        Assert.NotEqual("true", cut.Find("#bp-headroom").GetAttribute("aria-invalid"));
     }
 
     [Fact]

@@ -237,6 +237,18 @@ public sealed class CharacterSheetListTests : WorkspaceHarness
     }
 
     [Fact]
+    public async Task WithoutAStyleTheThreePanelPromptIsSentWithoutTheStyleReference()
+    {
+        Storyboard.BasePrompt.StyleReferenceMediaItemID = (await AddFile("refs/house-style.png"))._id;
+        var anna = await AddCharacter("Anna", AnnaLook);
+        var cut = RenderTab();
+
+        Assert.DoesNotContain("style reference", cut.Find($"#{Prefix(anna)}prompt").TextContent);
+        await cut.Find($"#{Prefix(anna)}prompt-send").ClickAsync(new MouseEventArgs());
+        Assert.Empty(Labels(Sent().Single()));
+    }
+
+    [Fact]
     public async Task BasesTheSheetOnAnotherCharactersSheetAndGoesBackToTheLook()
     {
         var (anna, annaSheet) = await AddCharacterWithSheet("Anna", "generated/anna-sheet.png");

@@ -15,6 +15,7 @@ using TELTATRO.VideoProducerContext.Core.Domain.Presentations.Queries;
 using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Commands;
 using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Model;
 using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Queries;
+using TELTATRO.VideoProducerContext.Core.Media;
 
 namespace TELTATRO.VideoProducerContext.Blick.Tests;
 
@@ -155,6 +156,35 @@ public sealed class PresentationPageTests : WorkspaceHarness
         Assert.Equal(kitchen.Views.Select(view => (Guid?)view._id), saved.OrderBy(shot => shot.Sequence).Select(shot => shot.LocationViewID));
         Assert.All(saved, shot => Assert.Equal(kitchen._id, shot.LocationID));
         page.WaitForAssertion(() => Assert.Contains("Done: Say who and where", page.Find("#vp-next-done").TextContent));
+    }
+
+    [Fact]
+    public async Task ThePromptFileRowOfAnotherPickedStepStartsAfreshAndAsksBeforeReplacing()
+    {
+        var (anna, ben, kitchen) = (new CharacterSheet { Name = "Anna", Look = "tall" }, new CharacterSheet { Name = "Ben", Look = "short" },
+            new Location { Name = "Kitchen" });
+        Directory.CreateDirectory(MediaFolder);
+        var presentation = await Start(board =>
+        {
+            board.CharacterSheets.AddRange([anna, ben]);
+            board.Locations.Add(kitchen);
+            board.Keyframes.Add(new Keyframe { Title = "Both", Sequence = 1, LocationID = kitchen._id, Characters = [new(anna._id), new(ben._id)] });
+            board.Keyframes.Add(new Keyframe { Title = "Ben", Sequence = 2, LocationID = kitchen._id, Characters = [new(ben._id)] });
+        }, MediaFolder);
+        await Service<IPromptFileWriter>().Write(presentation.StoryboardID, "character-ben-sheet-take-1.txt", "old", false);
+        var page = Open(presentation._id);
+        page.WaitForAssertion(() => Assert.Equal("Make the sheet for Anna", page.Find("#vp-next-title").TextContent));
+
+        await Click(page, "#vp-next-write");
+        await Click(page, "#vp-next-write");
+        await Click(page, "#vp-next-write-replace");
+        Assert.StartsWith("Written to", page.Find("#vp-next-write-result").TextContent);
+        await Click(page, ".vp-next-after-item");
+        page.WaitForAssertion(() => Assert.Equal("Make the sheet for Ben", page.Find("#vp-next-title").TextContent));
+
+        Assert.Equal("", page.Find("#vp-next-write-result").TextContent);
+        await Click(page, "#vp-next-write");
+        Assert.Equal("Prompt file already exists. Replace it?", page.Find("#vp-next-write-result").TextContent);
     }
 
     [Fact]

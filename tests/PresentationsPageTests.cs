@@ -97,6 +97,27 @@ public sealed class PresentationsPageTests : BunitContext
     }
 
     [Fact]
+    public void ARefusedCreateShowsItsRefusalAgainAfterTheFolderIsTouched()
+    {
+        Host();
+        var folder = FolderWith("acme", JsonOf(new Presentation { Prospect = "Acme" }));
+        var cut = Render<PresentationsPage>();
+        cut.WaitForElement("#vp-new-presentation").Click();
+        cut.Find("#vp-new-prospect").Input("Acme Plumbing");
+        cut.Find("#vp-new-project-folder").Input(folder);
+        cut.Find("#vp-new-presentation-form").Submit();
+        var refusal = cut.WaitForElement("#vp-new-presentation-error").TextContent;
+        Assert.Contains("already holds a presentation", refusal);
+
+        cut.Find("#vp-new-project-folder").Input(folder + "2");
+        Assert.Empty(cut.FindAll("#vp-new-presentation-error"));
+        cut.Find("#vp-new-project-folder").Input(folder);
+        cut.Find("#vp-new-presentation-form").Submit();
+
+        cut.WaitForAssertion(() => Assert.Equal(refusal, cut.Find("#vp-new-presentation-error").TextContent));
+    }
+
+    [Fact]
     public async Task CreatesThePresentationWithItsStoryboardAndBinFolderAndOpensIt()
     {
         Host();

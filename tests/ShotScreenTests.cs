@@ -191,6 +191,17 @@ public sealed class ShotScreenTests : WorkspaceHarness
     }
 
     [Fact]
+    public async Task UsingTheStartImageAsTheFileIsOfferedOnlyForASuppliedShot()
+    {
+        var shot = AddShot("Dez waves", KeyframeMaking.GeminiVideo);
+        shot.ImageMediaItemID = (await AddFile("shots/dez.png"))._id;
+        var cut = await Open(shot);
+
+        Assert.Empty(cut.FindAll("#" + ShotPicture.UseAsFileID));
+        Assert.Contains("No file yet", cut.Find(".vp-shot-picture-caption").TextContent);
+    }
+
+    [Fact]
     public async Task WritingTheNarrationMeetsTheStory()
     {
         var shot = AddShot("Dez waves");

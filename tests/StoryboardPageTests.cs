@@ -13,6 +13,8 @@ using TELTATRO.VideoProducerContext.Core.Domain.Presentations.Commands;
 using TELTATRO.VideoProducerContext.Core.Domain.Presentations.Model;
 using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Commands;
 using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Model;
+using TELTATRO.VideoProducerContext.Core.Domain.MediaItems.Queries;
+using TELTATRO.VideoProducerContext.Core.Media;
 
 namespace TELTATRO.VideoProducerContext.Blick.Tests;
 
@@ -91,6 +93,21 @@ public sealed class StoryboardPageTests : WorkspaceHarness
         await Click(cut.Find($"[data-picture-check-record='{sheet._id}']"));
         cut.WaitForAssertion(() => Assert.Equal("true", cut.Find("#vp-work-tab-characters").GetAttribute("aria-selected")));
         Assert.Empty(cut.FindAll("#vp-picture-checks-list"));
+    }
+
+    [Fact]
+    public async Task ACardShowsAnEndImageFromOutsideTheBinFolder()
+    {
+        var file = Path.Combine(FilesRoot, "elsewhere", "end.png");
+        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        await File.WriteAllTextAsync(file, "picture");
+        await Service<IMediaOverlayReconciler>().Reconcile("Storyboard", Storyboard._id, "elsewhere");
+        var end = await Service<IMediaItemQueries>().ByRelativePath("elsewhere/end.png");
+        Storyboard.Keyframes.Add(new Keyframe { StoryboardID = Storyboard._id, Sequence = 1, DurationSeconds = 4, EndImageMediaItemID = end!._id });
+
+        var cut = await Open();
+
+        cut.WaitForElement(".vp-keyframe-end");
     }
 
     [Fact]

@@ -2,6 +2,7 @@ using Bunit;
 using Microsoft.AspNetCore.Components;
 using TELTATRO.VideoProducerContext.Blick.Components.Records;
 using TELTATRO.VideoProducerContext.Blick.Forms;
+using TELTATRO.VideoProducerContext.Core.Domain.MediaItems.Commands;
 using TELTATRO.VideoProducerContext.Core.Domain.MediaItems.Model;
 using TELTATRO.VideoProducerContext.Core.Domain.MediaItems.Queries;
 using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Logic;
@@ -155,6 +156,23 @@ public sealed class TakeBlockTests : WorkspaceHarness
         Module.Setup<bool>("copyText", retry).SetResult(true);
         cut.Find($"#{Takes} .vp-shot-prompt-block .vp-copy-button").Click();
         cut.WaitForAssertion(() => Assert.Equal([retry], Copied()));
+    }
+
+    [Fact]
+    public async Task TryingAgainOnAPictureTakenForAnotherRecordKeepsTheNoteOnATakeOfThisOne()
+    {
+        var image = await AddFile("generated/bob-first.png");
+        var bob = new TakeTarget(TakeTargetKind.Character, Guid.NewGuid());
+        await Service<IMediaTakeCommands>().SetTake(image._id, new MediaTake(bob, 1, null, null));
+        await Handle().ReloadMedia();
+        var cut = await OpenLinkedTakes(Media[image._id]);
+
+        cut.Find($"#{Takes}-try-again").Click();
+        cut.Find($"#{Takes}-wrong").Input("her coat is red");
+        cut.Find($"#{Takes}-show-prompt").Click();
+
+        cut.WaitForAssertion(() => Assert.EndsWith("- her coat is red", cut.Find($"#{Takes}-prompt").TextContent));
+        Assert.Equal(new MediaTake(Target, 1, "her coat is red", null), (await Row(image._id)).Take);
     }
 
     [Fact]

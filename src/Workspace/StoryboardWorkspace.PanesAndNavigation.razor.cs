@@ -636,6 +636,7 @@ public partial class StoryboardWorkspace : ComponentBase, IAsyncDisposable
         // Every slot gives one id, and duplicates are kept: a file used twice appears twice.
         IEnumerable<Guid?> referenced = storyboard.Keyframes
             .Select(keyframe => keyframe.ImageMediaItemID)
+            .Concat(storyboard.Keyframes.Select(keyframe => keyframe.EndImageMediaItemID))
             .Concat(storyboard.Keyframes.Select(keyframe => keyframe.AssetMediaItemID))
             .Concat(storyboard.Keyframes.Select(keyframe => keyframe.CardImageMediaItemID))
             .Concat(storyboard.CharacterSheets.Select(sheet => sheet.ReferenceMediaItemID))

@@ -309,6 +309,8 @@ public class NewPresentationDialog : ComponentBase
             Purpose: _purpose.Trim(),
             Folder: folder.Length == 0 ? null : folder,
             ProjectFolder: _hasProjectFolders ? projectFolder : null));
+        // A refusal that repeats the last one changes no parameter, so it is shown from here.
+        _error ??= ErrorText;
     }
 
     /// <summary>

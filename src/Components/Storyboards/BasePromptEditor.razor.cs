@@ -301,7 +301,9 @@ public partial class BasePromptEditor : BlurCommitEditor
     {
         if (_headroomError is not null)
         {
-            // Puts the record's value back in the box, so a rejected entry is not left showing.
+            // Puts the record's value back in the box, so a rejected entry is not left showing,
+            // and its error goes with it.
+            _headroomError = null;
             _headroomText = Prompt.HeadroomPercent.ToString(
                 System.Globalization.CultureInfo.InvariantCulture);
         }

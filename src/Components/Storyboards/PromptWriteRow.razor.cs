@@ -33,6 +33,7 @@ public class PromptWriteRow : ComponentBase
     private bool _isAskingToReplace;
     private bool _isReplaceConfirmed;
     private bool _focusKeep;
+    private (string FileName, Guid StoryboardID) _shownFile;
 
     /// <summary>
     /// Used for display only, with a backslash between the folder and the file name.
@@ -158,6 +159,19 @@ public class PromptWriteRow : ComponentBase
         builder.CloseElement();
 
         builder.CloseElement();
+    }
+
+    /// <summary>
+    /// A row given another file starts fresh: no status, and it asks again before replacing.
+    /// </summary>
+    protected override void OnParametersSet()
+    {
+        if (_shownFile == (FileName, StoryboardID)) return;
+        _shownFile = (FileName, StoryboardID);
+        _written = null;
+        _error = null;
+        _isAskingToReplace = false;
+        _isReplaceConfirmed = false;
     }
 
     /// <summary>

@@ -422,10 +422,10 @@ public class ShotPicture : ComponentBase
                 builder.AddContent(87, MissingAssetName);
                 builder.CloseElement();
             }
-            else if (HasStartImage)
+            else if (HasStartImage && KeyframeMakings.Of(Keyframe) == KeyframeMaking.Supplied)
             {
-                // A shot whose only picture is its start image: say so, and offer to make that
-                // image its file.
+                // A supplied-file shot whose only picture is its start image: say so, and offer to
+                // make that image its file. Only such a shot's still is moved (SuppliedFileStills).
                 builder.OpenElement(88, "span");
                 builder.AddAttribute(89, "id", StartImageFallbackID);
                 builder.AddAttribute(90, "class", "vp-hint vp-shot-picture-name vp-shot-picture-fallback");

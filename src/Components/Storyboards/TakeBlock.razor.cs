@@ -531,10 +531,10 @@ public class TakeBlock : ComponentBase, IDisposable
         {
             // The note is trimmed, and an empty note is stored as empty.
             var note = _whatWasWrong.Trim();
-            if (row.Take is null)
+            if (row.Take?.Target != Target)
             {
-                // A result with no take yet becomes the next numbered take at this step. It
-                // carries the note and no made time.
+                // A result with no take at this step yet, or one taken for another record, becomes
+                // the next numbered take at this step. It carries the note and no made time.
                 var number = ExpectedTakeFile.NextNumber(Target, Handle!.MediaByID.Values);
                 var take = new MediaTake(Target, number, note, null);
                 await Takes.SetTake(row._id, take);
