@@ -19,7 +19,9 @@ public sealed class FolderRulesTests
     [Theory]
     [InlineData(@"D:\Work\", "Acme", @"D:\Work\Acme")]
     [InlineData("/work/", "Acme", "/work/Acme")]
-    public void CombineUsesTheParentsSeparator(string parent, string name, string combined) =>
+    [InlineData(@"D:\", "Acme Plumbing", @"D:\Acme Plumbing")]
+    [InlineData("/", "Acme Plumbing", "/Acme Plumbing")]
+    public void CombineUsesTheParentsSeparatorAndARootsOwn(string parent, string name, string combined) =>
         Assert.Equal(combined, FolderPaths.Combine(parent, name));
 
     [Fact]

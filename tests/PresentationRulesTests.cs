@@ -58,6 +58,26 @@ public sealed class PresentationRulesTests
     }
 
     [Fact]
+    public void AShotWithNoOneOnScreenIsNotDrawnWithTheCharactersItKeepsLinked()
+    {
+        var storyboard = new Storyboard { CharacterSheets = [Anna], Locations = [Kitchen] };
+        storyboard.Keyframes.AddRange(Enumerable.Range(1, 2).Select(sequence => new Keyframe
+            { Sequence = sequence, Characters = [new KeyframeCharacter(Anna._id, null)], LocationID = Kitchen._id, NoOneOnScreen = sequence == 2 }));
+        var step = NextStepPlan.Of(new Presentation(), storyboard, new HashSet<Guid>(), [])[0];
+
+        Assert.Equal(("Shot 1 is drawn with it.", null), (NextStepWords.Of(step, new Presentation(), storyboard).Why, NextStepWords.ReuseNote(step, storyboard)));
+    }
+
+    [Fact]
+    public void AStepWhoseTitleRepeatsAnEarlierOneIsWordedByItsOwnPlace()
+    {
+        var presentation = new Presentation { Steps = [new() { Title = "Send draft" }, new() { Title = "Send draft" }] };
+        var words = NextStepWords.Of(new NextStep { Kind = NextStepKind.Guide, Step = presentation.Steps[1] }, presentation, new Storyboard());
+
+        Assert.Equal(("Step 2 of 2", "It is the last step left."), (words.Eyebrow, words.Unlocks));
+    }
+
+    [Fact]
     public void GuessesTheCharacterOutfitAndLocationNamedFirstAsWholeWords()
     {
         var bo = new CharacterSheet { Name = "Bo", Variants = [new() { Outfit = "Raincoat" }] };

@@ -304,6 +304,24 @@ public sealed class ShotScreenTests : WorkspaceHarness
         Assert.Equal([$"character {dez._id}", $"location {kitchen._id}", $"view {night._id}", "props", "base prompt"], _went);
     }
 
+    [Fact]
+    public async Task AMissingStyleReferenceInTheSeparatePromptsGoesToTheBasePrompt()
+    {
+        Storyboard.BasePrompt.StyleReferenceMediaItemID = Guid.NewGuid();
+        CharacterSheet[] people = [new() { Name = "Dez" }, new() { Name = "Ana" }, new() { Name = "Bo" }];
+        Storyboard.CharacterSheets.AddRange(people);
+        var kitchen = new Location { Name = "Kitchen" };
+        Storyboard.Locations.Add(kitchen);
+        var shot = AddShot("All three");
+        (shot.Characters, shot.LocationID) = ([.. people.Select(person => new KeyframeCharacter(person._id))], kitchen._id);
+        var cut = await Open(shot, ShotSection.WhoAndWhere);
+
+        await Press(cut, "#" + ShotWhoAndWhere.SeparatePromptsID);
+        await cut.FindAll("button").First(button => button.TextContent == "Go to Base prompt").ClickAsync(new MouseEventArgs());
+
+        Assert.Equal(["base prompt"], _went);
+    }
+
     protected override void Dispose(bool disposing)
     {
         _loop?.Dispose();

@@ -34,11 +34,12 @@ public static class FolderPaths
         return trimmed[(trimmed.LastIndexOfAny(Separators) + 1)..];
     }
 
-    /// <summary>A folder inside another, joined with the separator the parent already uses.</summary>
+    /// <summary>A folder inside another, joined with the separator the parent already uses; a root's own separator serves.</summary>
     public static string Combine(string parent, string name)
     {
         var separator = parent.Contains('\\') && !parent.Contains('/') ? '\\' : '/';
-        return TrimEnd(parent) + separator + name.Trim(Separators);
+        var head = TrimEnd(parent);
+        return (head.EndsWith('\\') || head.EndsWith('/') ? head : head + separator) + name.Trim(Separators);
     }
 
     /// <summary>The path without trailing separators, though a root keeps its own.</summary>

@@ -241,13 +241,16 @@ public static class NextStepPlan
             .OrderBy(shot => shot.Sequence)
             .Select(shot => shot._id)];
 
-    /// <summary>Whether a shot is drawn with the picture: its character, outfit, location, view, prop or state.</summary>
+    /// <summary>
+    /// Whether a shot is drawn with the picture: its character, outfit, location, view, prop or
+    /// state. A shot with no one on screen is drawn with none of its characters.
+    /// </summary>
     private static bool UsesReference(Keyframe shot, TakeTarget target) => target.Kind switch
     {
-        TakeTargetKind.Character => shot.Characters.Any(link => link.CharacterSheetID == target.SubjectID),
+        TakeTargetKind.Character => !shot.NoOneOnScreen && shot.Characters.Any(link => link.CharacterSheetID == target.SubjectID),
         TakeTargetKind.Place => shot.LocationID == target.SubjectID,
         TakeTargetKind.Thing => shot.Props.Any(link => link.PropID == target.SubjectID),
-        TakeTargetKind.Picture => shot.Characters.Any(link => link.CharacterVariantID == target.SubjectID)
+        TakeTargetKind.Picture => !shot.NoOneOnScreen && shot.Characters.Any(link => link.CharacterVariantID == target.SubjectID)
                                   || shot.LocationViewID == target.SubjectID
                                   || shot.Props.Any(link => link.PropStateID == target.SubjectID),
         _ => false,

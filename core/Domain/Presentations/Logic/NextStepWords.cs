@@ -159,12 +159,20 @@ public static class NextStepWords
                 : $"Next: {(string.IsNullOrWhiteSpace(next.Title) ? "Untitled step" : next.Title.Trim())}.");
     }
 
-    /// <summary>Where a step stands in the list: by its ID, or by its title among the usual steps.</summary>
+    /// <summary>Where a step stands in the list: by its ID, or, when no ID matches, by its title among the usual steps.</summary>
     private static int IndexOf(IReadOnlyList<PresentationStep> steps, PresentationStep step)
     {
         for (var index = 0; index < steps.Count; index++)
         {
-            if (steps[index]._id == step._id || steps[index].Title == step.Title)
+            if (steps[index]._id == step._id)
+            {
+                return index;
+            }
+        }
+
+        for (var index = 0; index < steps.Count; index++)
+        {
+            if (steps[index].Title == step.Title)
             {
                 return index;
             }

@@ -45,8 +45,8 @@ public enum PromptAttachmentKind
     /// <summary>A thing's reference image, or the picture of one of its states.</summary>
     Prop,
 
-    /// <summary>The Base prompt itself, where what is missing is written.</summary>
-    BasePrompt,
+    /// <summary>The Who and where screen's name for <see cref="BaseReferenceImage"/>: its Go opens the Base prompt, where it is set.</summary>
+    BasePrompt = BaseReferenceImage,
 }
 
 /// <summary>Turns the images a prompt names into the files to send with it.</summary>
