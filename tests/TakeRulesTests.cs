@@ -23,14 +23,14 @@ public sealed class TakeRulesTests : WorkspaceHarness
     public TakeRulesTests()
     {
         Storyboard.CharacterSheets.Add(new CharacterSheet { Name = "Anna", PanelPrompt = "Three panels of Anna." });
-        Storyboard.Keyframes.Add(new Keyframe { Sequence = 4, DurationSeconds = 5, Prompt = "Anna waves." });
+        Storyboard.Keyframes.Add(new Keyframe { Sequence = 1, DurationSeconds = 5, Prompt = "Anna waves." });
         Save().GetAwaiter().GetResult();
     }
 
     /// <summary>Anna's sheet in the storyboard as the workspace holds it now.</summary>
     private CharacterSheet Anna => Storyboard.CharacterSheets.Single();
 
-    /// <summary>Shot 4 in the storyboard as the workspace holds it now.</summary>
+    /// <summary>Shot 1 in the storyboard as the workspace holds it now.</summary>
     private Keyframe Shot => Storyboard.Keyframes.Single();
 
     private TakeTarget AnnaTarget => new(TakeTargetKind.Character, Anna._id);
@@ -76,9 +76,9 @@ public sealed class TakeRulesTests : WorkspaceHarness
 
         string? NameOf(TakeTargetKind kind, Guid id) => ExpectedTakeFile.Name(Storyboard, new TakeTarget(kind, id), [], _ => false);
 
-        Assert.Equal("generated/shot-4-clip-take-1.mp4", NameOf(TakeTargetKind.Keyframe, Shot._id));
-        Assert.Equal("generated/shot-4-start-take-1.png", NameOf(TakeTargetKind.KeyframeImage, Shot._id));
-        Assert.Equal("generated/shot-4-video-take-1.mp4", NameOf(TakeTargetKind.KeyframeVideo, Shot._id));
+        Assert.Equal("generated/shot-1-clip-take-1.mp4", NameOf(TakeTargetKind.Keyframe, Shot._id));
+        Assert.Equal("generated/shot-1-start-take-1.png", NameOf(TakeTargetKind.KeyframeImage, Shot._id));
+        Assert.Equal("generated/shot-1-video-take-1.mp4", NameOf(TakeTargetKind.KeyframeVideo, Shot._id));
         Assert.Equal("generated/character-anna-sheet-take-1.png", NameOf(TakeTargetKind.Character, Anna._id));
         Assert.Equal("generated/location-harbour-at-dusk-take-1.png", NameOf(TakeTargetKind.Place, harbour._id));
         Assert.Equal("generated/prop-brass-lamp-take-1.png", NameOf(TakeTargetKind.Thing, lamp._id));
@@ -132,13 +132,13 @@ public sealed class TakeRulesTests : WorkspaceHarness
     [Fact]
     public void NamesAPiecesPictureAfterItsShotAndTitleCountingUpWhereTaken()
     {
-        string[] taken = [$"{Bin}/generated/shot-4-anna-waves.png", $"{Bin}/generated/shot-4-anna-waves-2.png"];
+        string[] taken = [$"{Bin}/generated/shot-1-anna-waves.png", $"{Bin}/generated/shot-1-anna-waves-2.png"];
 
-        Assert.Equal("generated/shot-4-anna-waves.png",
+        Assert.Equal("generated/shot-1-anna-waves.png",
             PieceFileNames.Expected(Storyboard, Shot, new SeparatePrompt { Title = "  Anna, waves! " }, _ => false));
-        Assert.Equal("generated/shot-4-anna-waves-3.png",
+        Assert.Equal("generated/shot-1-anna-waves-3.png",
             PieceFileNames.Expected(Storyboard, Shot, new SeparatePrompt { Title = "Anna waves" }, taken.Contains));
-        Assert.Equal("generated/shot-4-piece.png",
+        Assert.Equal("generated/shot-1-piece.png",
             PieceFileNames.Expected(Storyboard, Shot, new SeparatePrompt { Title = "—" }, _ => false));
     }
 
@@ -193,7 +193,7 @@ public sealed class TakeRulesTests : WorkspaceHarness
     {
         var source = Shot;
         source.ImageMediaItemID = (await AddFile("generated/start.png"))._id;
-        var next = new Keyframe { Sequence = 5, DurationSeconds = 5, Prompt = "Anna sits.", MadeFromKeyframeID = source._id };
+        var next = new Keyframe { Sequence = 2, DurationSeconds = 5, Prompt = "Anna sits.", MadeFromKeyframeID = source._id };
         Storyboard.Keyframes.Add(next);
         var target = new TakeTarget(TakeTargetKind.KeyframeImage, next._id);
 
@@ -286,8 +286,8 @@ public sealed class TakeRulesTests : WorkspaceHarness
         var gone = await Assert.ThrowsAsync<InvalidOperationException>(
             () => planner.Plan(Storyboard, [], "A lamp.", record, new TakeTarget(TakeTargetKind.Thing, Guid.NewGuid()), piece, []));
 
-        Assert.Equal(("generated/shot-4-anna.png", 0, (TakeTarget?)null), (first.SaveAs, first.TakeNumber, first.Target));
-        Assert.Equal("generated/shot-4-anna-2.png", second.SaveAs);
+        Assert.Equal(("generated/shot-1-anna.png", 0, (TakeTarget?)null), (first.SaveAs, first.TakeNumber, first.Target));
+        Assert.Equal("generated/shot-1-anna-2.png", second.SaveAs);
         Assert.Equal("A picture with no slot needs the shot piece it is for.", noPiece.Message);
         Assert.Equal("The record this image is for is no longer on the storyboard.", gone.Message);
     }
@@ -296,7 +296,7 @@ public sealed class TakeRulesTests : WorkspaceHarness
     public async Task AClipLosesItsSoundWordingAndACappedDraftRunHoldsANameForEveryTake()
     {
         Storyboard.BasePrompt = new BasePrompt { AutomaticMode = true, MaxDrafts = 2, TakesPerDraft = 2, VideoMadeWith = " Veo ", HeadroomPercent = 20 };
-        var start = await AddFile("generated/shot-4-start.png");
+        var start = await AddFile("generated/shot-1-start.png");
         Shot.ImageMediaItemID = start._id;
         Shot.ClipQuality = ClipQuality.Draft;
 
@@ -305,11 +305,11 @@ public sealed class TakeRulesTests : WorkspaceHarness
 
         Assert.Equal("Anna waves at the harbour.", send.Prompt);
         Assert.Equal(["gulls", "wind", "waves"], send.SoundRemoved);
-        Assert.Equal(("generated/shot-4-clip-take-1.mp4", 1), (send.SaveAs, send.TakeNumber));
+        Assert.Equal(("generated/shot-1-clip-take-1.mp4", 1), (send.SaveAs, send.TakeNumber));
         Assert.Equal([2, 3, 4], send.FurtherTakes!.Select(take => take.Number));
         Assert.Equal((ClipQuality.Draft, (int?)2, 2), (send.Quality, send.MaxDrafts, send.TakesPerDraft));
         Assert.Equal(("Veo", 6.0), (send.MadeWith, send.Seconds));
-        Assert.Equal(new ImagePromptReference(start._id, start.RelativePath, "shot-4-start.png"), send.StartFrame);
+        Assert.Equal(new ImagePromptReference(start._id, start.RelativePath, "shot-1-start.png"), send.StartFrame);
         Assert.Empty(send.MissingFrames);
     }
 
@@ -318,7 +318,7 @@ public sealed class TakeRulesTests : WorkspaceHarness
     {
         Storyboard.BasePrompt = new BasePrompt { AutomaticMode = true, MaxDrafts = 3 };
         Shot.ClipQuality = ClipQuality.Draft;
-        var draft = RowAt("generated/shot-4-clip-take-1.mp4",
+        var draft = RowAt("generated/shot-1-clip-take-1.mp4",
             new MediaTake(new TakeTarget(TakeTargetKind.Keyframe, Shot._id), 1, null, Time.GetUtcNow().AddDays(-8))
             {
                 IsDraft = true,
@@ -329,20 +329,20 @@ public sealed class TakeRulesTests : WorkspaceHarness
 
         Assert.Equal(new DraftUpgrade("task-7", true), send.Upgrade);
         Assert.Equal((ClipQuality.Full, (int?)null, (IReadOnlyList<ReservedTake>?)null), (send.Quality, send.MaxDrafts, send.FurtherTakes));
-        Assert.Equal("generated/shot-4-clip-take-2.mp4", send.SaveAs);
+        Assert.Equal("generated/shot-1-clip-take-2.mp4", send.SaveAs);
     }
 
     [Fact]
     public async Task AFrameWhoseFileIsGoneIsNamedAndHoldsBackTheFurtherNames()
     {
         Storyboard.BasePrompt = new BasePrompt { AutomaticMode = true, MaxDrafts = 2 };
-        var gone = RowAt("generated/shot-4-start.png", isMissing: true);
+        var gone = RowAt("generated/shot-1-start.png", isMissing: true);
         Shot.ImageMediaItemID = gone._id;
         Shot.ClipQuality = ClipQuality.Draft;
 
         var send = await Service<ClipSendPlanner>().Plan(Storyboard, [gone], "Anna waves.", Shot);
 
-        Assert.Equal([new MissingFrame("Start", "shot-4-start.png")], send.MissingFrames);
+        Assert.Equal([new MissingFrame("Start", "shot-1-start.png")], send.MissingFrames);
         Assert.Null(send.StartFrame);
         Assert.Null(send.FurtherTakes);
     }

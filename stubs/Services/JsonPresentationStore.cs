@@ -11,12 +11,14 @@ namespace TELTATRO.Stubs.Services;
 public sealed class JsonPresentationStore : IPresentationQueries, IPresentationCommands, IPresentationChanges
 {
     private readonly JsonRecords<Presentation> _records;
+    private readonly string _lastNumberFile;
     private readonly TimeProvider _time;
     private readonly Lock _lock = new();
 
     public JsonPresentationStore(IOptions<HostDataOptions> options, TimeProvider time)
     {
         _records = new JsonRecords<Presentation>(options.Value.DataFolder, "presentations");
+        _lastNumberFile = Path.Combine(Path.GetFullPath(options.Value.DataFolder), "presentation-last-number.txt");
         _time = time;
     }
 
@@ -83,13 +85,19 @@ public sealed class JsonPresentationStore : IPresentationQueries, IPresentationC
         return Task.CompletedTask;
     }
 
+    /// <summary>
+    /// The number past every one handed out, kept in a file so a removed presentation's number,
+    /// and with it its bin folder, is not handed out again.
+    /// </summary>
     private string NextFriendlyID()
     {
+        var handedOut = File.Exists(_lastNumberFile) && int.TryParse(File.ReadAllText(_lastNumberFile), out var last) ? last : 0;
         var highest = _records.All()
             .Select(presentation => presentation.FriendlyID.StartsWith("P-", StringComparison.Ordinal)
                 && int.TryParse(presentation.FriendlyID.AsSpan(2), out var number) ? number : 0)
-            .DefaultIfEmpty(0)
+            .Append(handedOut)
             .Max();
+        File.WriteAllText(_lastNumberFile, (highest + 1).ToString(System.Globalization.CultureInfo.InvariantCulture));
         return $"P-{highest + 1:000}";
     }
 }

@@ -33,7 +33,8 @@ public sealed class JsonStoryboardStore : IStoryboardQueries, IStoryboardCommand
 
     /// <summary>
     /// Writes the storyboard, unless it was saved elsewhere since this copy was read. A new
-    /// storyboard gets the next friendly ID, and a character without one its name.
+    /// storyboard gets the next friendly ID, a character without one its name, and the keyframes
+    /// their places counted from 1.
     /// </summary>
     public Task<Storyboard> Save(Storyboard storyboard, CancellationToken token = default)
     {
@@ -52,6 +53,12 @@ public sealed class JsonStoryboardStore : IStoryboardQueries, IStoryboardCommand
             foreach (var sheet in storyboard.CharacterSheets.Where(sheet => string.IsNullOrWhiteSpace(sheet.FriendlyID)))
             {
                 sheet.FriendlyID = sheet.Name.Trim();
+            }
+            // The keyframes are numbered 1, 2, 3… in their order, so a removal renumbers the later ones.
+            var ordered = storyboard.Keyframes.OrderBy(card => card.Sequence).ToList();
+            for (var place = 0; place < ordered.Count; place++)
+            {
+                ordered[place].Sequence = place + 1;
             }
             storyboard.Version++;
             storyboard.DateUpdated = _time.GetUtcNow();

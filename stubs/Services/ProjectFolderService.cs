@@ -101,7 +101,8 @@ public sealed class ProjectFolderService : IProjectFolderCommands, IProjectFolde
         await Save([.. known.Where(other => !SamePath(other, path))]);
         var state = _states.FirstOrDefault(other => SamePath(other.Path, path));
         _states.RemoveAll(other => SamePath(other.Path, path));
-        if (state?.PresentationID is { } presentationID)
+        // Only a presentation loaded from this folder leaves the store; a clash card's is open from another.
+        if (state is { Status: ProjectFolderStatus.Loaded, PresentationID: { } presentationID })
         {
             await _store.Delete(presentationID);
         }
