@@ -9,11 +9,11 @@ using TELTATRO.VideoProducerContext.Blick.Components.Storyboards;
 using TELTATRO.VideoProducerContext.Blick.Defaults;
 using TELTATRO.VideoProducerContext.Blick.Hosting;
 using TELTATRO.VideoProducerContext.Blick.Pages;
+using TELTATRO.VideoProducerContext.Core.Domain.MediaItems.Queries;
 using TELTATRO.VideoProducerContext.Core.Domain.Presentations.Commands;
 using TELTATRO.VideoProducerContext.Core.Domain.Presentations.Model;
 using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Commands;
 using TELTATRO.VideoProducerContext.Core.Domain.Storyboards.Model;
-using TELTATRO.VideoProducerContext.Core.Domain.MediaItems.Queries;
 using TELTATRO.VideoProducerContext.Core.Media;
 
 namespace TELTATRO.VideoProducerContext.Blick.Tests;

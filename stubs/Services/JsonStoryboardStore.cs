@@ -54,12 +54,8 @@ public sealed class JsonStoryboardStore : IStoryboardQueries, IStoryboardCommand
             {
                 sheet.FriendlyID = sheet.Name.Trim();
             }
-            // The keyframes are numbered 1, 2, 3… in their order, so a removal renumbers the later ones.
-            var ordered = storyboard.Keyframes.OrderBy(card => card.Sequence).ToList();
-            for (var place = 0; place < ordered.Count; place++)
-            {
-                ordered[place].Sequence = place + 1;
-            }
+            // The keyframes are numbered in their order, so a removal renumbers the later ones.
+            NumberFromOne(storyboard.Keyframes.OrderBy(card => card.Sequence).ToList());
             storyboard.Version++;
             storyboard.DateUpdated = _time.GetUtcNow();
             storyboard.UpdatedBy = Environment.UserName;
@@ -107,10 +103,7 @@ public sealed class JsonStoryboardStore : IStoryboardQueries, IStoryboardCommand
             var keyframe = ordered.Single(card => card._id == keyframeID);
             ordered.Remove(keyframe);
             ordered.Insert(Math.Clamp(newIndex, 0, ordered.Count), keyframe);
-            for (var place = 0; place < ordered.Count; place++)
-            {
-                ordered[place].Sequence = place + 1;
-            }
+            NumberFromOne(ordered);
             storyboard.Keyframes = ordered;
             Write(storyboard);
             return Task.CompletedTask;
@@ -157,6 +150,15 @@ public sealed class JsonStoryboardStore : IStoryboardQueries, IStoryboardCommand
     private Storyboard Holding(Guid keyframeID) =>
         _records.All().FirstOrDefault(storyboard => storyboard.Keyframes.Any(card => card._id == keyframeID))
         ?? throw new InvalidOperationException("That keyframe is on no storyboard.");
+
+    /// <summary>Gives the keyframes their places in this order, counted from 1.</summary>
+    private static void NumberFromOne(List<Keyframe> ordered)
+    {
+        for (var place = 0; place < ordered.Count; place++)
+        {
+            ordered[place].Sequence = place + 1;
+        }
+    }
 
     private void Write(Storyboard storyboard)
     {

@@ -422,10 +422,10 @@ public class ShotPicture : ComponentBase
                 builder.AddContent(87, MissingAssetName);
                 builder.CloseElement();
             }
-            else if (HasStartImage && KeyframeMakings.Of(Keyframe) == KeyframeMaking.Supplied)
+            else if (HasStartImage && MediaByID is not null && SuppliedFileStills.IsAttachedAsStart(Keyframe, MediaByID))
             {
                 // A supplied-file shot whose only picture is its start image: say so, and offer to
-                // make that image its file. Only such a shot's still is moved (SuppliedFileStills).
+                // make that image its file, as the move does for such a shot alone.
                 builder.OpenElement(88, "span");
                 builder.AddAttribute(89, "id", StartImageFallbackID);
                 builder.AddAttribute(90, "class", "vp-hint vp-shot-picture-name vp-shot-picture-fallback");
