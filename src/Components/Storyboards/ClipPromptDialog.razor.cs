@@ -97,7 +97,7 @@ public class ClipPromptDialog : ComponentBase
     private string _error;
     private bool _isAskingToReplace;
     /// <summary>
-    /// Set by Replace and never cleared.
+    /// Set by Replace; cleared when the dialog moves to another storyboard or scene.
     /// </summary>
     private bool _isReplaceConfirmed;
     private ElementReference _keepButton;
@@ -414,6 +414,12 @@ public class ClipPromptDialog : ComponentBase
 
         _boundForStoryboard = Storyboard._id;
         _boundForScene = Clip.SceneNumber;
+        // The other scene's file was never offered for replacing, and the last outcomes were not
+        // its own.
+        _isReplaceConfirmed = _isAskingToReplace = false;
+        _written = null;
+        _error = null;
+        _saveResult = "";
 
         ClipPrompt existing = ClipPromptComposer.For(Storyboard, Clip.SceneNumber);
 
@@ -438,8 +444,8 @@ public class ClipPromptDialog : ComponentBase
 
     /// <summary>
     /// The typed duration rounded to the half, or <c>null</c> when it's blank, unparseable, not
-    /// positive, or rounds to the clip's own <see cref="ClipGroup.TotalSeconds"/> — left there,
-    /// the duration follows the keyframes.
+    /// positive, or rounds to the same half as the clip's own <see cref="ClipGroup.TotalSeconds"/> —
+    /// left there, the duration follows the keyframes.
     /// </summary>
     private double? TypedDuration()
     {
@@ -449,10 +455,11 @@ public class ClipPromptDialog : ComponentBase
 
         double rounded = Seconds.RoundToHalf(seconds);
 
-        // A duration equal to the clip's total is stored as null, so the prompt keeps following
-        // the keyframes when they change later. With a total of 6, typing "6" stores null and
-        // "6.5" stores 6.5. The tolerance absorbs floating-point noise in the comparison.
-        return Math.Abs(rounded - Clip.TotalSeconds) < 1e-9 ? null : rounded;
+        // A duration on the same half as the clip's total is stored as null, so the prompt keeps
+        // following the keyframes when they change later. With a total of 6, typing "6" stores
+        // null and "6.5" stores 6.5; with a total of 6.2, the "6.2" filled in stores null. The
+        // tolerance absorbs floating-point noise in the comparison.
+        return Math.Abs(rounded - Seconds.RoundToHalf(Clip.TotalSeconds)) < 1e-9 ? null : rounded;
     }
 
     /// <summary>The clip prompt the inputs currently describe, trimmed.</summary>
@@ -521,7 +528,7 @@ public class ClipPromptDialog : ComponentBase
     private Task Replace()
     {
         _isAskingToReplace = false;
-        // Once confirmed it stays set, so later Write clicks from this dialog overwrite without
+        // Once confirmed it stays set for this scene, so later Write clicks overwrite without
         // asking again.
         _isReplaceConfirmed = true;
 
